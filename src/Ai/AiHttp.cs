@@ -31,7 +31,7 @@ public static class AiHttp
     public static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(180) };
 
     public static async Task<JsonNode> SendJson(string service, HttpMethod method, string url,
-        IEnumerable<KeyValuePair<string, string>> headers, JsonNode? body, CancellationToken ct)
+        IEnumerable<KeyValuePair<string, string>> headers, JsonNode? body = null, CancellationToken ct = default)
     {
         using var request = new HttpRequestMessage(method, url);
         foreach (var (name, value) in headers)
@@ -65,7 +65,7 @@ public static class AiHttp
     }
 
     /// <summary>Download raw bytes (model files, textures) — no JSON parsing.</summary>
-    public static async Task<byte[]> Download(string service, string url, CancellationToken ct)
+    public static async Task<byte[]> Download(string service, string url, CancellationToken ct = default)
     {
         using var response = await Client.GetAsync(url, ct).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)

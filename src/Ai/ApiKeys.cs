@@ -83,7 +83,7 @@ public static class ApiKeys
     {
         var cfg = new ConfigFile();
         // Without the file, an empty config is returned, so every lookup yields the "" default.
-        if (FileAccess.FileExists("user://api_keys.cfg"))
+        if (Godot.FileAccess.FileExists("user://api_keys.cfg"))
         {
             cfg.Load("user://api_keys.cfg");
         }
@@ -93,7 +93,7 @@ public static class ApiKeys
     private static ConfigFile LoadBundle()
     {
         var cfg = new ConfigFile();
-        if (FileAccess.FileExists(BundlePath))
+        if (Godot.FileAccess.FileExists(BundlePath))
         {
             cfg.LoadEncryptedPass(BundlePath, BundlePass);
         }

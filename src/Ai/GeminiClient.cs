@@ -21,7 +21,7 @@ public readonly record struct GeminiReply(string Json, bool Blocked, string Mode
 public static class GeminiClient
 {
     public const string Service = "Gemini";
-    public const string BaseUrl = "https://generativelanguage.googleapis.com/v1beta/models";
+    public static readonly string BaseUrl = System.Environment.GetEnvironmentVariable("GEMINI_BASE_URL") ?? "https://generativelanguage.googleapis.com/v1beta/models";
 
     /// <summary>The models, tried in this order.</summary>
     public static readonly string[] Models =

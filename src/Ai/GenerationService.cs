@@ -7,8 +7,6 @@ using Godot;
 
 namespace RaltaFen.Ai;
 
-public enum AiJobState { Running, Done, Failed, Skipped }
-
 /// <summary>One remote generation task, shown in the loading UI.</summary>
 public sealed class AiJob
 {
@@ -59,7 +57,7 @@ public partial class GenerationService : Node
         Instance = this;
         // Either the environment variable or the flag enables offline mode. The flag counts in
         // user args (after "--") or in the engine args.
-        Offline = Environment.GetEnvironmentVariable("AI_OFFLINE") == "1"
+        Offline = System.Environment.GetEnvironmentVariable("AI_OFFLINE") == "1"
                   || Array.IndexOf(OS.GetCmdlineUserArgs(), "--ai-offline") >= 0
                   || Array.IndexOf(OS.GetCmdlineArgs(), "--ai-offline") >= 0;
         _logPath = ProjectSettings.GlobalizePath("user://ai_log.txt");
@@ -77,7 +75,7 @@ public partial class GenerationService : Node
         GD.Print(line);
         try
         {
-            File.AppendAllText(_logPath, line + Environment.NewLine);
+            File.AppendAllText(_logPath, line + System.Environment.NewLine);
         }
         catch
         {

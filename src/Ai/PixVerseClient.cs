@@ -15,7 +15,7 @@ public sealed class PixVerseClient
 {
     public const string Service = "PixVerse";
 
-    public const string BaseUrl = "https://app-api.pixverse.ai/openapi/v2";
+    public static readonly string BaseUrl = System.Environment.GetEnvironmentVariable("PIXVERSE_BASE_URL") ?? "https://app-api.pixverse.ai/openapi/v2";
 
     public const string DefaultModel = "v6";
 
@@ -37,7 +37,7 @@ public sealed class PixVerseClient
     public async Task<double> Credits(CancellationToken ct = default)
     {
         var json = await AiHttp.SendJson(Service, HttpMethod.Get,
-            "https://app-api.pixverse.ai/openapi/v2/account/balance", Headers(), ct: ct).ConfigureAwait(false);
+            BaseUrl + "/account/balance", Headers(), ct: ct).ConfigureAwait(false);
         var resp = Check(json, "balance");
         // An absent or unparsable field counts as zero rather than failing.
         double.TryParse(AiHttp.Str(resp, "credit_monthly"), out var monthly);
@@ -51,7 +51,7 @@ public sealed class PixVerseClient
     {
         // Any name not ending in .png is sent as JPEG.
         string mime = fileName.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? "image/png" : "image/jpeg";
-        var json = await AiHttp.SendMultipart(Service, "https://app-api.pixverse.ai/openapi/v2/image/upload",
+        var json = await AiHttp.SendMultipart(Service, BaseUrl + "/image/upload",
             Headers(), "image", bytes, fileName, mime, ct).ConfigureAwait(false);
         var resp = Check(json, "upload");
         if (!long.TryParse(AiHttp.Str(resp, "img_id"), out long id)) throw new AiException(Service, "upload: no img_id");

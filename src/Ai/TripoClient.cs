@@ -14,7 +14,7 @@ public sealed class TripoClient
     /// is tracked under this key.
     /// </summary>
     public const string Service = "Tripo";
-    public const string BaseUrl = "https://api.tripo3d.ai/v2/openapi";
+    public static readonly string BaseUrl = System.Environment.GetEnvironmentVariable("TRIPO_BASE_URL") ?? "https://api.tripo3d.ai/v2/openapi";
 
     public const string ConceptImageModel = "gemini_2.5_flash_image_preview";
 
@@ -221,6 +221,34 @@ public sealed class TripoClient
         var json = await AiHttp.SendJson(Service, HttpMethod.Get, BaseUrl + "/task/" + taskId, Headers(), ct: ct).ConfigureAwait(false);
         CheckCode(json, "task query");
         return json?["data"] as JsonObject ?? throw new AiException(Service, "task query had no data");
+    }
+
+    /// <summary>Poll a task until it succeeds (returns it); a failed status or the deadline throws
+    /// AiException. The finished task's estimate is recorded, a failed task's hold released.</summary>
+    public async Task<JsonObject> WaitForTask(string taskId, Action<float>? progress = null,
+        TimeSpan? timeout = null, CancellationToken ct = default)
+    {
+        var deadline = DateTime.UtcNow + (timeout ?? TimeSpan.FromMinutes(10));
+        while (true)
+        {
+            ct.ThrowIfCancellationRequested();
+            var task = await GetTask(taskId, ct).ConfigureAwait(false);
+            var status = AiHttp.Str(task, "status");
+            var type = AiHttp.Str(task, "type") ?? "?";
+            var estimate = Estimate(type, AiHttp.Str(task, "input", "model_version"));
+            if (double.TryParse(AiHttp.Str(task, "progress"), out var p)) progress?.Invoke((float)(p / 100));
+            switch (status)
+            {
+                case "success":
+                    SpendGuard.Record(Service, type + " " + taskId, estimate);
+                    return task;
+                case "failed" or "cancelled" or "banned" or "expired" or "unknown":
+                    SpendGuard.Release(Service, estimate);
+                    throw new AiException(Service, $"task {taskId} {status}");
+            }
+            if (DateTime.UtcNow > deadline) throw new AiException(Service, $"task {taskId} timed out (status {status})");
+            await Task.Delay(3000, ct).ConfigureAwait(false);
+        }
     }
 
     /// <summary>First output URL among the known keys.</summary>

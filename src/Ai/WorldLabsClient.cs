@@ -10,7 +10,7 @@ namespace RaltaFen.Ai;
 public sealed class WorldLabsClient
 {
     public const string Service = "WorldLabs";
-    public const string BaseUrl = "https://api.worldlabs.ai/marble/v1";
+    public static readonly string BaseUrl = System.Environment.GetEnvironmentVariable("WLT_BASE_URL") ?? "https://api.worldlabs.ai/marble/v1";
 
     public const string DraftModel = "marble-1.0-draft";
     public const string StandardModel = "marble-1.1";

@@ -110,30 +110,30 @@ public partial class ClockDial : Control
         // Text size scales with the dial radius, so the dial must be large enough for a readable
         // font size.
         int ts = (int)(r * 0.38f);
-        float tw = tf.GetStringSize(time, size: ts).X;
-        DrawString(tf, c + new Vector2(-tw / 2f, ts * 0.30f), time, size: ts, modulate: Ui.Ink);
-        // Same threshold order as the bands: Dragon, then Sunset, GoldenHour and Afternoon, with
+        float tw = tf.GetStringSize(time, fontSize: ts).X;
+        DrawString(tf, c + new Vector2(-tw / 2f, ts * 0.30f), time, fontSize: ts, modulate: Ui.Ink);
+        // Same threshold order as the bands: Night, then Sunset, GoldenHour and Afternoon, with
         // 12 as the fixed noon boundary.
-        DayPhase phase = _hour >= t.DragonHour ? DayPhase.Dragon
+        DayPhase phase = _hour >= t.DragonHour ? DayPhase.Night
             : _hour >= t.SunsetHour ? DayPhase.Sunset
             : _hour >= t.GoldenHourStart ? DayPhase.GoldenHour
             : _hour >= 12f ? DayPhase.Afternoon
             : DayPhase.Morning;
         string ph = DayClock.PhaseName(phase).ToUpperInvariant();
         int ps = (int)(r * 0.13f);
-        float pw = Ui.Bold.GetStringSize(ph, size: ps).X;
-        DrawString(Ui.Bold, c + new Vector2(-pw / 2f, ts * 0.30f + ps + 3), ph, size: ps, modulate: Ui.Orange);
+        float pw = Ui.Bold.GetStringSize(ph, fontSize: ps).X;
+        DrawString(Ui.Bold, c + new Vector2(-pw / 2f, ts * 0.30f + ps + 3), ph, fontSize: ps, modulate: Ui.Orange);
 
         // 追時標記
         if (_scale > 1.5f)
         {
             // The scale is rounded to a whole number, so 2.6 shows as x3.
             string zoom = $"x{_scale:0}";
-            float zw = Ui.Title.GetStringSize(zoom, size: 18).X;
+            float zw = Ui.Title.GetStringSize(zoom, fontSize: 18).X;
             Vector2 cb = c + new Vector2(r * 0.55f, -r * 0.62f);
             DrawCircle(cb, 17, Ui.Ink);
             DrawCircle(cb, 14, Ui.Sky);
-            DrawString(Ui.Title, cb + new Vector2(-zw / 2f, 6), zoom, size: 18, modulate: Colors.White);
+            DrawString(Ui.Title, cb + new Vector2(-zw / 2f, 6), zoom, fontSize: 18, modulate: Colors.White);
         }
     }
 }

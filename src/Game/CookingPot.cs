@@ -37,7 +37,7 @@ public partial class CookingPot : Interactable
     {
         var gs = GameState.Instance;
         var missing = new List<string>();
-        for (var i = 0; i < gs.Food.Ingredients.Count; i++)
+        for (var i = 0; i < gs.Food.Ingredients.Length; i++)
             if (!gs.IngredientFound[i]) missing.Add(gs.Food.Ingredients[i].Name.ToLowerInvariant());
 
         if (gs.HasDish) return $"The {gs.Food.Dish} is ready. Wait for golden hour!";

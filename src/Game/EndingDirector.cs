@@ -76,7 +76,7 @@ public partial class EndingDirector : Node
 		{
 			long imgId = await gen.PixVerse.UploadImage(png, "moment.png", ct);
 			job.Progress = 0.1f;
-			long videoId = await gen.PixVerse.ImageToVideo(imgId, prompt, Negative, version: "v6",
+			long videoId = await gen.PixVerse.ImageToVideo(imgId, prompt, Negative, model: "v6",
 				duration: 5, quality: "540p", ct: ct);
 			job.Progress = 0.2f;
 			string url = await gen.PixVerse.WaitForVideo(videoId, System.TimeSpan.FromMinutes(4), ct);
@@ -95,7 +95,7 @@ public partial class EndingDirector : Node
 	{
 		byte[] png = shot.SavePngToBuffer();
 		var gen = GenerationService.Instance;
-		return gen.Run("Golden-hour memory world", "WorldLabs", async (job, ct) =>
+		return gen.Run<Texture2D>("Golden-hour memory world", "WorldLabs", async (job, ct) =>
 		{
 			string prompt = meal
 				? "A cozy cartoon memory of two pigs sharing " + GameState.Instance.Food.Dish + " at golden hour, warm light, vibrant 3D cartoon style"

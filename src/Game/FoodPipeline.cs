@@ -175,7 +175,7 @@ public sealed class FoodPipeline
                 string prompt = item.Prompt.TrimEnd('.') + ". " + (style.HasValue
                     ? "Match the art style, colors and rendering of image[1]. " : "") + AssetLibrary.Style;
                 TripoFile[] refs = style.HasValue ? new[] { style.Value } : Array.Empty<TripoFile>();
-                var taskId = await gen.Tripo.GenerateImage(prompt: prompt, images: refs, model: "gemini_2.5_flash_image_preview", ct: ct);
+                var taskId = await gen.Tripo.GenerateImage(prompt: prompt, references: refs, model: "gemini_2.5_flash_image_preview", ct: ct);
                 // Sketching fills progress from 0.05 to 0.25; at p = 0.5 the item shows 0.15.
                 var task = await gen.Tripo.WaitForTask(taskId, p => { job.Progress = p; item.Progress = 0.05f + 0.2f * p; },
                     TimeSpan.FromSeconds(120), ct);
@@ -204,7 +204,7 @@ public sealed class FoodPipeline
             TripoFile file = url is not null
                 ? TripoFile.FromUrl(url, "png") : await gen.Tripo.UploadImage(png!, $"food_{k}.png", ct);
             // The dish gets a higher face limit than an ingredient.
-            var taskId = await gen.Tripo.ImageToModel(file, faceLimit: item.IsDish ? 30000 : 20000, modelVersion: "v3.1-20260211", ct: ct);
+            var taskId = await gen.Tripo.ImageToModel(file, faceLimit: item.IsDish ? 30000 : 20000, model: "v3.1-20260211", ct: ct);
             // Sculpting fills progress from 0.25 to 0.9; at p = 1 the item reads 0.9.
             var task = await gen.Tripo.WaitForTask(taskId, p => { job.Progress = p; item.Progress = 0.25f + 0.65f * p; },
                 TimeSpan.FromMinutes(8), ct);
@@ -232,7 +232,7 @@ public sealed class FoodPipeline
     {
         foreach (var item in Items)
             if (item.Slot == null && item.ModelPath != null)
-                AssetLibrary.PreloadFileAsync(item.ModelPath, budgetTag: item.IsDish ? "food_dish" : "food_macaroni", faceLimit: 1024);
+                AssetLibrary.PreloadFileAsync(item.ModelPath, likeSlot: item.IsDish ? "food_dish" : "food_macaroni", maxTexture: 1024);
     }
 
     /// <summary>The item as the sculpting and delivery screens show it: the Tripo

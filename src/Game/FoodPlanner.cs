@@ -14,7 +14,7 @@ public sealed record FoodItem(string Name, string Prompt);
 /// </summary>
 public sealed record FoodPlan(
     string Input, string Dish, string DishPrompt, FoodItem[] Ingredients,
-    string Source, string Note)
+    string Source, string Note = "")
 {
     /// <summary>
     /// The slug is derived only from the dish name, so two letters with the same dish share one

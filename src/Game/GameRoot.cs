@@ -280,7 +280,7 @@ namespace RaltaFen.Game
             state.HasTruffle = true;
             Pig.SetCarry("truffle");
             Fx.Sparkles(Pig.GlobalPosition + Vector3.Up, new Color(1f, 0.9f, 0.4f), 24);
-            Hud.Celebrate("TRUFFLE!");
+            Hud.Celebrate("TRUFFLE!", null);
             Hud.Toast(state.AllIngredients
                 ? $"You found the TRUFFLE! Hurry home to cook the {state.Food.Dish}."
                 : "You found the TRUFFLE! Don't forget the forest ingredients.", 4f);
@@ -371,6 +371,14 @@ namespace RaltaFen.Game
             if (WillMissGoldenHour()) Endings.CaptureDragonMoment();
         }
 
+        /// <summary>The gift needs the truffle or the dish carried (see the gift check in
+        /// _PhysicsProcess), so carrying neither when golden hour starts misses it.</summary>
+        private bool WillMissGoldenHour()
+        {
+            var state = GameState.Instance;
+            return !state.HasTruffle && !state.HasDish;
+        }
+
         private void OnSunset()
         {
             // Sunset is handled only once. The dragon moment is captured here unless golden hour
@@ -426,11 +434,11 @@ namespace RaltaFen.Game
         {
             if (_ending) return;
             // _ending blocks a second gift and the night ending. The outcome is Hands when the
-            // dish is carried and Shared when only the truffle is.
+            // dish is carried and Truffle when only the truffle is.
             _ending = true;
             var state = GameState.Instance;
             bool meal = state.HasDish;
-            state.Ending = meal ? EndingKind.Hands : EndingKind.Shared;
+            state.Ending = meal ? EndingKind.Meal : EndingKind.Truffle;
             Pig.Freeze();
             Clock.Paused = true;
 

@@ -113,7 +113,7 @@ public partial class HdCamera : Camera3D
 		_shake = Mathf.MoveToward(_shake, 0, dt * 1.5f);
 		// Sway is applied to both position and look target, so the view shifts sideways without
 		// rotating.
-		Vector3 sway = new((float)GD.RandRange(-1.0, 1.0), (float)GD.RandRange(-1.0, 1.0), 0) * _shake * 0.4f;
+		Vector3 sway = new Vector3((float)GD.RandRange(-1.0, 1.0), (float)GD.RandRange(-1.0, 1.0), 0) * _shake * 0.4f;
 		GlobalPosition = _focus + offset + sway;
 		LookAt(look + sway, Vector3.Up);
 	}

@@ -35,7 +35,7 @@ public partial class MudPuddle : Area3D, ISniffTarget
         puddleMat.RimEnabled = true; puddleMat.Rim = .2f;
         var disc = new MeshInstance3D { Mesh = new CylinderMesh { TopRadius = Radius, BottomRadius = Radius + 0.3f, Height = 0.12f, RadialSegments = 32 }, MaterialOverride = puddleMat };
         disc.Position = new Vector3(0, 0.03f, 0); AddChild(disc);
-        var silt = new MeshInstance3D { Mesh = new TorusMesh { Rings = 16, RingSegments = 8, InnerRadius = Radius - 0.1f, OuterRadius = Radius + 0.35f }, MaterialOverride = Placeholders.Mat(new Color(.36f, .25f, .15f), spec: .3f) };
+        var silt = new MeshInstance3D { Mesh = new TorusMesh { Rings = 16, RingSegments = 8, InnerRadius = Radius - 0.1f, OuterRadius = Radius + 0.35f }, MaterialOverride = Placeholders.Mat(new Color(.36f, .25f, .15f), roughness: .3f) };
         silt.Scale = new Vector3(1, 0.4f, 1); silt.Position = new Vector3(0, 0.05f, 0); AddChild(silt);
         for (int i = 0; i < _bubbles.Length; i++)
         {
@@ -63,5 +63,12 @@ public partial class MudPuddle : Area3D, ISniffTarget
         // call from BodyEntered.
         foreach (Node3D body in GetOverlappingBodies())
             if (body is PigController p && p.SpringLevel > 0) Splash(p);
+    }
+
+    /// <summary>A mud burst at the pig's feet; the mud washes his springs off.</summary>
+    void Splash(PigController p)
+    {
+        GameRoot.Current?.Fx.Burst(p.GlobalPosition + Vector3.Up * 0.3f, Placeholders.Mud, 20, 3f, 0.1f);
+        p.ClearSprings();
     }
 }

@@ -100,7 +100,7 @@ public partial class PigController : CharacterBody3D
 
     public override void _Ready()
     {
-        CollisionLayer = (uint)Layer.Pig;
+        CollisionLayer = (uint)Layers.Pig;
         UpdateMovementRules();
         FloorSnapLength = 0.35f;
 
@@ -122,8 +122,8 @@ public partial class PigController : CharacterBody3D
             Name = "Springs",
             Body = _body,
             Sockets = SocketsFor(model),
-            Skeleton = feet?.Skeleton,
-            FootBones = feet?.Bones,
+            Skeleton = feet?.skel,
+            FootBones = feet?.legs,
         };
         _visual.AddChild(_springs);
 
@@ -140,7 +140,7 @@ public partial class PigController : CharacterBody3D
         _shadow.TopLevel = true;
         AddChild(_shadow);
 
-        _groundRay = new RayCast3D { TargetPosition = new Vector3(0, -60, 0), CollisionMask = (uint)Layer.World, Position = new Vector3(0, 0.3f, 0) };
+        _groundRay = new RayCast3D { TargetPosition = new Vector3(0, -60, 0), CollisionMask = (uint)Layers.World, Position = new Vector3(0, 0.3f, 0) };
         AddChild(_groundRay);
 
         if (ResourceLoader.Exists("res://shaders/silhouette.gdshader"))

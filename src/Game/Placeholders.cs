@@ -370,6 +370,60 @@ public static class Placeholders
         return root;
     }
 
+    /// <summary>A black truffle: a knobbly dark lump about 0.3 m tall.</summary>
+    public static Node3D Truffle()
+    {
+        var root = new Node3D { Name = "PlaceholderTruffle" };
+        root.AddChild(Part(new SphereMesh { Radius = 0.15f, Height = 0.28f, Rings = 6, RadialSegments = 12 },
+            TruffleColor, new Vector3(0, 0.14f, 0), null, null, 0f, 0.95f));
+        // Three warts around the top keep it from reading as a plain ball.
+        for (var i = 0; i < 3; i++)
+        {
+            var a = i / 3f * Mathf.Tau;
+            root.AddChild(Part(new SphereMesh { Radius = 0.06f, Height = 0.12f, Rings = 4, RadialSegments = 8 },
+                TruffleColor.Darkened(0.2f), new Vector3(Mathf.Cos(a) * 0.09f, 0.2f, Mathf.Sin(a) * 0.09f), null, null, 0f, 0.95f));
+        }
+        return root;
+    }
+
+    /// <summary>A small plant about 0.6 m tall: a stem and, for most seeds, a bloom.</summary>
+    public static Node3D Flower(int seed)
+    {
+        var rng = new System.Random(seed);
+        var root = new Node3D { Name = "PlaceholderFlower" };
+        var h = 0.45f + (float)rng.NextDouble() * 0.15f;
+        root.AddChild(Part(new CylinderMesh { TopRadius = 0.015f, BottomRadius = 0.025f, Height = h, RadialSegments = 6 },
+            Grass, new Vector3(0, h / 2f, 0)));
+        var bloom = rng.Next(3) switch { 0 => DeepPink, 1 => new Color(1f, 0.85f, 0.2f), _ => new Color(0.45f, 0.55f, 1f) };
+        root.AddChild(Part(new SphereMesh { Radius = 0.07f, Height = 0.1f, Rings = 4, RadialSegments = 8 },
+            bloom, new Vector3(0, h + 0.04f, 0)));
+        return root;
+    }
+
+    /// <summary>A rounded rock about 2.2 m tall at scale 1, squashed and tinted by the seed.</summary>
+    public static Node3D RockLump(int seed, float scale)
+    {
+        var rng = new System.Random(seed);
+        var root = new Node3D { Name = "PlaceholderRock" };
+        var squash = 0.8f + (float)rng.NextDouble() * 0.3f;
+        root.AddChild(Part(new SphereMesh { Radius = 1.3f, Height = 2.2f, Rings = 6, RadialSegments = 10 },
+            Rock.Darkened((float)rng.NextDouble() * 0.15f), new Vector3(0, 1.1f * squash * scale, 0),
+            new Vector3(0, (float)rng.NextDouble() * 360f, 0), new Vector3(1.1f, squash, 0.9f) * scale));
+        return root;
+    }
+
+    /// <summary>A tall cliff rock about 6 m high: two stacked slabs turned by the seed.</summary>
+    public static Node3D CliffRock(int seed)
+    {
+        var rng = new System.Random(seed);
+        var root = new Node3D { Name = "PlaceholderCliffRock" };
+        root.AddChild(Part(new BoxMesh { Size = new Vector3(4f, 3.6f, 3f) }, Rock,
+            new Vector3(0, 1.8f, 0), new Vector3(0, (float)rng.NextDouble() * 90f, 0)));
+        root.AddChild(Part(new BoxMesh { Size = new Vector3(2.8f, 2.4f, 2.2f) }, Rock.Darkened(0.1f),
+            new Vector3((float)rng.NextDouble() * 0.6f - 0.3f, 4.8f, 0), new Vector3(0, (float)rng.NextDouble() * 90f, 5f)));
+        return root;
+    }
+
     // --- Truffle dig goal: a low earth mound -----------------------------
 
     public static Node3D DigMound()

@@ -4,15 +4,6 @@
 // 目标对象自行注册 / 注销。
 namespace RaltaFen.Game
 {
-    public enum SniffKind { Trail, Vehicle, Relic, Mushroom }
-
-    public interface ISniffTarget
-    {
-        SniffKind Kind { get; }
-        Godot.Vector3 SniffPosition { get; }
-        bool SniffActive { get; }                  // 只有「正在发生」的目标参与查找
-    }
-
     public static class SniffSystem
     {
         public const float PassiveRange = 18f;

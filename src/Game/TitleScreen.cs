@@ -351,7 +351,7 @@ public partial class TitleScreen : Control
 			Amount = 70,
 			Lifetime = 9,
 			Preprocess = 9,
-			EmissionShape = CpuParticles2D.EmissionShapeEnum.Rect,
+			EmissionShape = CpuParticles2D.EmissionShapeEnum.Rectangle,
 			EmissionRectExtents = new Vector2(900f, 20f),
 			Direction = new Vector2(0f, -1f),
 			Spread = 25f,

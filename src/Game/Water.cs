@@ -276,7 +276,7 @@ public static class Water
 		var river = River;
 		// Ponds[1] is the source lake, since PlacePonds adds the foot lake first and the spring
 		// lake second; a zero radius turns the basin test off.
-		var source = Ponds.Count > 1 ? Ponds[1] : (Vector3.Zero, 0f);
+		(Vector3 Place, float Radius) source = Ponds.Count > 1 ? Ponds[1] : (Vector3.Zero, 0f);
 
 		// Dig the bed first, one depth per point along the river, then lower every cell of the
 		// channel towards it.

@@ -31,7 +31,7 @@ public partial class ApiSmoke : Node
             await Check("Tripo text-to-image", async () =>
             {
                 // Caps the Tripo spend for this batch at 5 before the paid generation starts.
-                SpendGuard.SetBatchCaps(new() { ["Tripo"] = 5 });
+                SpendGuard.SetBatchCaps(new Dictionary<string, double> { ["Tripo"] = 5 });
                 var id = await gen.Tripo.TextToImage("a cute cartoon pig, white background");
                 var task = await gen.Tripo.WaitForTask(id);
                 return TripoClient.OutputUrl(task) != null ? "image ready" : "no url";

@@ -25,7 +25,7 @@ public static class BaselineService
     public static string Abs(string resPath) => Godot.ProjectSettings.GlobalizePath(resPath);
 
     /// <summary>Uploaded references for any generation: the style sheet, plus the pig for pig-aware props.</summary>
-    public static async Task<System.Collections.Generic.List<TripoFile>> StyleReferences(bool includePig, CancellationToken ct)
+    public static async Task<System.Collections.Generic.List<TripoFile>> StyleReferences(bool includePig, CancellationToken ct = default)
     {
         // Order matters: style first, pig second, because ConceptPrompt numbers images by this
         // position. A missing file is skipped silently, so the list may be empty.
@@ -53,7 +53,7 @@ public static class BaselineService
 
     /// <summary>Image concept from text + the same references, via Gemini image-to-image. bytes = PNG/JPEG.</summary>
     public static async Task<(string url, byte[] bytes)> ConceptImage(string prompt,
-        System.Collections.Generic.List<TripoFile> refs, CancellationToken ct, Action<float>? progress = null)
+        System.Collections.Generic.List<TripoFile> refs, CancellationToken ct = default, Action<float>? progress = null)
     {
         var tripo = GenerationService.Instance.Tripo;
         var id = await tripo.GenerateImage(prompt, refs, "gemini_2.5_flash_image_preview", null, ct);
@@ -65,7 +65,7 @@ public static class BaselineService
     }
 
     /// <summary>image-to-model with the same face budget the in-game generator uses (tris = 2 × faces, ≈ one verify poly).</summary>
-    public static async Task<(string taskId, byte[] glb)> Model(TripoFile image, int faceLimit, CancellationToken ct, Action<float>? progress = null)
+    public static async Task<(string Id, byte[] Bytes)> Model(TripoFile image, int faceLimit, CancellationToken ct, Action<float>? progress = null)
     {
         var tripo = GenerationService.Instance.Tripo;
         var id = await tripo.ImageToModel(image, faceLimit, "v3.1-20260211", ct);
@@ -89,7 +89,7 @@ public static class BaselineService
     };
 
     /// <summary>Generate one sky panorama (text + optional reference image), poll to READY, and save it.</summary>
-    public static async Task<string> GenerateSky(string name, string prompt, string model, Action<string>? status, CancellationToken ct)
+    public static async Task<string> GenerateSky(string name, string prompt, string model, Action<string>? status, CancellationToken ct = default)
     {
         var gen = GenerationService.Instance;
         // The outer timeout (16 min) is one minute longer than the polling wait below (15 min), so
@@ -103,11 +103,11 @@ public static class BaselineService
             var world = await gen.WorldLabs.WaitForWorld(op, s => status?.Invoke($"generating… {(DateTime.UtcNow - job.StartedAt).TotalSeconds:0}s"),
                 TimeSpan.FromMinutes(15), token);
             return await SavePano(name, prompt, model, world, job.Seconds, token);
-        }, TimeSpan.FromMinutes(16), updatesGeneratedAssets: false);
+        }, TimeSpan.FromMinutes(16));
     }
 
     /// <summary>Download a finished world's panorama as res://assets/generated/sky_<name>.png and record it.</summary>
-    public static async Task<string> SavePano(string name, string prompt, string model, JsonObject world, double seconds, CancellationToken token)
+    public static async Task<string> SavePano(string name, string prompt, string model, JsonObject world, double seconds = 0, CancellationToken token = default)
     {
         string url = WorldLabsClient.PanoUrl(world) ?? throw new AiException("WorldLabs", "no pano_url in world", 0);
         var bytes = await AiHttp.Download("WorldLabs", url, token);
@@ -171,7 +171,7 @@ public static class BaselineService
     }
 
     /// <summary>Environment presets (text fallback for StubGenerator and manual regeneration).</summary>
-    public static readonly (string name, string prompt)[] SkyPrompts =
+    public static readonly (string Name, string Prompt)[] SkyPrompts =
     {
         ("day", "Vibrant 3D cartoon game world: sunny green valley with rolling hills, a tall rocky cliff and a mountain, bright blue sky with fluffy white clouds, saturated colors, cheerful midday light"),
         ("golden", "Vibrant 3D cartoon game world: green valley with rolling hills and a rocky mountain at golden hour, big warm orange sun near the horizon, pink and gold clouds, saturated colors"),
@@ -179,7 +179,7 @@ public static class BaselineService
     };
 
     /// <summary>The landscape-concept prompts (landscape objects in the prompt + the render paragraph) used in the level.</summary>
-    public static readonly (string name, string prompt)[] SkyConceptPrompts =
+    public static readonly (string Name, string Prompt)[] SkyConceptPrompts =
     {
         ("day", "Cheerful sunny midday landscape: bright cyan-blue sky with big puffy white rounded clouds, warm sunlight. " + SkyLook),
         ("night", "Magical night landscape: deep blue and purple sky full of twinkling stars, a big glowing round moon, hills and trees lit by cool blue moonlight with soft rim light, cozy and cheerful. " + SkyLook),

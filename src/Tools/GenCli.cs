@@ -167,7 +167,7 @@ public partial class GenCli : Node
         {
             var prompt = Arg("--prompt-" + s.Name) ?? s.Prompt;
             string op = refPng != null
-                ? await gen.WorldLabs.GenerateFromImage("raltafen sky " + s.Name + tag, refPng, prompt, model, disablePostProcessing: false)
+                ? await gen.WorldLabs.GenerateFromImage("raltafen sky " + s.Name + tag, refPng, prompt, model)
                 : await gen.WorldLabs.GenerateFromText("raltafen sky " + s.Name + tag, prompt, model);
             var world = await gen.WorldLabs.WaitForWorld(op, timeout: TimeSpan.FromMinutes(15));
             var url = WorldLabsClient.PanoUrl(world) ?? throw new AiException("WorldLabs", "no pano", 0);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using RaltaFen.Core;
 
 namespace RaltaFen.Game.Terrain;
 

@@ -123,6 +123,31 @@ public static partial class TerrainBuilder
     private static byte[] _grass = System.Array.Empty<byte>();
 
     /// <summary>
+    /// Plain albedo per vertex for the untextured fallback, picked by surface as the minimap
+    /// colours its map: dirt on the paths, rock on the crags, grass elsewhere (lighter near the
+    /// plateau), the two grass and rock shades mixed by noise.
+    /// </summary>
+    private static Color[] ComputeColors(Heightfield hf)
+    {
+        var c = new Color[hf.H.Length];
+        var mix = new FastNoiseLite { Seed = 17, Frequency = 0.08f };
+        for (int j = 0; j < hf.Nz; j++)
+            for (int i = 0; i < hf.Nx; i++)
+        {
+            int k = hf.Index(i, j);
+            float n = mix.GetNoise2D(hf.MinX + i, hf.MinZ + j) * 0.5f + 0.5f;
+            c[k] = hf.SurfaceAt(i, j) switch
+            {
+                Heightfield.Surface.MountainPath => PathDirt,
+                Heightfield.Surface.ForestTrail => ForestDirt,
+                Heightfield.Surface.Rock => RockA.Lerp(RockB, n),
+                _ => hf.H[k] > MountainDesign.PlateauHeight - 4f ? HighGrass : GrassA.Lerp(GrassB, n),
+            };
+        }
+        return c;
+    }
+
+    /// <summary>
     /// Vertex colours as terrain *material weights*:
     /// R = clearing / path openness, G = low-ground mud,
     /// B = soil (dropped on the downhill bank below the road),
