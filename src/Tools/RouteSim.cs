@@ -10,6 +10,27 @@ namespace RaltaFen.Tools;
 /// <summary>Deterministic route metrics: the forest search distance and the time budget of a day's route.</summary>
 public partial class RouteSim : Node
 {
+	public override void _Ready()
+	{
+		var d = MountainDesign.Get();
+		var g = d.Graph;
+		float search = ForestSearch(d, g.Vertices[g.TrailheadVertex]);
+		float road = g.Distances(g.TrailheadVertex)[g.SummitVertex];
+		float homeToTrailhead = g.Distances(g.YardVertex)[g.TrailheadVertex];
+		GD.Print($"forest search {search:0} m, road {road:0} m, home->trailhead {homeToTrailhead:0} m");
+		var t = DayTuning.Default;
+		foreach (bool typical in new[] { false, true })
+			foreach (bool up in new[] { false, true })
+				foreach (bool down in new[] { false, true })
+				{
+					var r = Simulate(t, up, down, typical, search, homeToTrailhead, road);
+					GD.Print($"== {(up ? "bounce" : "walk")} up, {(down ? "bounce" : "walk")} down, {(typical ? "typical" : "plain")}");
+					foreach (var line in r.Log) GD.Print("  " + line);
+					GD.Print($"  home at {DayClock.Format(r.Arrival)} ({r.Real:0} s), golden hour {DayClock.Format(t.GoldenHourStart)}: {(r.Arrival <= t.GoldenHourStart ? "in time" : "late")}");
+				}
+		GetTree().Quit();
+	}
+
 	// -------------------- Forest search (home -> three spots -> trailhead) --------------------
 	// Sample three spots off the massif, 55 m apart, chain them nearest-first from the pig's start and walk on to the trailhead.
 	private static float ForestSearch(MountainDesign d, Vector3 trailhead)
