@@ -136,7 +136,7 @@ internal static class Program
         {
             var file = Path.Combine(AppContext.BaseDirectory, assemblyName + ".dll");
             game = File.Exists(file)
-                ? System.Runtime.Loader.AssemblyLoadContext.Default.LoadFromAssemblyPath(file)
+                ? System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(typeof(Program).Assembly)!.LoadFromAssemblyPath(file)
                 : Assembly.Load(new AssemblyName(assemblyName));
         }
         catch (Exception e)

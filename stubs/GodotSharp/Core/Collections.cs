@@ -58,7 +58,7 @@ public sealed class Array<T> : IList<T>, IReadOnlyList<T>
     private readonly List<T> _items;
 
     public Array() => _items = new();
-    public Array(IEnumerable<T> items) => _items = new(items);
+    internal Array(IEnumerable<T> items) => _items = new(items);
     internal Array(Array from)
     {
         _items = new(from.Count);
@@ -111,7 +111,7 @@ public sealed class Dictionary : IDictionary<Variant, Variant>
     public ICollection<Variant> Keys => _order.ToArray();
     public ICollection<Variant> Values => _order.ConvertAll(k => _map[k]);
 
-    public Dictionary Duplicate(bool deep = false)
+    internal Dictionary Duplicate(bool deep = false)
     {
         var copy = new Dictionary();
         foreach (var k in _order) copy[k] = deep ? Array.DeepCopy(_map[k]) : _map[k];

@@ -22,6 +22,7 @@ public class GodotObject : IDisposable
     public void Free()
     {
         if (IsFreed) return;
+        if (this is RefCounted) { GD.PushError($"Can't free a RefCounted object ({GetClass()})."); return; }
         InternalFree();
     }
 

@@ -127,9 +127,9 @@ public readonly partial struct Variant : IEquatable<Variant>
         _ => true,
     };
 
-    public int AsInt32() => _obj == null ? 0 : _obj is bool b ? (b ? 1 : 0) : Convert.ToInt32(_obj, CultureInfo.InvariantCulture);
+    internal int AsInt32() => _obj == null ? 0 : _obj is bool b ? (b ? 1 : 0) : Convert.ToInt32(_obj, CultureInfo.InvariantCulture);
     public long AsInt64() => _obj == null ? 0 : _obj is bool b ? (b ? 1 : 0) : Convert.ToInt64(_obj, CultureInfo.InvariantCulture);
-    public float AsSingle() => (float)AsDouble();
+    internal float AsSingle() => (float)AsDouble();
     public double AsDouble() => _obj switch
     {
         null => 0,
@@ -148,17 +148,17 @@ public readonly partial struct Variant : IEquatable<Variant>
         _ => _obj.ToString() ?? "",
     };
 
-    public StringName AsStringName() => new(AsString());
+    internal StringName AsStringName() => new(AsString());
     public GodotObject AsGodotObject() => (_obj as GodotObject)!;
     public Vector2 AsVector2() => As<Vector2>();
     public Vector3 AsVector3() => As<Vector3>();
     public Color AsColor() => As<Color>();
     public int[] AsInt32Array() => As<int[]>() ?? System.Array.Empty<int>();
-    public float[] AsFloat32Array() => As<float[]>() ?? System.Array.Empty<float>();
+    internal float[] AsFloat32Array() => As<float[]>() ?? System.Array.Empty<float>();
     public Vector2[] AsVector2Array() => As<Vector2[]>() ?? System.Array.Empty<Vector2>();
     public Vector3[] AsVector3Array() => As<Vector3[]>() ?? System.Array.Empty<Vector3>();
     public Color[] AsColorArray() => As<Color[]>() ?? System.Array.Empty<Color>();
-    public byte[] AsByteArray() => As<byte[]>() ?? System.Array.Empty<byte>();
+    internal byte[] AsByteArray() => As<byte[]>() ?? System.Array.Empty<byte>();
     public string[] AsStringArray() => As<string[]>() ?? System.Array.Empty<string>();
     public GArray AsGodotArray() => As<GArray>() ?? new GArray();
     public GDictionary AsGodotDictionary() => (_obj as GDictionary) ?? new GDictionary();
@@ -242,7 +242,6 @@ public sealed class StringName : IEquatable<StringName>
     public static implicit operator StringName(string from) => new(from);
     public static implicit operator string?(StringName? from) => from?._text;
 
-    public bool IsEmpty => _text.Length == 0;
     public bool Equals(StringName? other) => other is not null && other._text == _text;
     public override bool Equals(object? obj) => obj is StringName s && Equals(s) || obj is string t && t == _text;
     public override int GetHashCode() => _text.GetHashCode();

@@ -148,7 +148,11 @@ public partial class CharacterBody3D : PhysicsBody3D
         float floorCos = MathF.Cos(FloorMaxAngle) - 0.01f;
         if (world != null && Balls(start) is { Count: > 0 } balls)
         {
-            var colliders = world.Colliders(CollisionMask, this);
+            // Only shapes within reach of this move take part in the passes below.
+            float reach = FloorSnapLength + 0.5f;
+            foreach (var (offset, radius) in balls) reach = MathF.Max(reach, offset.Length() + radius + FloorSnapLength + 0.5f);
+            var colliders = world.Colliders(CollisionMask, this)
+                .FindAll(c => c.Reach == float.PositiveInfinity || c.Xf.Origin.DistanceTo(pos) <= c.Reach + reach);
             pos = Resolve(colliders, balls, pos, ref v, floorCos, record: true);
             // Floor snap: keep hugging the ground when walking off a small step or down a slope.
             if (!_onFloor && wasOnFloor && v.Y <= 0 && FloorSnapLength > 0)

@@ -6,7 +6,7 @@ namespace Godot;
 
 public partial class Camera3D : Node3D
 {
-    public enum ProjectionType : long { Perspective = 0, Orthogonal = 1, Frustum = 2 }
+    public enum ProjectionType : long { Perspective = 0, Orthogonal = 1 }
 
     static readonly ConditionalWeakTable<Viewport, Camera3D> Current = new();
 

@@ -37,14 +37,17 @@ public abstract partial class Shape3D : Resource
         return new ShapeContact(ni, ni * (radius + dist), qw);
     }
 
-    /// <summary>Closest surface point to a local point; when the point is inside, the nearest face point and its outward normal.</summary>
-    internal abstract (Vector3 Point, Vector3 Normal, bool Inside) Closest(Vector3 p);
+    /// <summary>
+    /// Convex shapes: the closest surface point to a local point; when the point is inside, the
+    /// nearest face point and its outward normal. Shapes that override SphereContact don't need it.
+    /// </summary>
+    internal virtual (Vector3 Point, Vector3 Normal, bool Inside) Closest(Vector3 p) => (p + new Vector3(float.MaxValue, 0, 0), Vector3.Up, false);
 
     /// <summary>Whether this shape at xf overlaps the other shape at otherXf (exact when either is a sphere, otherwise through a bounding ball).</summary>
     internal bool Overlaps(Transform3D xf, Shape3D other, Transform3D otherXf)
     {
         if (other is SphereShape3D s) return SphereContact(xf, otherXf.Origin, s.Radius * Node3DMath.MaxScale(otherXf.Basis)) is { Depth: > 0 };
-        if (this is SphereShape3D || BoundRadius < other.BoundRadius) return other.Overlaps(otherXf, this, xf) ;
+        if (this is SphereShape3D || BoundRadius < other.BoundRadius) return other.Overlaps(otherXf, this, xf);
         return SphereContact(xf, otherXf.Origin, other.BoundRadius * Node3DMath.MaxScale(otherXf.Basis)) is { Depth: > 0 };
     }
 }
@@ -166,12 +169,6 @@ public partial class HeightMapShape3D : Shape3D
         var n = (xf.Basis * new Vector3(0, dz, 1)).Cross(xf.Basis * new Vector3(1, dx, 0)).Normalized();
         return new ShapeContact(n, new Vector3(0, radius - gap, 0), s, n * MathF.Max(0, radius - gap * n.Y));
     }
-
-    internal override (Vector3, Vector3, bool) Closest(Vector3 p)
-    {
-        var (h, dx, dz) = Sample(p.X, p.Z) ?? (p.Y - 1e6f, 0, 0);
-        return (new Vector3(p.X, h, p.Z), new Vector3(-dx, 1, -dz).Normalized(), p.Y < h);
-    }
 }
 
 /// <summary>A triangle soup; a sphere touches its nearest faces (from behind too when BackfaceCollision).</summary>
@@ -250,8 +247,6 @@ public partial class ConcavePolygonShape3D : Shape3D
             }
         return best;
     }
-
-    internal override (Vector3, Vector3, bool) Closest(Vector3 p) => (p + new Vector3(1e6f, 0, 0), Vector3.Up, false);
 
     /// <summary>Closest point of triangle abc to p (Voronoi regions of the vertices, edges and face).</summary>
     static Vector3 ClosestOnTriangle(Vector3 p, Vector3 a, Vector3 b, Vector3 c)

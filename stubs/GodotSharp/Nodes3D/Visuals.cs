@@ -7,7 +7,7 @@ public partial class VisualInstance3D : Node3D
 
 public partial class GeometryInstance3D : VisualInstance3D
 {
-    public enum ShadowCastingSetting : long { Off = 0, On = 1, DoubleSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingSetting : long { Off = 0, On = 1, ShadowsOnly = 3 }
 
     public ShadowCastingSetting CastShadow { get; set; } = ShadowCastingSetting.On;
     public Material? MaterialOverride { get; set; }
@@ -52,7 +52,7 @@ public partial class Light3D : VisualInstance3D
 
 public partial class DirectionalLight3D : Light3D
 {
-    public enum ShadowMode : long { Orthogonal = 0, Parallel2Splits = 1, Parallel4Splits = 2 }
+    public enum ShadowMode : long { Orthogonal = 0, Parallel4Splits = 2 }
 
     public DirectionalLight3D() { }
 
@@ -69,7 +69,7 @@ public partial class OmniLight3D : Light3D
 
 public partial class CpuParticles3D : GeometryInstance3D
 {
-    public enum EmissionShapeEnum : long { Point = 0, Sphere = 1, SphereSurface = 2, Box = 3, Points = 4, DirectedPoints = 5, Ring = 6 }
+    public enum EmissionShapeEnum : long { Point = 0, Sphere = 1, Box = 3, Ring = 6 }
 
     public CpuParticles3D() { }
 
@@ -129,7 +129,7 @@ public partial class Label3D : GeometryInstance3D
 
 public partial class SpriteBase3D : GeometryInstance3D
 {
-    public enum AlphaCutMode : long { Disabled = 0, Discard = 1, OpaquePrepass = 2, Hash = 3 }
+    public enum AlphaCutMode : long { Disabled = 0 }
 
     public float PixelSize { get; set; } = 0.01f;
     public BaseMaterial3D.BillboardModeEnum Billboard { get; set; }

@@ -1,4 +1,5 @@
 // Stand-in for Godot's engine API (stubs/GodotSharp): World3D (one per viewport), PhysicsServer3D's static bodies, and the plain (never hitting) ray/shape queries.
+using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Godot.Collections;
@@ -15,15 +16,15 @@ internal readonly record struct PlacedShape(Shape3D Shape, Transform3D Xf, Godot
 public partial class World3D : Resource
 {
     static readonly ConditionalWeakTable<Viewport, World3D> Worlds = new();
-    static readonly Dictionary<Rid, World3D> BySpace = new();
+    static readonly Dictionary<Rid, WeakReference<World3D>> BySpace = new();
 
     internal readonly List<CollisionObject3D> Objects = new();
     internal readonly List<PhysicsServer3D.Body> ServerBodies = new();
 
-    public World3D()
+    internal World3D()
     {
         Space = Rid.Allocate();
-        BySpace[Space] = this;
+        BySpace[Space] = new WeakReference<World3D>(this);
     }
 
     public Rid Space { get; }
@@ -39,7 +40,7 @@ public partial class World3D : Resource
         return vp == null ? null : Worlds.GetValue(vp, _ => new World3D());
     }
 
-    internal static World3D? OfSpace(Rid space) => BySpace.GetValueOrDefault(space);
+    internal static World3D? OfSpace(Rid space) => BySpace.GetValueOrDefault(space) is { } w && w.TryGetTarget(out var world) ? world : null;
 
     /// <summary>Every shape of the physics bodies (not areas) on a layer in mask, skipping one object.</summary>
     internal List<PlacedShape> Colliders(uint mask, CollisionObject3D? skip)
@@ -49,7 +50,7 @@ public partial class World3D : Resource
             if (o != skip && o is PhysicsBody3D && (o.CollisionLayer & mask) != 0) o.AddShapes(list);
         foreach (var b in ServerBodies)
             if ((b.Layer & mask) != 0)
-                foreach (var (shape, xf) in b.Shapes) list.Add(new PlacedShape(shape, xf, null, b.Rid));
+                list.AddRange(b.Shapes);
         return list;
     }
 }
@@ -101,14 +102,14 @@ public partial class RayCast3D : Node3D
 /// <summary>Static bodies made straight on the server (no nodes): shapes, layers and a space.</summary>
 public static partial class PhysicsServer3D
 {
-    public enum BodyMode : long { Static = 0, Kinematic = 1, Rigid = 2, RigidLinear = 3 }
+    public enum BodyMode : long { Static = 0 }
 
     internal sealed class Body
     {
         public Rid Rid;
         public uint Layer = 1, Mask = 1;
         public World3D? Space;
-        public readonly List<(Shape3D Shape, Transform3D Xf)> Shapes = new();
+        public readonly List<PlacedShape> Shapes = new();
     }
 
     static readonly Dictionary<Rid, Body> Bodies = new();
@@ -135,7 +136,8 @@ public static partial class PhysicsServer3D
     /// <summary>Sphere: the radius. Cylinder: a Dictionary with "radius" and "height".</summary>
     public static void ShapeSetData(Rid shape, Variant data)
     {
-        switch (ShapesByRid.GetValueOrDefault(shape))
+        var target = ShapesByRid.GetValueOrDefault(shape);
+        switch (target)
         {
             case SphereShape3D s:
                 s.Radius = (float)data.AsDouble();
@@ -146,6 +148,11 @@ public static partial class PhysicsServer3D
                 c.Height = (float)d["height"].AsDouble();
                 break;
         }
+        // Shapes already on a body get their reach measured again.
+        if (target == null) return;
+        foreach (var b in Bodies.Values)
+            for (int i = 0; i < b.Shapes.Count; i++)
+                if (b.Shapes[i].Shape == target) b.Shapes[i] = new PlacedShape(target, b.Shapes[i].Xf, null, b.Rid);
     }
 
     public static void BodySetMode(Rid body, BodyMode mode) { }
@@ -171,7 +178,7 @@ public static partial class PhysicsServer3D
     public static void BodyAddShape(Rid body, Rid shape, Transform3D? transform = null, bool disabled = false)
     {
         if (disabled || Bodies.GetValueOrDefault(body) is not { } b || ShapesByRid.GetValueOrDefault(shape) is not { } s) return;
-        b.Shapes.Add((s, transform ?? Transform3D.Identity));
+        b.Shapes.Add(new PlacedShape(s, transform ?? Transform3D.Identity, null, b.Rid));
     }
 
     public static void FreeRid(Rid rid)

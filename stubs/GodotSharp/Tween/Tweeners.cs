@@ -41,6 +41,7 @@ public abstract class Tweener : RefCounted
     /// <summary>Linear interpolation of the value kinds tweens move: numbers, Vector2/3, Color.</summary>
     internal static object Lerp(object a, object b, double k)
     {
+        if (k == 1) return b; // the end value exactly, not a rounding away from it
         float f = (float)k;
         return a switch
         {

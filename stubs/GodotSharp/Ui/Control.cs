@@ -29,8 +29,10 @@ public partial class Control : CanvasItem
     private Dictionary<string, object> _theme = new();
 
     public event Action Resized;
+#pragma warning disable CS0067 // There is no mouse: hover events are never raised.
     public event Action MouseEntered;
     public event Action MouseExited;
+#pragma warning restore CS0067
 
     public float AnchorLeft { get => _al; set => SetEdge(ref _al, value); }
     public float AnchorTop { get => _at; set => SetEdge(ref _at, value); }
@@ -249,9 +251,6 @@ public partial class Control : CanvasItem
     {
         if (FocusMode != FocusModeEnum.None) Focused = this;
     }
-
-    internal void RaiseMouseEnteredInternal() => MouseEntered?.Invoke();
-    internal void RaiseMouseExitedInternal() => MouseExited?.Invoke();
 
     public void AddThemeColorOverride(StringName name, Color color) => _theme["color/" + name] = color;
     public void AddThemeConstantOverride(StringName name, int constant) => SetTheme("constant/" + name, constant);
