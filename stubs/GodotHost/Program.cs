@@ -80,6 +80,7 @@ internal static class Program
             return 1;
         }
         ProjectSettings.AppName = settings.GetValue("application", "config/name", "RaltaFen").AsString();
+        Directory.CreateDirectory(ProjectSettings.UserDir); // the engine makes user:// at start
 
         if (!InitGameAssembly(settings.GetValue("dotnet", "project/assembly_name", ProjectSettings.AppName).AsString()))
             return 1;
