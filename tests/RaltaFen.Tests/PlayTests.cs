@@ -44,7 +44,7 @@ public class PlayTests
     static bool[] Ticks(InProcRun run) =>
         ((System.Collections.IEnumerable)InProcRun.Get(Game(run).Hud, "_rows")!).Cast<dynamic>().Select(r => (bool)r.Item3.Done).ToArray();
 
-    const string Pot = "--dev-pos=8,1,151 --dev-hold=interact@1-1.05";
+    const string Pot = "--dev-pos=8,1,151 --dev-hold=interact@2-2.05";
 
     [Fact]
     public void DiggingAtAnIngredientSpotFindsIt()
@@ -56,6 +56,7 @@ public class PlayTests
         Assert.Equal(new[] { false, true, false }, (bool[])state.IngredientFound);
         Assert.Equal(new[] { false, true, false, false }, Ticks(run));
         Assert.StartsWith("Golden hour in", Label(run, "_countdown"));
+        Assert.Equal("Dig", Label(run, "_promptText"));
         var jobs = InProcRun.Get(Game(run).Hud, "_jobs")!;
         Assert.True(((dynamic)jobs).Visible);
         Assert.StartsWith("AI jobs (OFFLINE)", (string)((dynamic)jobs).Text);
@@ -107,12 +108,14 @@ public class PlayTests
     [Fact]
     public void MushroomsGiveSpringsUpToTheCrawl()
     {
-        var (run, toasts) = DayWithToasts("--dev-springs=3 --dev-near-mushroom=0 --dev-hold=move_up@0.5-2.5 --dev-quit=4");
+        var (run, toasts) = DayWithToasts("--dev-springs=3 --dev-near-mushroom=0 --dev-hold=move_up@1.5-3.5 --dev-quit=5");
         using var _ = run;
         var pig = Game(run).Pig;
         Assert.Equal((int)Game(run).Tuning.CrawlLevel, (int)pig.SpringLevel);
         Assert.Equal("Crawl", $"{pig.State}");
         Assert.Contains(toasts, t => t.StartsWith("Too many springs!"));
+        Assert.Equal(4, (int)InProcRun.Get(InProcRun.Get(Game(run).Hud, "_springs")!, "_level")!);
+        Assert.True(((dynamic)InProcRun.Get(Game(run).Hud, "_crawlPill")!).Visible);
     }
 
     [Fact]
@@ -145,9 +148,9 @@ public class PlayTests
     [Fact]
     public void CookingAtThePotGivesTheDishAndTheBenchWaitsForGoldenHour()
     {
-        // Cook 16:30-17:30 (8 s), walk east to the bench, sit until 18:00.
-        using var run = Day($"--dev-ingredients --dev-truffle --dev-hour=16.5 {Pot} --dev-hold=move_right@10-11.8 " +
-            "--dev-hold=move_down@10-10.8 --dev-hold=interact@12.5-12.55 --dev-quit=17");
+        // Cook 16:30-17:30 (8 s), walk east to the bench, sit until 18:00 (3.6 s).
+        using var run = Day($"--dev-ingredients --dev-truffle --dev-hour=16.5 {Pot} --dev-hold=move_right@11-12.8 " +
+            "--dev-hold=move_down@11-11.8 --dev-hold=interact@13.5-13.55 --dev-quit=18");
         var (game, state) = (Game(run), State(run));
         Assert.True(state.HasDish && !state.HasTruffle);
         Assert.True(game.Clock.Hour >= game.Tuning.GoldenHourStart);
@@ -158,7 +161,7 @@ public class PlayTests
     [Fact]
     public void CookingIsRefusedWithoutTheTruffle()
     {
-        var (run, toasts) = DayWithToasts($"--dev-ingredients {Pot} --dev-quit=2.5");
+        var (run, toasts) = DayWithToasts($"--dev-ingredients {Pot} --dev-quit=3.5");
         using var _ = run;
         Assert.False(State(run).HasDish);
         Assert.Contains(toasts, t => t.Contains("Now the truffle on the summit"));
@@ -167,7 +170,7 @@ public class PlayTests
     [Fact]
     public void CookingIsRefusedAfterTheDeadline()
     {
-        var (run, toasts) = DayWithToasts($"--dev-ingredients --dev-truffle --dev-hour=17.8 {Pot} --dev-quit=2.5");
+        var (run, toasts) = DayWithToasts($"--dev-ingredients --dev-truffle --dev-hour=17.8 {Pot} --dev-quit=3.5");
         using var _ = run;
         Assert.False(State(run).HasDish);
         Assert.Contains(toasts, t => t.StartsWith("No time left to cook"));
