@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Loader;
 using System.Text.Json;
@@ -175,6 +177,28 @@ public class TitleTests : IClassFixture<AiServer>
         Assert.Contains("[load] total", run.Out);
         Assert.True(run.Static("RaltaFen.Game.GameRoot", "Current")!.Started);
         Assert.Contains($"Rosie wishes for {state.Food.Dish}!", seen);
+    }
+
+    [Fact]
+    public void LoadingScreenWaitsForIngredientsStillInTheMaking()
+    {
+        // A Tripo that takes the requests and never answers keeps the new dish's ingredients pending.
+        var tripo = new TcpListener(IPAddress.Loopback, 0);
+        tripo.Start();
+        try
+        {
+            var xdg = Directory.CreateTempSubdirectory("raltafen-xdg-").FullName;
+            var user = Directory.CreateDirectory(Path.Combine(xdg, "godot/app_userdata/RaltaFen")).FullName;
+            File.WriteAllText(Path.Combine(user, "ai_budget.cfg"), "[live]\ntripo_per_day=100\n");
+            var env = new Dictionary<string, string> { ["TRIPO_API_KEY"] = "test-key", ["TRIPO_BASE_URL"] = $"http://{tripo.LocalEndpoint}" };
+            var seen = new HashSet<string>();
+            using var run = Watch("res://scenes/Title.tscn --quit-after 3000", new[] { "1 click Sushi", "3 click Let's go!" },
+                (t, tree) => { seen.UnionWith(Shown(tree.Root)); return seen.Any(s => s.StartsWith("Tripo is sketching the")); }, env, xdg);
+            Assert.Contains("[load] waiting for Rosie's ingredients (Tripo is sketching the", run.Out);
+            Assert.True(run.Static("RaltaFen.Game.GameState", "Instance")!.FoodAssets.Pending);
+            Assert.False(run.Static("RaltaFen.Game.GameRoot", "Current")?.Started ?? false);
+        }
+        finally { tripo.Stop(); }
     }
 
     [Fact]
