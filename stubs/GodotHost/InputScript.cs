@@ -5,11 +5,20 @@ using Godot;
 namespace GodotHost;
 
 /// <summary>Lines of `&lt;seconds&gt; press|release &lt;action&gt;`, `&lt;seconds&gt; click &lt;button text&gt;`,
-/// `&lt;seconds&gt; select &lt;list item text&gt;` or `&lt;seconds&gt; type &lt;text&gt;` ('#' starts a comment).</summary>
+/// `&lt;seconds&gt; select &lt;list item text&gt;` or `&lt;seconds&gt; type &lt;text&gt;` ('#' starts a comment).
+/// A click or select whose target isn't shown (or enabled) yet waits for it, as a person does.</summary>
 internal sealed class InputScript
 {
     private readonly List<(double Time, string Verb, string Arg, int Line)> _steps;
     private int _next;
+    private DateTime? _waitingSince;
+
+    /// <summary>Real seconds a click or select waits for its button or item to show up or be enabled.</summary>
+    private const double WaitSeconds = 30;
+
+    /// <summary>Until the last step the frames keep real time, as in a window a person uses, so what
+    /// the window waits on (network, files) gets the seconds the script gives it.</summary>
+    internal bool RealTime => _next < _steps.Count;
 
     private InputScript(List<(double, string, string, int)> steps) => _steps = steps;
 
@@ -45,7 +54,12 @@ internal sealed class InputScript
     {
         while (_next < _steps.Count && _steps[_next].Time <= now + 1e-9)
         {
-            var step = _steps[_next++];
+            var step = _steps[_next];
+            // A person waits for what they mean to click to show up (e.g. a network result).
+            if (!Ready(tree, step.Verb, step.Arg) && (DateTime.UtcNow - (_waitingSince ??= DateTime.UtcNow)).TotalSeconds < WaitSeconds)
+                return;
+            _waitingSince = null;
+            _next++;
             try { Do(tree, step.Verb, step.Arg, step.Line); }
             catch (Exception e) { EngineLoop.PrintException(e); }
         }
@@ -64,10 +78,11 @@ internal sealed class InputScript
                 tree.PushInput(new InputEventAction(arg, false));
                 break;
             case "click":
-                var button = Visible<BaseButton>(tree).FirstOrDefault(b => b is Button bt && bt.Text == arg || b.TooltipText == arg);
-                if (button == null) Console.Error.WriteLine($"[input] line {line}: no visible button '{arg}' to click");
-                else if (button.Disabled) Console.Error.WriteLine($"[input] line {line}: button '{arg}' is disabled");
-                else button.InternalClick();
+                var target = ClickTarget(tree, arg);
+                if (target == null) Console.Error.WriteLine($"[input] line {line}: no visible button '{arg}' to click");
+                else if (target is BaseButton { Disabled: true }) Console.Error.WriteLine($"[input] line {line}: button '{arg}' is disabled");
+                else if (target is BaseButton button) button.InternalClick();
+                else target.GrabFocus();
                 break;
             case "select":
                 if (!Visible<ItemList>(tree).Any(list => list.InternalSelectText(arg)))
@@ -81,13 +96,31 @@ internal sealed class InputScript
         }
     }
 
+    private static bool Ready(SceneTree tree, string verb, string arg) => verb switch
+    {
+        "click" => ClickTarget(tree, arg) is { } c && c is not BaseButton { Disabled: true },
+        "select" => Visible<ItemList>(tree).Any(list => list.InternalSelectText(arg, select: false)),
+        _ => true,
+    };
+
+    /// <summary>A button by its text or tooltip; else a text field by its placeholder or text (a click
+    /// focuses it); else an image button by the caption label next to it; else a label's text
+    /// (nothing happens, but the step waits until the window shows that text).</summary>
+    private static Control? ClickTarget(SceneTree tree, string arg) =>
+        Visible<BaseButton>(tree).FirstOrDefault(b => b is Button bt && bt.Text == arg || b.TooltipText == arg)
+        ?? (Control?)Visible<LineEdit>(tree).FirstOrDefault(e => e.PlaceholderText == arg || e.Text == arg)
+        ?? Visible<Label>(tree).Where(l => l.Text == arg)
+            .Select(l => (Control?)Visible<BaseButton>(l.GetParent()).FirstOrDefault(b => b is not Button) ?? l).FirstOrDefault();
+
     private static bool IsInstanceValidVisible(CanvasItem c) => GodotObject.IsInstanceValid(c) && c.IsInsideTree() && c.IsVisibleInTreeInternal();
 
     /// <summary>The nodes of type T in the tree, in tree order, that are visible in the tree.</summary>
-    private static IEnumerable<T> Visible<T>(SceneTree tree) where T : CanvasItem
+    private static IEnumerable<T> Visible<T>(SceneTree tree) where T : CanvasItem => Visible<T>(tree.Root);
+
+    private static IEnumerable<T> Visible<T>(Node root) where T : CanvasItem
     {
         var stack = new Stack<Node>();
-        stack.Push(tree.Root);
+        stack.Push(root);
         while (stack.Count > 0)
         {
             var n = stack.Pop();

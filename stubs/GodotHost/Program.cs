@@ -115,10 +115,14 @@ internal static class Program
             EngineLoop.Guard(() => tree.SetCurrentScene(factory));
         }
 
+        var wall = System.Diagnostics.Stopwatch.StartNew();
         for (long frame = 0; !tree.QuitRequested && (quitAfter <= 0 || frame < quitAfter); frame++)
         {
             input?.Play(tree, EngineLoop.Elapsed);
             EngineLoop.Iteration();
+            // A person at the window: frames keep real time (see InputScript.RealTime).
+            double ahead = EngineLoop.Elapsed - wall.Elapsed.TotalSeconds;
+            if (input is { RealTime: true } && ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
         }
 
         int code = tree.QuitRequested ? tree.QuitCode : 0;

@@ -153,14 +153,14 @@ public partial class ItemList : Control
 
     public int[] GetSelectedItems() => _selected.ToArray();
 
-    /// <summary>What clicking an item does: selects the first selectable item with that text (exact, then ignoring case, then as the item's last words) and raises ItemSelected.</summary>
-    internal bool InternalSelectText(string text)
+    /// <summary>What clicking an item does: selects the first selectable item with that text (exact, then ignoring case, then as the item's last words) and raises ItemSelected (select: false only finds it).</summary>
+    internal bool InternalSelectText(string text, bool select = true)
     {
         var idx = _items.FindIndex(i => i.Selectable && i.Text == text);
         if (idx < 0) idx = _items.FindIndex(i => i.Selectable && string.Equals(i.Text.Trim(), text.Trim(), StringComparison.OrdinalIgnoreCase));
         // Then an item whose text ends with it, so "Pig" picks "✓ Pig".
         if (idx < 0 && text.Trim().Length > 0) idx = _items.FindIndex(i => i.Selectable && i.Text.EndsWith(" " + text.Trim(), StringComparison.OrdinalIgnoreCase));
-        if (idx < 0) return false;
+        if (idx < 0 || !select) return idx >= 0;
         Select(idx);
         ItemSelected?.Invoke(idx);
         return true;
