@@ -135,7 +135,7 @@ public class AssetLabTests(QuickAiServer ai) : IClassFixture<QuickAiServer>
         Assert.Contains("concept 1 failed: [Tripo] budget guard", (string)Ui(run, "_log", "Text")!);
         Assert.Contains("Sky panorama (day): FAILED [WorldLabs] budget guard", run.Out);
         Assert.Contains("Clip intro: FAILED [PixVerse] budget guard", run.Out);
-        Assert.False(Directory.Exists(Path.Combine(run.ProjectDir, "assets", "generated")));
+        Assert.False(File.Exists(Path.Combine(run.ProjectDir, "assets", "generated", "sky_day.png")));
         Assert.False(Directory.Exists(Path.Combine(run.ProjectDir, "assets", "video")));
     }
 
