@@ -198,7 +198,9 @@ public class AiFoodTests(AiServer ai) : IClassFixture<AiServer>
     {
         var xdg = Xdg(("settings.cfg", "[ai]\nmemory_panorama=true\n"));
         using var run = InProcRun.Run("res://scenes/Game.tscn -- --dev-dish --dev-hour=18.02 --dev-pos=-4,0,140 --gfx-nograss --dev-quit=100",
-            input: new[] { "25 press interact", "25.2 release interact" }, env: Env(), xdg: xdg);
+            input: new[] { "25 press interact", "25.2 release interact", "55 release interact" }, env: Env(), xdg: xdg);
+        // The last step keeps the frames at real time (the host does while its input has steps
+        // left), so the ending's 60 s wait for World Labs isn't run out by fast frames.
         Assert.True(run.ExitCode == 0, run.ToString());
         Assert.Contains("Golden-hour memory world: done", run.Out);
         var pano = File.ReadAllBytes(run.User("last_memory_pano.png"));
