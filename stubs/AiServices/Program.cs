@@ -222,7 +222,7 @@ public sealed class Job
     public (string State, int Progress) Peek(int k)
     {
         int p = Settings.Polls;
-        if (k <= p) return (k <= 1 ? "queued" : "running", Math.Max(0, 100 * (k - 1) / p));
+        if (k <= p) return (k <= 1 ? "queued" : "running", Math.Max(0, 100 * (k - 1) / Math.Max(1, p)));
         if (!Work.IsCompleted) return ("running", 99);
         return Work.IsCompletedSuccessfully ? ("success", 100) : ("failed", 100);
     }

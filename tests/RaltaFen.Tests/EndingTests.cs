@@ -61,4 +61,5 @@ public class EndingTests
         Assert.True(run.ExitCode == 0, run.ToString());
         Assert.Equal(2, Days(run.Out));
     }
+
 }
