@@ -61,5 +61,4 @@ public class EndingTests
         Assert.True(run.ExitCode == 0, run.ToString());
         Assert.Equal(2, Days(run.Out));
     }
-
 }
