@@ -12,7 +12,7 @@ public partial class GameState : Node
 {
     public static GameState Instance { get; private set; } = null!;
 
-    public string RecipientName => "Marnie";
+    public string RecipientName => "Rosie";
     public FoodPlan Food { get; private set; } = FoodPlanner.Default;
     public FoodPipeline? FoodAssets { get; private set; }
     public bool[] IngredientFound { get; } = new bool[3];
