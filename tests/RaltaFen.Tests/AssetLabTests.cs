@@ -4,21 +4,6 @@ using System.Text.RegularExpressions;
 
 namespace RaltaFen.Tests;
 
-/// <summary>The vendors' stand-in answering every task on its first status read.</summary>
-public sealed class QuickAiServer : IDisposable
-{
-    public readonly AiServer Server;
-
-    public QuickAiServer()
-    {
-        Environment.SetEnvironmentVariable("AI_STUB_POLLS", "0");
-        try { Server = new AiServer(); }
-        finally { Environment.SetEnvironmentVariable("AI_STUB_POLLS", null); }
-    }
-
-    public void Dispose() => Server.Dispose();
-}
-
 public class AssetLabTests(QuickAiServer ai) : IClassFixture<QuickAiServer>
 {
     const string Lab = "--fixed-fps 10 --script res://src/Tools/AssetLab.cs -- --dev-quit=300";
@@ -74,7 +59,7 @@ public class AssetLabTests(QuickAiServer ai) : IClassFixture<QuickAiServer>
         };
         var xdg = Xdg(("ai_budget.cfg", "[live]\ntripo_per_day=-1\npixverse_per_day=-1\n"),
             ("settings.cfg", "[ai]\nmemory_panorama=true\n"));
-        using var run = InProcRun.Run(Lab, input, ai.Server.Env(), xdg: xdg);
+        using var run = InProcRun.Run(Lab, input, ai.Env(), xdg: xdg);
         Assert.True(run.ExitCode == 0, run.ToString());
 
         Assert.Matches(@"^Tripo \d+ · World Labs \d+ · PixVerse \d+$", (string)Ui(run, "_credits", "Text")!);
@@ -115,7 +100,7 @@ public class AssetLabTests(QuickAiServer ai) : IClassFixture<QuickAiServer>
     {
         // No ai_budget.cfg (live caps 0 for Tripo and PixVerse), memory panorama off (World Labs
         // capped), and PixVerse unreachable: its balance fails, and the guard refuses before any call.
-        var env = ai.Server.Env();
+        var env = ai.Env();
         env["PIXVERSE_BASE_URL"] = "http://127.0.0.1:9/pixverse/openapi/v2";
         var input = new[]
         {

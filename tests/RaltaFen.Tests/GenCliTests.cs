@@ -3,24 +3,10 @@ using System.Text.RegularExpressions;
 
 namespace RaltaFen.Tests;
 
-/// <summary>The AI stand-in with tasks that finish on their first poll (AI_STUB_POLLS=0).</summary>
-public sealed class GenCliServer : IDisposable
-{
-    public readonly AiServer Ai;
-
-    public GenCliServer()
-    {
-        Environment.SetEnvironmentVariable("AI_STUB_POLLS", "0");
-        try { Ai = new AiServer(); } finally { Environment.SetEnvironmentVariable("AI_STUB_POLLS", null); }
-    }
-
-    public void Dispose() => Ai.Dispose();
-}
-
-public class GenCliTests(GenCliServer server) : IClassFixture<GenCliServer>
+public class GenCliTests(QuickAiServer server) : IClassFixture<QuickAiServer>
 {
     HostRun Gen(string opts, string project, bool keys = true) =>
-        Host.Run("--script res://src/Tools/GenCli.cs -- " + opts, env: server.Ai.Env(keys), project: project);
+        Host.Run("--script res://src/Tools/GenCli.cs -- " + opts, env: server.Env(keys), project: project);
 
     static HostRun Ok(HostRun run) { Assert.True(run.ExitCode == 0, run.ToString()); return run; }
 

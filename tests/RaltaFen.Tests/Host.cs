@@ -99,12 +99,15 @@ public static class Host
 }
 
 /// <summary>The AI vendors' stand-in, started once for the tests that talk to it.</summary>
-public sealed class AiServer : IDisposable
+public class AiServer : IDisposable
 {
     readonly Process _p;
     public readonly string Url;
 
-    public AiServer()
+    public AiServer() : this(null) { }
+
+    /// <summary>polls: AI_STUB_POLLS, the status reads a task takes to finish (the stand-in's default when null).</summary>
+    protected AiServer(string? polls)
     {
         int port;
         using (var l = new TcpListener(IPAddress.Loopback, 0)) { l.Start(); port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); }
@@ -112,6 +115,7 @@ public sealed class AiServer : IDisposable
         var dll = Path.Combine(Host.RepoRoot, "stubs", "AiServices", "bin", "Debug", "net10.0", "AiServices.dll");
         var psi = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         psi.ArgumentList.Add(dll); psi.ArgumentList.Add("--urls"); psi.ArgumentList.Add(Url);
+        if (polls != null) psi.Environment["AI_STUB_POLLS"] = polls;
         _p = Process.Start(psi)!;
         _p.OutputDataReceived += (_, _) => { }; _p.ErrorDataReceived += (_, _) => { };
         _p.BeginOutputReadLine(); _p.BeginErrorReadLine();
@@ -140,3 +144,6 @@ public sealed class AiServer : IDisposable
 
     public void Dispose() { try { _p.Kill(true); } catch { } _p.Dispose(); }
 }
+
+/// <summary>The AI vendors' stand-in answering every task on its first status read.</summary>
+public sealed class QuickAiServer() : AiServer("0");
