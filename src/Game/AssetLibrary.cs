@@ -220,10 +220,11 @@ public static class AssetLibrary
         // is skipped by the validity check.
         foreach (Node3D node in Templates.Values.Concat(FileTemplates.Values))
             if (GodotObject.IsInstanceValid(node)) node.Free();
-        // The caches are emptied after freeing so no later lookup finds a freed node, although the
-        // per-path entries in FileLoads remain.
+        // The caches are emptied after freeing so no later lookup finds a freed node, and the
+        // per-path entries in FileLoads go too, so a later preload loads the file again.
         Templates.Clear();
         FileTemplates.Clear();
+        FileLoads.Clear();
     }
 
     /// <summary>Loads and caches the generated models of the given ids ahead of use.</summary>
@@ -279,8 +280,8 @@ public static class AssetLibrary
         float height = HeightFor(likeSlot);
         float yaw = YawFor(likeSlot);
         bool largest = FitsLargest(likeSlot);
-        // GetOrAdd keys the task by path, so each path loads at most once per run; a failed or
-        // null load stays recorded as a completed task and is never retried.
+        // GetOrAdd keys the task by path, so each path loads at most once until ClearTemplates; a
+        // failed or null load stays recorded as a completed task and is not retried before then.
         return FileLoads.GetOrAdd(path, p => Task.Run(async () =>
         {
             // Waiting inside Task.Run keeps the caller unblocked; the semaphore caps concurrent

@@ -276,6 +276,12 @@ public sealed class DevHooks
                     any = true;
                     break;
                 }
+                // Read at construction; listed so that they alone turn the hooks on.
+                case "--dev-camlog":
+                case "--dev-animlog":
+                case "--dev-perf":
+                    any = true;
+                    break;
                 case "--dev-hold":
                 {
                     // Format action@from-to; the window includes both ends.
@@ -333,6 +339,7 @@ public sealed class DevHooks
             _lumaDips++;
             if (_lumaDips <= 12)
                 GD.Print($"[dev] DARK frame t={_t:0.00} luma={l:0.000} avg={_lumaAvg:0.000} hour={DayClock.Format(_game.Clock.Hour)} sky-updates?");
+            DirAccess.MakeDirRecursiveAbsolute(ProjectSettings.GlobalizePath("user://shots"));
             img.SavePng(ProjectSettings.GlobalizePath($"user://shots/dark_{_lumaDips}.png"));
         }
         // Track the baseline slowly.
@@ -703,7 +710,7 @@ public sealed class DevHooks
     private float _lumaUntil = -1, _lumaAvg = -1;
     private int _lumaFrames, _lumaDips;
 
-    private float _sniffAt = -1;
+    private float _sniffAt = -2;
 
     private void StartFollow(string which)
     {
@@ -828,13 +835,17 @@ public sealed class DevHooks
         TickAnimLog();
         TickWander();
 
+        // -2 marks no sniff pending; -1 releases the pressed sniff on the next frame, once.
         if (_sniffAt > 0 && _t >= _sniffAt)
         {
             _sniffAt = -1;
             Input.ActionPress("sniff");
         }
         else if (_sniffAt < 0 && _sniffAt > -2 && Input.IsActionPressed("sniff"))
+        {
+            _sniffAt = -2;
             Input.ActionRelease("sniff");
+        }
         // Every hitch printed with what was happening at that moment, so a hitch seen
         // in play can be catalogued without guessing.
         if (dt > 0.04f && _t > 2f && Array.IndexOf(OS.GetCmdlineUserArgs(), "--dev-perf") >= 0)
@@ -851,7 +862,7 @@ public sealed class DevHooks
             bool want = _t >= from && _t <= to;
             if (want && !Input.IsActionPressed(action))
                 Input.ActionPress(action);
-            else if (!want && Input.IsActionPressed(action) && _t > to && _t < to + 0.1f)
+            else if (!want && Input.IsActionPressed(action) && _t > to && _t - dt <= to)
                 Input.ActionRelease(action);
         }
 

@@ -300,8 +300,10 @@ public static class FoodPlanner
 	{
 		// "&" becomes "and" before the slug, so "Mac & cheese" and "mac and cheese" give
 		// "mac-and-cheese". Runs of other characters collapse into one hyphen, and hyphens at
-		// either end are trimmed.
+		// either end are trimmed. A name with no Latin letters or digits keeps its own letters, so
+		// two such wishes don't share one slug.
 		string t = Regex.Replace(s.ToLowerInvariant().Replace("&", "and"), @"[^a-z0-9]+", "-").Trim('-');
+		if (t.Length == 0) t = Regex.Replace(s.ToLowerInvariant(), @"[^\p{L}\p{N}]+", "-").Trim('-');
 		// The slug is cut at 48 characters. Sanitize already limits wishes to 40, but the cap also
 		// covers direct callers.
 		return t.Length == 0 ? "food" : t.Length > 48 ? t[..48] : t;

@@ -111,9 +111,9 @@ namespace RaltaFen.Game
 
             // While ingredients are still being cooked, the world only fills 35% of the bar.
             var food = state.FoodAssets;
-            // worldShare is fixed once, before any stage runs. A single unsettled item with no
+            // worldShare is set once, before any stage runs. A single unsettled item with no
             // model path makes it 0.35, and the ingredient wait later fills the bar from there up
-            // to 0.97.
+            // to 0.97, after which the last stage shows unscaled.
             worldShare = food.Items.Any(i => !i.Settled && i.ModelPath == null) ? 0.35f : 1f;
             var refs = new LevelRefs();
             foreach (var (name, progress) in LevelBuilder.Stages(this, state.RunSeed, refs))
@@ -196,6 +196,7 @@ namespace RaltaFen.Game
                 }
                 GD.Print($"[load] ingredients: {timer.ElapsedMilliseconds - waitStart} ms "
                     + $"({string.Join(", ", food.Items.Select(i => $"{i.Name}: {i.Status}"))})");
+                worldShare = 1f;
             }
 
             // Current and Started are set only after every node and handler exists. _Process

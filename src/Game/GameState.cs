@@ -116,8 +116,9 @@ public partial class GameState : Node
         Ending = EndingKind.None;
         // Masked to keep the seed non-negative.
         RunSeed = (int)GD.Randi() & 0x7fffffff;
-        DayNumber++;
-        // Covers a day started without BeginRun, using the current or default food plan.
+        // Covers a day started without BeginRun, using the current or default food plan; it runs
+        // first because BeginRun resets the day count.
         if (FoodAssets == null) BeginRun(Food);
+        DayNumber++;
     }
 }

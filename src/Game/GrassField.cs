@@ -71,7 +71,8 @@ public partial class GrassField : Node3D
             for (int x = ccx - ring; x <= ccx + ring; x++)
             {
                 var key = (x, z);
-                if (_cells.ContainsKey(key)) continue;
+                // A tile built with the far tuft is built again once it comes inside the near radius.
+                if (_cells.TryGetValue(key, out var cell) && (cell.Multimesh.Mesh == _tuftNear || CellDistance(key, focus) >= NearRadius)) continue;
                 if (CellDistance(key, focus) > FarRadius) continue;
                 _wanted.Add(key);
             }
@@ -138,7 +139,8 @@ public partial class GrassField : Node3D
                 count++;
             }
 
-        var inst = _pool.Count > 0 ? _pool.Pop() : NewInstance();
+        // A tile built again keeps its own instance.
+        var inst = _cells.TryGetValue(key, out var built) ? built : _pool.Count > 0 ? _pool.Pop() : NewInstance();
         var mm = inst.Multimesh;
         // Zeroing the count first lets the mesh be swapped on a pooled instance before the new
         // count takes effect.

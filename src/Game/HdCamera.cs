@@ -106,7 +106,9 @@ public partial class HdCamera : Camera3D
 		// Lift rises at a fixed 70°/s so a hill pops the view up promptly, but decays
 		// exponentially so the camera settles back down gently instead of bobbing.
 		_lift = lift > _lift ? Mathf.MoveToward(_lift, lift, dt * 70f) : Mathf.Lerp(_lift, lift, 1f - Mathf.Exp(-dt * 1.2f));
-		float tilt = Mathf.DegToRad(Mathf.Lerp(basePitch + _lift, 6f, SkyBlend));
+		// The lifted pitch keeps LiftNeeded's 84° cap, so a lift on a steep pitch never tips the
+		// boom over the top.
+		float tilt = Mathf.DegToRad(Mathf.Lerp(Mathf.Min(basePitch + _lift, 84f), 6f, SkyBlend));
 		dist = KeepOutOfTerrain(_focus, orbit * new Vector3(0, Mathf.Sin(tilt), Mathf.Cos(tilt)), dist, dt);
 		Vector3 offset = orbit * new Vector3(0, Mathf.Sin(tilt) * dist, Mathf.Cos(tilt) * dist);
 		Vector3 look = _focus + orbit * new Vector3(0, SkyBlend * 6f, -SkyBlend * 30f); // aim up when blended toward sky

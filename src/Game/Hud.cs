@@ -415,7 +415,7 @@ public partial class Hud : CanvasLayer
         // the card must be added here or it will go stale.
         var stamp = $"{state.IngredientCount}{state.IngredientFound[0]}{state.IngredientFound[1]}" +
                     $"{state.HasTruffle}{state.HasDish}|{_footer.Text}|{_genStatus.Text}" +
-                    $"|{pipe.Items.Count(i => i.Icon != null)}";
+                    $"|{pipe.Items.Count(i => i.Icon != null)}|{_dishName.Text}";
         if (stamp != _cardStamp)
         {
             _cardStamp = stamp;

@@ -176,6 +176,7 @@ public static class IconCutout {
         // When nothing is visible, the whole transparent square is scaled instead of cropped.
         if (maxX < 0) {
             result.Resize(size, size, Image.Interpolation.Lanczos);
+            if (mipmaps) result.GenerateMipmaps();
             return result;
         }
 

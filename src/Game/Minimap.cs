@@ -127,9 +127,9 @@ public partial class Minimap : Control
         // drop out and the count shrinks.
         if (!changed && _seenMud.Count == 0) return;
         int n = 0;
-        // Only the first MaxMud (12) seen puddles reach the shader, in set order; puddles no
-        // longer in the tree stay in the set but are skipped.
-        foreach (var m in _seenMud) if (n < MaxMud && m.IsInsideTree()) _mudXz[n++] = new Vector2(m.GlobalPosition.X, m.GlobalPosition.Z);
+        // Only the first MaxMud (12) seen puddles reach the shader, in set order; freed puddles and
+        // puddles no longer in the tree stay in the set but are skipped.
+        foreach (var m in _seenMud) if (n < MaxMud && GodotObject.IsInstanceValid(m) && m.IsInsideTree()) _mudXz[n++] = new Vector2(m.GlobalPosition.X, m.GlobalPosition.Z);
         _mat.SetShaderParameter(P_mud, _mudXz);
         _mat.SetShaderParameter(P_mudCount, n);
     }

@@ -15,17 +15,18 @@ public partial class Music : Node
 	const float VolumeDb = -9f;
 
 	AudioStreamPlayer _player;
+	static Music _queued;
 
 	public static void Ensure(Node from)
 	{
 		var root = from.GetTree().Root;
-		// Skips when a player named "Music" already sits under the root, so repeated calls keep
-		// one track, and when the theme file is absent from the project.
-		if (root.HasNode("Music") || !Godot.ResourceLoader.Exists(ThemePath))
+		// Skips when a player named "Music" already sits under the root or is queued to join it,
+		// so repeated calls keep one track, and when the theme file is absent from the project.
+		if (root.HasNode("Music") || GodotObject.IsInstanceValid(_queued) || !Godot.ResourceLoader.Exists(ThemePath))
 			return;
 
 		// Deferred because the root may be busy setting up children when this runs.
-		root.CallDeferred(Node.MethodName.AddChild, new Music { Name = "Music" });
+		root.CallDeferred(Node.MethodName.AddChild, _queued = new Music { Name = "Music" });
 	}
 
 	public override void _Ready()

@@ -3,9 +3,9 @@ using Godot;
 namespace RaltaFen.Game;
 
 // Display polish that never affects play: a finished room's many small meshes are merged into
-// one instance per material and shadow setting, and the originals are freed. Subtrees under areas,
-// animation players and skeletons, skinned or hidden meshes, and meshes with a surface lacking a
-// material are left untouched.
+// one instance per material and shadow setting, and the originals are freed (one with children only
+// loses its mesh). Subtrees under areas, animation players, skeletons and hidden nodes, skinned
+// meshes, and meshes with a surface lacking a material are left untouched.
 public static class StaticBatcher
 {
     public static int Batch(Node3D root)
@@ -16,9 +16,11 @@ public static class StaticBatcher
         var groups = new System.Collections.Generic.Dictionary<(Material material, GeometryInstance3D.ShadowCastingSetting shadow), SurfaceTool>();
         var merged = new System.Collections.Generic.List<MeshInstance3D>();
         Collect(root, inverse, groups, merged);
-        // Freeing is deferred, so the traversal above never sees removed nodes; originals and
-        // their subtrees go away at frame end.
-        foreach (var original in merged) original.QueueFree();
+        // Freeing is deferred, so the traversal above never sees removed nodes; childless originals
+        // go away at frame end, and the others only drop their mesh so their children stay.
+        foreach (var original in merged)
+            if (original.GetChildCount() > 0) original.Mesh = null;
+            else original.QueueFree();
         foreach (var ((material, shadow), tool) in groups)
         {
             var mesh = tool.Commit();
@@ -32,9 +34,9 @@ public static class StaticBatcher
         System.Collections.Generic.Dictionary<(Material, GeometryInstance3D.ShadowCastingSetting), SurfaceTool> groups,
         System.Collections.Generic.List<MeshInstance3D> merged)
     {
-        // Animated, skinned or trigger subtrees may move or be queried, so nothing beneath them is
-        // merged.
-        if (node is Area3D or AnimationPlayer || node is Skeleton3D)
+        // Animated, skinned or trigger subtrees may move or be queried, and hidden ones must stay
+        // hidden, so nothing beneath them is merged.
+        if (node is Area3D or AnimationPlayer || node is Skeleton3D || node is Node3D { Visible: false })
             return;
         if (node is MeshInstance3D instance && instance.Mesh != null && instance.Skeleton.IsEmpty
             && instance.Visible)

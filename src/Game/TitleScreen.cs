@@ -186,10 +186,13 @@ public partial class TitleScreen : Control
 
 	private void BuildReveal(FoodPlan plan, FoodPipeline assets)
 	{
-		// The reveal page is rebuilt on every submit. QueueFree removes the old children at the
-		// end of the frame, not at once.
+		// The reveal page is rebuilt on every submit. The old children are taken out at once, so
+		// ShowPage measures only the new ones; QueueFree frees them at the end of the frame.
 		foreach (var child in _reveal.GetChildren())
+		{
+			_reveal.RemoveChild(child);
 			child.QueueFree();
+		}
 		var sheet = (VBoxContainer)_reveal;
 		sheet.Alignment = BoxContainer.AlignmentMode.Center;
 		sheet.AddThemeConstantOverride("separation", 10);

@@ -34,10 +34,47 @@ public class DevHookTests
     [Fact]
     public void WanderQuitsAtItsTime()
     {
-        using var run = InProcRun.Run(Game + "--dev-wander=4,1 --dev-skyblend=0.5");
+        // Grass tiles the pig walked up to are built again with the near tuft: none within 18 m keeps
+        // the far one at t=3.9, some 8 m from the start.
+        int? farTuftsNear = null;
+        using var run = TitleTests.Watch(Game + "--dev-wander=4,1 --dev-skyblend=0.5", null, (t, tree) =>
+        {
+            if (t < 3.9 || farTuftsNear != null) return false;
+            dynamic game = InProcRun.Get(tree, "CurrentScene")!;
+            object grass = ((IEnumerable<dynamic>)game.GetChildren()).Single(n => n.Name.ToString() == "GrassField");
+            var near = InProcRun.Get(grass, "_tuftNear");
+            dynamic pig = game.Pig.GlobalPosition;
+            farTuftsNear = 0;
+            foreach (dynamic cell in (System.Collections.IEnumerable)InProcRun.Get(grass, "_cells")!)
+            {
+                (int x, int z) key = cell.Key;
+                if (Math.Sqrt(Math.Pow((key.x + 0.5) * 8 - pig.X, 2) + Math.Pow((key.z + 0.5) * 8 - pig.Z, 2)) < 18
+                    && cell.Value.Multimesh.Mesh != near) farTuftsNear++;
+            }
+            return false;
+        });
         Assert.True(run.ExitCode == 0, run.ToString());
         Assert.Contains("[dev] wander done t=4", run.Out);
         Assert.Equal(0.5f, (float)run.Static("RaltaFen.Game.GameRoot", "Current")!.Camera.SkyBlend);
+        Assert.Equal(0, farTuftsNear);
+    }
+
+    // --dev-hold keeps sniff pressed through its window: one press, so one active sniff.
+    [Fact]
+    public void HoldKeepsSniffPressedForOneSniff()
+    {
+        int sniffs = 0;
+        var was = "";
+        using var run = TitleTests.Watch(Game + "--dev-hold=sniff@1-5 --dev-quit=6", null, (t, tree) =>
+        {
+            if (InProcRun.Get(InProcRun.Get(tree, "CurrentScene")!, "Pig") is not { } pig) return false;
+            var state = InProcRun.Get(pig, "State")!.ToString()!;
+            if (state == "Sniff" && was != "Sniff") sniffs++;
+            was = state;
+            return false;
+        });
+        Assert.True(run.ExitCode == 0, run.ToString());
+        Assert.Equal(1, sniffs);
     }
 
     // --dev-road stands the pig on the main path (here by the summit, whose lookout pulls the

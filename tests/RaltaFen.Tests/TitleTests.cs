@@ -16,7 +16,7 @@ public class TitleTests : IClassFixture<AiServer>
 
     /// <summary>An in-process run whose scene tree <paramref name="frame"/> sees on the main loop after
     /// every frame (with the simulated seconds); the run quits when it returns true.</summary>
-    static InProcRun Watch(string args, string[]? input, Func<double, dynamic, bool> frame,
+    internal static InProcRun Watch(string args, string[]? input, Func<double, dynamic, bool> frame,
         IDictionary<string, string>? env = null, string? xdg = null, string? project = null)
     {
         var before = AssemblyLoadContext.All.ToHashSet();
@@ -86,11 +86,17 @@ public class TitleTests : IClassFixture<AiServer>
     {
         // No Gemini key: the built-in list plans the wish.
         var pages = new Dictionary<double, List<string>>();
+        var heights = new Dictionary<double, float>();
         using var run = Watch("res://scenes/Title.tscn --quit-after 360", new[] { "2 type pizza", "4 click Change", "4.5 click Sushi" },
             (t, tree) =>
             {
                 foreach (var at in new[] { 2.5, 3.5, 4.2, 5.9 })
-                    if (t >= at && !pages.ContainsKey(at)) pages[at] = Shown(tree.Root);
+                    if (t >= at && !pages.ContainsKey(at))
+                    {
+                        pages[at] = Shown(tree.Root);
+                        dynamic card = InProcRun.Get(InProcRun.Get(tree, "CurrentScene")!, "_card")!;
+                        heights[at] = card.OffsetBottom - card.OffsetTop;
+                    }
                 return false;
             });
         Assert.True(run.ExitCode == 0 && Complaints(run.Out).Length == 0, run.ToString());
@@ -100,6 +106,8 @@ public class TitleTests : IClassFixture<AiServer>
         Assert.Contains("What does Rosie love to eat?", pages[4.2]);
         Assert.Contains("pizza", pages[4.2]);
         AssertReveal(pages[5.9], run.Out, "Sushi", "builtin");
+        // The second reveal card is sized to its own page, not to the old one's leftovers too.
+        Assert.Equal(heights[3.5], heights[5.9]);
         // Only Gemini's answers are cached.
         Assert.False(Directory.Exists(run.User("foods/plans")));
     }

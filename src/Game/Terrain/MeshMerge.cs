@@ -212,11 +212,11 @@ public static class MeshMerge
             ImporterMeshInstance3D imi => imi.Mesh?.GetMesh(),
             _ => null,
         };
-        if (mesh != null && node is GeometryInstance3D gi)
+        if (mesh != null)
         {
             for (int s = 0; s < mesh.GetSurfaceCount(); s++)
             {
-                var mat = gi.MaterialOverride
+                var mat = (node as GeometryInstance3D)?.MaterialOverride
                     ?? (node as MeshInstance3D)?.GetSurfaceOverrideMaterial(s)
                     ?? mesh.SurfaceGetMaterial(s)
                     ?? Placeholders.Mat(Colors.White, 0.75f, 0f, 0.3f, false);
