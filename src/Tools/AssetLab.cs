@@ -477,10 +477,13 @@ public partial class AssetLab : Control
     private async Task GenerateConcept(int index, Func<CancellationToken, Task<(string Id, byte[] Bytes)>> make)
     {
         var c = _concepts[index];
+        string slotId = _slotId;
         c.Label.Text = "generating…";
         c.Button.TextureNormal = null;
         var result = await Gen.Run($"{_slotId} concept {index + 1}", "Tripo",
             (job, ct) => make(ct), TimeSpan.FromMinutes(3));
+        // A concept for a slot that is no longer selected stays off the new slot's cards.
+        if (_slotId != slotId) return;
         if (result.Bytes == null)
         {
             c.Label.Text = "failed (see log)";
@@ -492,9 +495,9 @@ public partial class AssetLab : Control
         c.TaskId = result.Id;
         c.Png = result.Bytes;
         var img = new Image();
-        // Results may be PNG or JPEG; when the PNG decode fails the JPEG decode is tried on the
-        // same buffer.
-        if (img.LoadPngFromBuffer(c.Png) != Error.Ok) img.LoadJpgFromBuffer(c.Png);
+        // Results may be PNG, JPEG or WebP; each decode that fails hands the same buffer to the
+        // next.
+        if (img.LoadPngFromBuffer(c.Png) != Error.Ok && img.LoadJpgFromBuffer(c.Png) != Error.Ok) img.LoadWebpFromBuffer(c.Png);
         c.Button.TextureNormal = ImageTexture.CreateFromImage(img);
         c.Label.Text = $"concept {index + 1}";
     }
@@ -520,6 +523,7 @@ public partial class AssetLab : Control
         // is enabled again whether the job succeeds or fails.
         _make3d.Disabled = true;
         Log("Making the 3D model (Tripo P1 low-poly)…");
+        string slotId = _slotId;
         int faceLimit = BaselineService.FaceLimit(_slotId);
         var result = await Gen.Run(_slotId + " 3D model", "Tripo", async (job, ct) =>
         {
@@ -530,6 +534,9 @@ public partial class AssetLab : Control
         }, TimeSpan.FromMinutes(11));
         _make3d.Disabled = false;
         if (result.Bytes == null) { Log("3D generation failed (see log)."); return; }
+        // A model for a slot that is no longer selected is not kept, so it can't be approved under
+        // another slot.
+        if (_slotId != slotId) { Log($"3D model for {slotId} dropped: another slot is selected."); return; }
         _modelTask = result.Id;
         _glb = result.Bytes;
         ShowModel();
@@ -627,10 +634,10 @@ public partial class AssetLab : Control
 
     private async Task RigPig()
     {
-        // After a restart _modelTask is empty, so the pig's model task is read from the manifest
-        // entry saved at approval.
-        string modelTask = _modelTask
-            ?? AiHttp.Str(AssetLibrary.SlotEntry("pig"), "model_task");
+        // The approved pig's model task, saved in the manifest at approval, comes first, so a newer
+        // model that was not approved is never rigged over the approved pig.
+        string modelTask = AiHttp.Str(AssetLibrary.SlotEntry("pig"), "model_task")
+            ?? _modelTask;
         if (modelTask == null) { Log("Approve a generated pig first."); return; }
         _rig.Disabled = true;
         Log("Rigging the pig (quadruped) and adding the walk animation…");

@@ -695,8 +695,8 @@ public partial class GenCli : Node
             var prompt = $"{d.Item2}{(hasStyle ? ", matching the art style and colors of image[1]" : "")}. {Arg("--feedback") ?? ""} Flat, evenly lit, no shadows, no objects, square.";
             var (_, png) = await BaselineService.ConceptImage(prompt, refs);
             var img = new Image();
-            // Only PNG and JPEG decoders are tried here.
-            if (img.LoadPngFromBuffer(png) != Error.Ok) img.LoadJpgFromBuffer(png);
+            // PNG, JPEG and WebP decoders are tried in turn.
+            if (img.LoadPngFromBuffer(png) != Error.Ok && img.LoadJpgFromBuffer(png) != Error.Ok) img.LoadWebpFromBuffer(png);
             img.SavePng(Path.Combine(dir, d.Item1 + ".png"));
             GD.Print($"[gencli] texture {d.Item1}");
         });

@@ -124,6 +124,36 @@ public class AssetLabTests(QuickAiServer ai) : IClassFixture<QuickAiServer>
         Assert.False(Directory.Exists(Path.Combine(run.ProjectDir, "assets", "video")));
     }
 
+    [Fact]
+    public void AModelForASlotNoLongerSelectedIsDropped()
+    {
+        // Truffle is selected while the pig's model is made; the button comes back when the job ends.
+        var input = new[] { "0.1 click Generate 4 concepts", "0.2 click concept 1", "0.3 click Make 3D from selected",
+            "0.3 select Truffle", "0.4 click Make 3D from selected" };
+        var xdg = Xdg(("ai_budget.cfg", "[live]\ntripo_per_day=-1\n"));
+        using var run = InProcRun.Run(Lab, input, ai.Env(), xdg: xdg);
+        Assert.True(run.ExitCode == 0, run.ToString());
+        Assert.Contains("[Tripo] pig 3D model: done", run.Out);
+        Assert.Null(Ui(run, "_glb"));
+        Assert.True((bool)Ui(run, "_approve", "Disabled")!);
+    }
+
+    [Fact]
+    public void AFailedClipSubmissionReleasesItsCredits()
+    {
+        // Two failing clips under a 60-credit cap: the second reaches PixVerse too, as the first one's
+        // 45 credits were given back.
+        var env = ai.Env();
+        env["PIXVERSE_BASE_URL"] = ai.Url + "/no-such-api";
+        var input = new[] { "0.1 select Cinematics (PixVerse)", "0.2 click Generate", "0.3 click failed (see log)",
+            "0.4 click Generate", "0.5 click failed (see log)" };
+        var xdg = Xdg(("ai_budget.cfg", "[live]\npixverse_per_day=60\n"));
+        using var run = InProcRun.Run(Lab, input, env, xdg: xdg);
+        Assert.True(run.ExitCode == 0, run.ToString());
+        Assert.Equal(2, Regex.Matches(run.Out, @"Clip intro: FAILED \[PixVerse\]").Count);
+        Assert.DoesNotContain("budget guard", run.Out);
+    }
+
     [Theory]
     [InlineData("res://scenes/Title.tscn")]
     [InlineData("--script res://src/Tools/AssetLab.cs")]
