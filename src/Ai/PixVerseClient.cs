@@ -40,8 +40,8 @@ public sealed class PixVerseClient
             BaseUrl + "/account/balance", Headers(), ct: ct).ConfigureAwait(false);
         var resp = Check(json, "balance");
         // An absent or unparsable field counts as zero rather than failing.
-        double.TryParse(AiHttp.Str(resp, "credit_monthly"), out var monthly);
-        double.TryParse(AiHttp.Str(resp, "credit_package"), out var package);
+        double.TryParse(AiHttp.Str(resp, "credit_monthly"), System.Globalization.CultureInfo.InvariantCulture, out var monthly);
+        double.TryParse(AiHttp.Str(resp, "credit_package"), System.Globalization.CultureInfo.InvariantCulture, out var package);
         return monthly + package;
     }
 
@@ -118,13 +118,21 @@ public sealed class PixVerseClient
     private async Task<long> SubmitVideo(string path, JsonObject body, CancellationToken ct)
     {
         // Reserves 45 credits before the POST, so a request over the cap is never sent; the
-        // reservation is not released here when the call fails.
+        // reservation is released when the call fails.
         SpendGuard.Authorize(Service, 45, path);
-        var json = await AiHttp.SendJson(Service, HttpMethod.Post,
-            PixVerseClient.BaseUrl + "/" + path, Headers(), body, ct).ConfigureAwait(false);
-        var resp = Check(json, path);
-        if (!long.TryParse(AiHttp.Str(resp, "video_id"), out long id)) throw new AiException(Service, $"{path}: no video_id");
-        return id;
+        try
+        {
+            var json = await AiHttp.SendJson(Service, HttpMethod.Post,
+                PixVerseClient.BaseUrl + "/" + path, Headers(), body, ct).ConfigureAwait(false);
+            var resp = Check(json, path);
+            if (!long.TryParse(AiHttp.Str(resp, "video_id"), out long id)) throw new AiException(Service, $"{path}: no video_id");
+            return id;
+        }
+        catch
+        {
+            SpendGuard.Release(Service, 45);
+            throw;
+        }
     }
 
     private static JsonNode Check(JsonNode json, string what)

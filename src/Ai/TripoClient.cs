@@ -89,8 +89,9 @@ public sealed class TripoClient
             catch (AiException e) when ((e.StatusCode == 429 || e.Message.Contains("exceeded the limit")) && attempt < 8)
             {
                 // Linear backoff: 10 s, 20 s, ... up to 70 s, about 280 s in total before giving
-                // up.
-                await Task.Delay(TimeSpan.FromSeconds(10 * attempt), ct).ConfigureAwait(false);
+                // up. A cancel during the wait escapes this handler, so it releases the hold itself.
+                try { await Task.Delay(TimeSpan.FromSeconds(10 * attempt), ct).ConfigureAwait(false); }
+                catch { SpendGuard.Release(Service, estimate); throw; }
             }
             catch
             {
@@ -115,7 +116,7 @@ public sealed class TripoClient
         var json = await AiHttp.SendJson(Service, HttpMethod.Get, BaseUrl + "/user/balance", Headers(), ct: ct).ConfigureAwait(false);
         CheckCode(json, "balance");
         // An absent or unparsable balance reads as 0, not an error.
-        return double.TryParse(AiHttp.Str(json, "data", "balance"), out var b) ? b : 0;
+        return double.TryParse(AiHttp.Str(json, "data", "balance"), System.Globalization.CultureInfo.InvariantCulture, out var b) ? b : 0;
     }
 
     /// <summary>Upload an image as a reference file through upload/sts; falls back to the plain upload
@@ -236,7 +237,7 @@ public sealed class TripoClient
             var status = AiHttp.Str(task, "status");
             var type = AiHttp.Str(task, "type") ?? "?";
             var estimate = Estimate(type, AiHttp.Str(task, "input", "model_version"));
-            if (double.TryParse(AiHttp.Str(task, "progress"), out var p)) progress?.Invoke((float)(p / 100));
+            if (double.TryParse(AiHttp.Str(task, "progress"), System.Globalization.CultureInfo.InvariantCulture, out var p)) progress?.Invoke((float)(p / 100));
             switch (status)
             {
                 case "success":

@@ -35,7 +35,15 @@ public static class VideoTranscoder
         // stderr is drained while waiting so a full pipe cannot stall ffmpeg; stdout is redirected
         // but never read.
         var stderr = process.StandardError.ReadToEndAsync(ct);
-        await process.WaitForExitAsync(ct).ConfigureAwait(false);
+        try { await process.WaitForExitAsync(ct).ConfigureAwait(false); }
+        catch (OperationCanceledException)
+        {
+            // A cancel stops ffmpeg too, and its partial output goes with it.
+            process.Kill(true);
+            process.WaitForExit();
+            File.Delete(tmp);
+            throw;
+        }
         await stderr.ConfigureAwait(false);
         if (process.ExitCode != 0 || !File.Exists(tmp)) return null;
         // Overwrites any earlier clip only after ffmpeg succeeded.

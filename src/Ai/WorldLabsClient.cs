@@ -27,7 +27,7 @@ public sealed class WorldLabsClient
     public async Task<double> Credits(CancellationToken ct = default)
     {
         var json = await AiHttp.SendJson(Service, HttpMethod.Get, BaseUrl + "/credits", Headers(), ct: ct).ConfigureAwait(false);
-        return double.TryParse(AiHttp.Str(json, "remaining_credits"), out var c) ? c : 0;
+        return double.TryParse(AiHttp.Str(json, "remaining_credits"), System.Globalization.CultureInfo.InvariantCulture, out var c) ? c : 0;
     }
 
     /// <summary>Text prompt → world. The display name is cut to 64 characters. Returns operation_id.</summary>
@@ -154,7 +154,7 @@ public sealed class WorldLabsClient
             if (AiHttp.Str(op, "done") == "true")
             {
                 // Spend is recorded only when the cost parses; otherwise nothing is recorded.
-                if (double.TryParse(AiHttp.Str(op, "cost", "total_credits"), out var spent))
+                if (double.TryParse(AiHttp.Str(op, "cost", "total_credits"), System.Globalization.CultureInfo.InvariantCulture, out var spent))
                     SpendGuard.Record(Service, "world " + operationId, spent);
                 // Uses the embedded response directly only when it already has a pano URL;
                 // otherwise fetches the world by id.
