@@ -84,11 +84,19 @@ public sealed class WorldLabsClient
 
     private async Task<string> Generate(JsonObject body, string model, bool hasText, CancellationToken ct)
     {
-        // Authorized but never released on failure here; the real cost is recorded by WaitForWorld
+        // Released when the submission fails; otherwise the real cost is recorded by WaitForWorld
         // when the operation finishes.
         SpendGuard.Authorize(Service, Estimate(model), "world (" + model + ")");
-        var json = await AiHttp.SendJson(Service, HttpMethod.Post, BaseUrl + "/worlds:generate", Headers(), body, ct).ConfigureAwait(false);
-        return AiHttp.Str(json, "operation_id") ?? throw new AiException(Service, "generate: no operation_id");
+        try
+        {
+            var json = await AiHttp.SendJson(Service, HttpMethod.Post, BaseUrl + "/worlds:generate", Headers(), body, ct).ConfigureAwait(false);
+            return AiHttp.Str(json, "operation_id") ?? throw new AiException(Service, "generate: no operation_id");
+        }
+        catch
+        {
+            SpendGuard.Release(Service, Estimate(model));
+            throw;
+        }
     }
 
     /// <summary>Prepares a media asset, then PUTs the bytes to the returned upload URL with the headers the
