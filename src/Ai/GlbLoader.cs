@@ -186,7 +186,7 @@ public static class GlbLoader
             {
                 int b = skin.GetBindBone(0);
                 // A bind with no bone index is looked up by its bind name instead.
-                if (b < 0) b = skel.FindBone((string)skin.GetBindName(0));
+                if (b < 0) b = skel.FindBone(skin.GetBindName(0));
                 // When the bone cannot be found either, the mesh keeps its plain node transform.
                 if (b >= 0) pose = RelativeTo(root, skel) * skel.GetBoneGlobalRest(b) * skin.GetBindPose(0);
             }
