@@ -59,10 +59,10 @@ public partial class MapPreview : Node
 				{
 					// A normal with Y at least 0.79 counts as walkable, roughly slopes up to about
 					// 38 degrees.
-					bool ok = hf.Normal(x, z).Y >= 0.79f;
+					bool ok = hf.Normal(x, z).Y >= TerrainBuilder.WalkableNormalY;
 					bool guard = false;
 					foreach (var (ox, oz) in new[] { (1, 0), (-1, 0), (0, 1), (0, -1) })
-						if (ok && hf.MassifAt(x, z) >= 0.8f && hf.At(x, z) - hf.At(x + ox, z + oz) >= 0.6f && hf.Normal(x + ox, z + oz).Y < 0.79f) guard = true;
+						if (ok && hf.MassifAt(x, z) >= 0.8f && hf.At(x, z) - hf.At(x + ox, z + oz) >= 0.6f && hf.Normal(x + ox, z + oz).Y < TerrainBuilder.WalkableNormalY) guard = true;
 					row += $"{hf.At(x, z),5:0.0}{(guard ? '!' : ok ? '*' : '#')}";
 				}
 				GD.Print(row);
