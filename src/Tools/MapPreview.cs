@@ -44,13 +44,13 @@ public partial class MapPreview : Node
 		{
 			// The argument reads "--probe=x,z"; skipping 8 characters drops the prefix, and
 			// parsing uses the invariant culture so a dot decimal works under any locale.
-			var hp = probe[8..].Split(',');
+			var coords = probe[8..].Split(',');
 			// Grid indices come from the world X/Z minus the grid origin, so one cell per metre is
 			// assumed; the cast truncates, so a probe below the origin lands in the neighbouring
 			// cell.
-			int psx = (int)(float.Parse(hp[0], System.Globalization.CultureInfo.InvariantCulture) - hf.MinX), psz = (int)(float.Parse(hp[1], System.Globalization.CultureInfo.InvariantCulture) - hf.MinZ);
-			float h0x = float.Parse(hp[0], System.Globalization.CultureInfo.InvariantCulture), h0z = float.Parse(hp[1], System.Globalization.CultureInfo.InvariantCulture);
-			GD.Print($"probe: road distance {hf.MountainPathDistance[hf.Index(psx, psz)]:0.00} m (half width {2.3f}), height {hf.Sample(h0x, h0z):0.00}");
+			int psx = (int)(float.Parse(coords[0], System.Globalization.CultureInfo.InvariantCulture) - hf.MinX), psz = (int)(float.Parse(coords[1], System.Globalization.CultureInfo.InvariantCulture) - hf.MinZ);
+			float probeX = float.Parse(coords[0], System.Globalization.CultureInfo.InvariantCulture), probeZ = float.Parse(coords[1], System.Globalization.CultureInfo.InvariantCulture);
+			GD.Print($"probe: road distance {hf.MountainPathDistance[hf.Index(psx, psz)]:0.00} m (half width {2.3f}), height {hf.Sample(probeX, probeZ):0.00}");
 			GD.Print("heights around probe (rows = z, * = walkable, # = steep, ! = guard to a neighbour):");
 			for (int z = psz - 7; z <= psz + 7; z++)
 			{
@@ -69,8 +69,8 @@ public partial class MapPreview : Node
 			}
 			// The probe cell is turned back into world X/Z for the vertex search; a negative
 			// result means nothing was within range and is printed as the origin.
-			int ii = d.Graph.Nearest(new Vector3(hf.MinX + psx, hf.At(psx, psz), hf.MinZ + psz), 15);
-			GD.Print($"nearest graph vertex {ii} at {(ii >= 0 ? d.Graph.Vertices[ii] : Vector3.Zero)}");
+			int vertex = d.Graph.Nearest(new Vector3(hf.MinX + psx, hf.At(psx, psz), hf.MinZ + psz), 15);
+			GD.Print($"nearest graph vertex {vertex} at {(vertex >= 0 ? d.Graph.Vertices[vertex] : Vector3.Zero)}");
 			GetTree().Quit(); return;
 		}
 
