@@ -302,9 +302,8 @@ public partial class AssetLab : Control
             right.AddChild(prompt);
             var status = Label("", 14, new Color(0.7f, 1f, 0.8f));
             right.AddChild(status);
-            string skyName = name;
             var go = new Button { Text = "Generate " + name + " sky" };
-            go.Pressed += () => _ = GenerateSky(skyName);
+            go.Pressed += () => _ = GenerateSky(name);
             right.AddChild(go);
             row.AddChild(right);
 
