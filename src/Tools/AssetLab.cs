@@ -466,7 +466,7 @@ public partial class AssetLab : Control
         await Task.WhenAll(Enumerable.Range(0, 4).Select(i =>
             GenerateConcept(i, async ct =>
             {
-                var token = await Gen.Tripo!.UploadImage(source, "concept.png", ct);
+                var token = await Gen.Tripo.UploadImage(source, "concept.png", ct);
                 return await BaselineService.ConceptImage(
                     instruction + ". Keep everything else in image[1] the same. Plain white background.",
                     [token], ct);
@@ -526,7 +526,7 @@ public partial class AssetLab : Control
         int faceLimit = BaselineService.FaceLimit(_slotId);
         var result = await Gen.Run(_slotId + " 3D model", "Tripo", async (job, ct) =>
         {
-            var token = await Gen.Tripo!.UploadImage(concept.Png, "concept.png", ct);
+            var token = await Gen.Tripo.UploadImage(concept.Png, "concept.png", ct);
             // Gen.Run hands progress to the job so the shared job list can show how far the model
             // is.
             return await BaselineService.Model(token, faceLimit, ct, p => job.Progress = p);
@@ -642,7 +642,7 @@ public partial class AssetLab : Control
         Log("Rigging the pig (quadruped) and adding the walk animation…");
         byte[] glb = await Gen.Run("Pig rig + walk", "Tripo", async (job, ct) =>
         {
-            string rigTask = await Gen.Tripo!.Rig(modelTask, "quadruped", ct);
+            string rigTask = await Gen.Tripo.Rig(modelTask, "quadruped", ct);
             // Progress is split in two halves: the rig wait covers 0 to 0.5 and the walk retarget
             // covers 0.5 to 1.
             await Gen.Tripo.WaitForTask(rigTask, p => job.Progress = p * 0.5f, TimeSpan.FromMinutes(6), ct);
@@ -712,11 +712,11 @@ public partial class AssetLab : Control
             // falls back to text-to-video like the other clips.
             if (file == "intro" && still != null)
             {
-                long imgId = await Gen.PixVerse!.UploadImage(still, "intro.png", ct);
+                long imgId = await Gen.PixVerse.UploadImage(still, "intro.png", ct);
                 videoId = await Gen.PixVerse.ImageToVideo(imgId, prompt, null, "v6", 5, "540p", ct);
             }
             else
-                videoId = await Gen.PixVerse!.TextToVideo(prompt, null, "v6", 5, "540p", "16:9", ct);
+                videoId = await Gen.PixVerse.TextToVideo(prompt, null, "v6", 5, "540p", "16:9", ct);
             job.Progress = 0.2f;
             string url = await Gen.PixVerse.WaitForVideo(videoId, TimeSpan.FromMinutes(6), ct);
             byte[] mp4 = await AiHttp.Download("PixVerse", url, ct);
@@ -765,9 +765,9 @@ public partial class AssetLab : Control
         double? tripo = null, wl = null, pv = null;
         // Each balance is fetched on its own, so a missing key or an error shows "n/a" for that
         // service alone.
-        try { tripo = await Gen.Tripo!.Balance(); } catch (Exception e) { Log("Tripo: " + e.Message); }
-        try { wl = await Gen.WorldLabs!.Credits(); } catch (Exception e) { Log("World Labs: " + e.Message); }
-        try { pv = await Gen.PixVerse!.Credits(); } catch (Exception e) { Log("PixVerse: " + e.Message); }
+        try { tripo = await Gen.Tripo.Balance(); } catch (Exception e) { Log("Tripo: " + e.Message); }
+        try { wl = await Gen.WorldLabs.Credits(); } catch (Exception e) { Log("World Labs: " + e.Message); }
+        try { pv = await Gen.PixVerse.Credits(); } catch (Exception e) { Log("PixVerse: " + e.Message); }
         _credits.Text = $"Tripo {FormatCredits(tripo)} · World Labs {FormatCredits(wl)} · PixVerse {FormatCredits(pv)}";
 
         static string FormatCredits(double? v) => v.HasValue ? $"{v.Value:0}" : "n/a";
