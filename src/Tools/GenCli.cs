@@ -588,10 +588,10 @@ public partial class GenCli : Node
             }
         }
         // translucent grass-coloured ground plane
-        var bg = new MeshInstance3D { Mesh = new PlaneMesh { Size = new Vector2(6, 6) } };
-        var bgMat = new StandardMaterial3D { AlbedoColor = new Color(0.55f, 0.75f, 0.45f, 0.6f), Transparency = BaseMaterial3D.TransparencyEnum.Alpha };
-        bg.MaterialOverride = bgMat;
-        vp.AddChild(bg);
+        var ground = new MeshInstance3D { Mesh = new PlaneMesh { Size = new Vector2(6, 6) } };
+        var groundMat = new StandardMaterial3D { AlbedoColor = new Color(0.55f, 0.75f, 0.45f, 0.6f), Transparency = BaseMaterial3D.TransparencyEnum.Alpha };
+        ground.MaterialOverride = groundMat;
+        vp.AddChild(ground);
         var cam = new Camera3D { Fov = 35 };
         vp.AddChild(cam);
         // One 1920×640 sheet holds three 640-pixel frames side by side; frame i is blitted at x =
