@@ -26,7 +26,7 @@ public partial class SkyGen : Node
 			// Only the 30 most recently listed worlds are searched, so an older sky cannot be
 			// recovered.
 			var worlds = await Ai.GenerationService.Instance.WorldLabs.ListWorlds(30);
-			foreach (var (name, prompt) in BaselineService.SkyPrompts.Where(s => only.Contains(s.Item1)))
+			foreach (var (name, prompt) in BaselineService.SkyPrompts.Where(s => only.Contains(s.Name)))
 			{
 				// Worlds are matched by exact display name, so the name used at generation must
 				// stay the same for recovery to find it.
@@ -40,8 +40,8 @@ public partial class SkyGen : Node
 		}
 
 		// All selected skies are generated at once; a null result marks a failure.
-		var tasks = BaselineService.SkyPrompts.Where(s => only.Contains(s.Item1)).Select(s =>
-			BaselineService.GenerateSky(s.Item1, s.Item2, model, st => GD.Print($"  [{s.Item1}] {st}"))).ToArray();
+		var tasks = BaselineService.SkyPrompts.Where(s => only.Contains(s.Name)).Select(s =>
+			BaselineService.GenerateSky(s.Name, s.Prompt, model, st => GD.Print($"  [{s.Name}] {st}"))).ToArray();
 		var results = await Task.WhenAll(tasks);
 		foreach (var r in results) GD.Print(r != null ? $"saved {r}" : "FAILED (see log)");
 		GD.Print("=== done ===");
