@@ -400,7 +400,7 @@ public partial class AssetLab : Control
         _yaw = AssetLibrary.YawFor(slot.Id);
         foreach (var c in _concepts)
         {
-            c.TaskId = null; c.Png = null;
+            c.Url = null; c.Png = null;
             c.Button.TextureNormal = null;
             c.Button.ButtonPressed = false;
             c.Label.Text = "—";
@@ -473,7 +473,7 @@ public partial class AssetLab : Control
             })));
     }
 
-    private async Task GenerateConcept(int index, Func<CancellationToken, Task<(string Id, byte[] Bytes)>> make)
+    private async Task GenerateConcept(int index, Func<CancellationToken, Task<(string Url, byte[] Bytes)>> make)
     {
         var c = _concepts[index];
         string slotId = _slotId;
@@ -491,7 +491,7 @@ public partial class AssetLab : Control
             Log($"concept {index + 1} failed: {Gen.Jobs.LastOrDefault(j => j.Name.EndsWith($"concept {index + 1}"))?.Detail}");
             return;
         }
-        c.TaskId = result.Id;
+        c.Url = result.Url;
         c.Png = result.Bytes;
         var img = new Image();
         // Results may be PNG, JPEG or WebP; each decode that fails hands the same buffer to the
@@ -505,7 +505,7 @@ public partial class AssetLab : Control
     {
         // A card that has no finished task cannot be selected; the toggle is undone so the button
         // does not look pressed.
-        if (_concepts[index].TaskId == null) { _concepts[index].Button.ButtonPressed = false; return; }
+        if (_concepts[index].Url == null) { _concepts[index].Button.ButtonPressed = false; return; }
         _selected = index;
         // The buttons are in toggle mode, so the others are cleared by hand to keep exactly one
         // pressed.
@@ -596,7 +596,7 @@ public partial class AssetLab : Control
             var e = slots[slot.Id] as JsonObject ?? new JsonObject();
             e["prompt"] = _prompt.Text.Trim();
             // The concept task is null when no concept is selected.
-            e["concept_task"] = _selected >= 0 ? _concepts[_selected].TaskId : null;
+            e["concept_task"] = _selected >= 0 ? _concepts[_selected].Url : null;
             e["model_task"] = _modelTask;
             e["yaw"] = _yaw;
             e["height"] = AssetLibrary.HeightFor(slot.Id);
@@ -791,7 +791,7 @@ public partial class AssetLab : Control
 
     private sealed class Concept
     {
-        public string TaskId;
+        public string Url;
         public byte[] Png;
         public TextureButton Button { get; init; } = null!;
         public Label Label { get; init; } = null!;

@@ -6,7 +6,7 @@ using System;
 namespace RaltaFen.Tools;
 
 /// <summary>Generates the terrain from the live MountainDesign and renders it top-down, and prints the graph stats.
-/// Run: <code>godot --headless --script res://scripts/Tools/MapPreview.cs</code></summary>
+/// Run: <code>godot --headless --script res://src/Tools/MapPreview.cs</code></summary>
 public partial class MapPreview : Node
 {
 	public override void _Ready()

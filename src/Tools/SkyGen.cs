@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace RaltaFen.Tools;
 
 /// <summary>Generates the level sky panoramas through Marble.
-/// Run: <code>godot --headless --script res://scripts/Tools/SkyGen.cs</code>;
+/// Run: <code>godot --headless --script res://src/Tools/SkyGen.cs</code>;
 /// add <code>--only=day|golden|night --model=marble-1.0-draft</code> to experiment cheaply.
 ///
 /// <code>--recover</code> never generates: for each selected sky prompt it looks up the listed world whose display_name
