@@ -39,15 +39,15 @@ public static class IconCutout {
             var s = border.ConvertAll(p => ch[p]); s.Sort(); return s[s.Count / 2];
         }
 
-        float ar = Med(fr), ag = Med(fg), ab = Med(fb);
-        float arLum = ar * 0.299f + ag * 0.587f + ab * 0.114f;
+        float bgR = Med(fr), bgG = Med(fg), bgB = Med(fb);
+        float bgLum = bgR * 0.299f + bgG * 0.587f + bgB * 0.114f;
         var lum = new float[n];
         var chroma = new float[n];
         var diff = new float[n];
         for (int i = 0; i < n; i++) {
             lum[i] = fr[i] * 0.299f + fg[i] * 0.587f + fb[i] * 0.114f;
             chroma[i] = Mathf.Max(fr[i], Mathf.Max(fg[i], fb[i])) - Mathf.Min(fr[i], Mathf.Min(fg[i], fb[i]));
-            diff[i] = Mathf.Max(Mathf.Abs(fr[i] - ar), Mathf.Max(Mathf.Abs(fg[i] - ag), Mathf.Abs(fb[i] - ab)));
+            diff[i] = Mathf.Max(Mathf.Abs(fr[i] - bgR), Mathf.Max(Mathf.Abs(fg[i] - bgG), Mathf.Abs(fb[i] - bgB)));
         }
 
         // A background pixel is close to the border colour, nearly grey, and within 5 luminance of
@@ -63,11 +63,11 @@ public static class IconCutout {
         }
 
         var back = new bool[n];
-        bool[] obj;
+        bool[] fore;
         // Neutral regions are near-background grey areas cut off from the border, such as gaps
         // enclosed by the food.
-        bool Neutral(int q) => !back[q] && diff[q] < 12f && chroma[q] < 10f;
-        bool Obj(int q) => obj[q];
+        bool Neutral(int p) => !back[p] && diff[p] < 12f && chroma[p] < 10f;
+        bool IsFore(int p) => fore[p];
 
         var q = new Queue<int>();
         foreach (int p in border) {
@@ -81,20 +81,20 @@ public static class IconCutout {
         var seen = new bool[n];
         // At work 1024 this is 157 pixels; smaller enclosed grey patches stay as part of the
         // object.
-        int minReg = (int)(w * w * 0.00015f);
+        int minRegion = (int)(w * w * 0.00015f);
         for (int p = 0; p < n; p++) {
             if (seen[p] || back[p] || diff[p] >= 12f || chroma[p] >= 10f) continue;
-            var reg = Region(w, p, seen, Neutral);
-            if (reg.Count > minReg) foreach (int i in reg) back[i] = true;
+            var region = Region(w, p, seen, Neutral);
+            if (region.Count > minRegion) foreach (int i in region) back[i] = true;
         }
 
         // 14 passes at 1024, scaled with work; each pass peels one pixel ring of dim grey shadow
         // next to the background, never pixels brighter than 25 below the background luminance.
-        int dil = 14 * w / 1024;
-        for (int pass = 0; pass < dil; pass++) {
+        int shadowPasses = 14 * w / 1024;
+        for (int pass = 0; pass < shadowPasses; pass++) {
             var add = new List<int>();
             for (int p = 0; p < n; p++) {
-                if (!back[p] && chroma[p] < 14f && lum[p] > 60f && lum[p] < arLum - 25f
+                if (!back[p] && chroma[p] < 14f && lum[p] > 60f && lum[p] < bgLum - 25f
                     && TouchesBack(w, back, p)) {
                     add.Add(p);
                 }
@@ -102,70 +102,70 @@ public static class IconCutout {
             foreach (int p in add) back[p] = true;
         }
 
-        obj = new bool[n];
-        for (int i = 0; i < n; i++) obj[i] = !back[i];
+        fore = new bool[n];
+        for (int i = 0; i < n; i++) fore[i] = !back[i];
         // Opening with 3 steps keeps only parts at least about 7 pixels thick; thin low-colour
         // fringes outside it are dropped below.
-        bool[] halo = Dilate(w, Erode(w, obj, 3), 3);
+        bool[] halo = Dilate(w, Erode(w, fore, 3), 3);
         for (int p = 0; p < n; p++) {
-            if (obj[p] && !halo[p] && diff[p] < 70f && chroma[p] < 20f) obj[p] = false;
+            if (fore[p] && !halo[p] && diff[p] < 70f && chroma[p] < 20f) fore[p] = false;
         }
 
-        var seen2 = new bool[n];
+        var speckSeen = new bool[n];
         // At 1024 this is 314 pixels; smaller object specks are removed.
-        int minSpec = (int)(w * w * 0.0003f);
+        int minSpeck = (int)(w * w * 0.0003f);
         for (int p = 0; p < n; p++) {
-            if (seen2[p] || !obj[p]) continue;
-            var reg = Region(w, p, seen2, Obj);
-            if (reg.Count <= minSpec) foreach (int i in reg) obj[i] = false;
+            if (speckSeen[p] || !fore[p]) continue;
+            var region = Region(w, p, speckSeen, IsFore);
+            if (region.Count <= minSpeck) foreach (int i in region) fore[i] = false;
         }
 
         // Core pixels keep their own colour; the flood below gives every other pixel the colour of
         // its nearest core pixel by 4-neighbour distance, so edge pixels do not carry background
-        // tint. With no core pixels, comp stays -1 and pixels keep their own colour.
-        var core = Erode(w, obj, 2);
-        int[] comp = new int[n];
-        Array.Fill(comp, -1);
-        var q2 = new Queue<int>();
+        // tint. With no core pixels, nearestCore stays -1 and pixels keep their own colour.
+        var core = Erode(w, fore, 2);
+        int[] nearestCore = new int[n];
+        Array.Fill(nearestCore, -1);
+        var coreQueue = new Queue<int>();
         for (int p = 0; p < n; p++) {
-            if (core[p]) { comp[p] = p; q2.Enqueue(p); }
+            if (core[p]) { nearestCore[p] = p; coreQueue.Enqueue(p); }
         }
-        while (q2.Count > 0) {
-            int p = q2.Dequeue();
+        while (coreQueue.Count > 0) {
+            int p = coreQueue.Dequeue();
             int px = p % w, py = p / w;
             foreach (int nb in Neighbours(w, px, py)) {
-                if (comp[nb] >= 0) continue;
-                comp[nb] = comp[p];
-                q2.Enqueue(nb);
+                if (nearestCore[nb] >= 0) continue;
+                nearestCore[nb] = nearestCore[p];
+                coreQueue.Enqueue(nb);
             }
         }
 
         // Blur radius scales with work so edge softness looks the same after the final resize.
-        float[] mask = Blur(w, Array.ConvertAll(obj, o => o ? 1f : 0f), 0.8f * w / 1024f);
+        float[] mask = Blur(w, Array.ConvertAll(fore, o => o ? 1f : 0f), 0.8f * w / 1024f);
         var rim = new float[n];
         for (int i = 0; i < n; i++)
-            rim[i] = obj[i] ? 0f : Mathf.Clamp((arLum - lum[i] - 10f) / arLum * 2.6f, 0f, 0.7f);
+            rim[i] = fore[i] ? 0f : Mathf.Clamp((bgLum - lum[i] - 10f) / bgLum * 2.6f, 0f, 0.7f);
         rim = Blur(w, rim, 1.5f * w / 1024f);
 
         var outData = new byte[n * 4];
         int minX = w, minY = w, maxX = -1, maxY = -1;
         for (int i = 0; i < n; i++) {
-            int c = (comp[i] >= 0 && !core[i]) ? comp[i] : i;
+            int c = (nearestCore[i] >= 0 && !core[i]) ? nearestCore[i] : i;
             float m = mask[i];
             // The rim only fills what the object mask leaves uncovered, so m + alpha never exceeds
             // 1.
             float alpha = (1f - m) * rim[i];
-            float o2 = m + alpha;
+            float opacity = m + alpha;
             // Colour is divided back by total opacity (un-premultiplied); the floor avoids
             // division by zero on fully clear pixels.
-            float inv = 1f / Mathf.Max(o2, 0.0001f);
+            float inv = 1f / Mathf.Max(opacity, 0.0001f);
             outData[i * 4] = (byte)Mathf.Clamp((fr[c] * m + 45f * alpha) * inv, 0f, 255f);
             outData[i * 4 + 1] = (byte)Mathf.Clamp((fg[c] * m + 30f * alpha) * inv, 0f, 255f);
             outData[i * 4 + 2] = (byte)Mathf.Clamp((fb[c] * m + 40f * alpha) * inv, 0f, 255f);
-            outData[i * 4 + 3] = (byte)Mathf.Clamp(o2 * 255f, 0f, 255f);
+            outData[i * 4 + 3] = (byte)Mathf.Clamp(opacity * 255f, 0f, 255f);
             // Only pixels above 6% opacity count toward the crop box, so faint blur tails do not
             // widen it.
-            if (o2 > 0.06f) {
+            if (opacity > 0.06f) {
                 int x = i % w, y = i / w;
                 minX = Mathf.Min(minX, x); maxX = Mathf.Max(maxX, x);
                 minY = Mathf.Min(minY, y); maxY = Mathf.Max(maxY, y);
@@ -182,14 +182,14 @@ public static class IconCutout {
 
         // Square crop side is the larger box side plus 6% and 2 pixels; e.g. a 400 x 300 box gives
         // 426.
-        int margin = (int)(Mathf.Max(maxX - minX, maxY - minY) * 1.06f) + 2;
-        var sq = Image.CreateEmpty(margin, margin, false, Image.Format.Rgba8);
+        int side = (int)(Mathf.Max(maxX - minX, maxY - minY) * 1.06f) + 2;
+        var sq = Image.CreateEmpty(side, side, false, Image.Format.Rgba8);
         int cx = (minX + maxX) / 2, cy = (minY + maxY) / 2;
         // The source rect is clamped to the image while the destination offset keeps the object
         // centred, so cropping past an edge leaves transparent padding.
-        var src0 = new Vector2I(Mathf.Max(0, cx - margin / 2), Mathf.Max(0, cy - margin / 2));
-        var src1 = new Vector2I(Mathf.Min(w, cx - margin / 2 + margin), Mathf.Min(w, cy - margin / 2 + margin));
-        sq.BlitRect(result, new Rect2I(src0, src1 - src0), src0 - new Vector2I(cx - margin / 2, cy - margin / 2));
+        var src0 = new Vector2I(Mathf.Max(0, cx - side / 2), Mathf.Max(0, cy - side / 2));
+        var src1 = new Vector2I(Mathf.Min(w, cx - side / 2 + side), Mathf.Min(w, cy - side / 2 + side));
+        sq.BlitRect(result, new Rect2I(src0, src1 - src0), src0 - new Vector2I(cx - side / 2, cy - side / 2));
         // Spreads edge colour into clear pixels so Lanczos resizing and mipmaps do not pull dark
         // fringes in.
         sq.FixAlphaEdges();
