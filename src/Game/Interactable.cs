@@ -13,7 +13,7 @@ namespace RaltaFen.Game
             // Make the collision setup explicit: on no layer of our own (0), and
             // we watch for the pig (layer bit 1).
             CollisionLayer = 0u;
-            CollisionMask = 2u;
+            CollisionMask = Layers.Pig;
             // Entering adds this interactable to the pig's nearby set and exiting removes it, so
             // the pig only ever holds interactables whose sphere it is inside.
             BodyEntered += b => { if (b is PigController p) p.AddNearby(this); };

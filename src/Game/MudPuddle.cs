@@ -27,7 +27,7 @@ public partial class MudPuddle : Area3D, ISniffTarget
     {
         // Detects only bodies on physics layer 2 and is itself on no layer, so nothing collides
         // with or detects the puddle.
-        CollisionLayer = 0; CollisionMask = 2;
+        CollisionLayer = 0; CollisionMask = Layers.Pig;
         // The trigger cylinder is raised by 1 m so its 2.5 m height reaches from just below the
         // ground to above the pig.
         AddChild(new CollisionShape3D { Shape = new CylinderShape3D { Radius = Radius, Height = 2.5f }, Position = new Vector3(0, 1f, 0) });

@@ -28,7 +28,7 @@ public partial class SpringMushroom : Area3D, ISniffTarget
     public override void _Ready()
     {
         CollisionLayer = 0;
-        CollisionMask = 2; // layer 2 = the pig
+        CollisionMask = Layers.Pig; // layer 2 = the pig
         // The sphere spans EatRadius around a point 0.6 above the origin, so the pig is lunged at
         // from up to 2.8 units away, well before it reaches the model.
         var col = new CollisionShape3D { Shape = new SphereShape3D { Radius = EatRadius }, Position = new Vector3(0, 0.6f, 0) };

@@ -13,7 +13,7 @@ public partial class ZoneTrigger : Area3D
         // Clearing the layer means the area itself is never detected by others; the mask 2 limits
         // what it detects, and only PigController bodies raise Changed.
         CollisionLayer = 0;
-        CollisionMask = 2;
+        CollisionMask = Layers.Pig;
         // Size is read here, so it must be set at construction; later changes do not resize the
         // box.
         AddChild(new CollisionShape3D { Shape = new BoxShape3D { Size = Size } });
