@@ -35,12 +35,12 @@ public static class FarLand
 			// Sinks the shell 2.5 below the real terrain inside the map, so the shell does not
 			// poke through the terrain where the two overlap.
 			if (d <= 0f) return hf.Sample(x, z) - 2.5f;
-			float mask = hf.Sample(Mathf.Clamp(x, -160f, 160f), Mathf.Clamp(z, -300f, 170f));
+			float edge = hf.Sample(Mathf.Clamp(x, -160f, 160f), Mathf.Clamp(z, -300f, 170f));
 			float outer = Mathf.SmoothStep(0f, 1f, d / 260f);
 			float land = (noise.GetNoise2D(x, z) * 0.5f + 0.45f) * Mathf.Lerp(6f, 55f, outer);
 			// Across the first 70 units beyond the edge, the height blends from the clamped edge
 			// height to noise hills. The hills grow from about 6 up to 55 tall by 260 units out.
-			return Mathf.Lerp(mask - 0.3f, land, Mathf.SmoothStep(0f, 1f, d / 70f));
+			return Mathf.Lerp(edge - 0.3f, land, Mathf.SmoothStep(0f, 1f, d / 70f));
 		}
 		var heights = new float[(n + 1) * (n + 1)];
 		// The grid spans 2 * Extent centred on the field centre, so n = 150 cells of 16 units

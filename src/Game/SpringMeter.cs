@@ -40,13 +40,13 @@ public partial class SpringMeter : Control
             bool on = i < _level;
             float cx = slot * (i + 0.5f);
             float wiggle = on ? Mathf.Abs(Mathf.Sin(t * 5f + i * 0.9f)) * 3f : 0f;
-            float fill = _pop[i];
+            float pop = _pop[i];
             // Three half-waves of overshoot that shrink to a scale of 1 as the pop fades.
-            float pp = 1f + Mathf.Sin(fill * Mathf.Pi * 3f) * 0.35f * fill;
+            float popScale = 1f + Mathf.Sin(pop * Mathf.Pi * 3f) * 0.35f * pop;
 
             float shake = _crawl ? Mathf.Sin(t * 40f + i) * 2.5f : 0f;
             float baseY = Size.Y - 6;
-            float targetH = (Size.Y - 14) * pp;
+            float targetH = (Size.Y - 14) * popScale;
             float topY = baseY - targetH - wiggle;
             float sag = slot * 0.3f;
             Vector2[] pts = new Vector2[11];
