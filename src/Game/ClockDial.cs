@@ -11,7 +11,7 @@ public partial class ClockDial : Control
     private float _scale = 1f;
     private int _lastMinute = -1;
 
-    private const float A0 = 135f;    // 起點角度（左下）
+    private const float StartAngle = 135f;    // 起點角度（左下）
     private const float Sweep = 270f; // 滿徑
 
     public override void _Ready() => MouseFilter = MouseFilterEnum.Ignore;
@@ -35,7 +35,7 @@ public partial class ClockDial : Control
     /// Maps StartHour to 135 degrees and DragonHour to 405 degrees; hours outside that range clamp
     /// to the ends. With StartHour 6 and DragonHour 18, hour 12 lands at 270 degrees.
     /// </summary>
-    private float Angle(float hour) => Mathf.DegToRad(A0 + Mathf.Clamp((hour - Tuning.StartHour) / (Tuning.DragonHour - Tuning.StartHour), 0f, 1f) * Sweep);
+    private float Angle(float hour) => Mathf.DegToRad(StartAngle + Mathf.Clamp((hour - Tuning.StartHour) / (Tuning.DragonHour - Tuning.StartHour), 0f, 1f) * Sweep);
 
     public override void _Draw()
     {

@@ -46,7 +46,7 @@ public partial class FriendPig : Interactable
     public void SetModel(Node3D model, bool poof)
     {
         // Clear any earlier model so only one ever sits in the holder.
-        foreach (var child in _holder.GetChildren()) ((Node)child).QueueFree();
+        foreach (var child in _holder.GetChildren()) child.QueueFree();
         _holder.AddChild(model);
         if (poof)
         {
@@ -73,8 +73,8 @@ public partial class FriendPig : Interactable
             // Flatten the direction so height differences never tilt the walk or count toward the
             // arrival distance.
             dir.Y = 0;
-            float spd = 3.2f * (float)delta;
-            if (dir.Length() <= spd)
+            float step = 3.2f * (float)delta;
+            if (dir.Length() <= step)
             {
                 // Snap onto the target when the remaining flat distance fits within one frame's
                 // step, so the friend never overshoots and jitters. Arrival is raised only once
@@ -86,7 +86,7 @@ public partial class FriendPig : Interactable
             }
             else
             {
-                GlobalPosition += dir.Normalized() * spd;
+                GlobalPosition += dir.Normalized() * step;
                 // Atan2 of the negated direction turns the model's forward (-Z) toward the
                 // movement; a lerp weight of 0.2 per frame eases the turn instead of snapping.
                 _holder.Rotation = new Vector3(0, Mathf.LerpAngle(_holder.Rotation.Y,

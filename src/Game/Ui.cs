@@ -91,8 +91,8 @@ public static class Ui
     public static Texture2D Icon(string name)
     {
         // The icons folder is tried first; null comes back when neither path exists.
-        foreach (var base_ in new[] { "res://assets/baseline/icons/" + name + ".png", "res://assets/baseline/" + name + ".png" })
-            if (ResourceLoader.Exists(base_)) return GD.Load<Texture2D>(base_);
+        foreach (var path in new[] { "res://assets/baseline/icons/" + name + ".png", "res://assets/baseline/" + name + ".png" })
+            if (ResourceLoader.Exists(path)) return GD.Load<Texture2D>(path);
         return null;
     }
 
