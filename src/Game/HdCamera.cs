@@ -26,7 +26,7 @@ public partial class HdCamera : Camera3D
 	private float _punch;
 
 	// The boom ray only tests collision layer 1, so the pig and items it carries never pull the camera in.
-	private readonly PhysicsRayQueryParameters3D _boomQuery = new() { CollisionMask = 1 };
+	private readonly PhysicsRayQueryParameters3D _boomQuery = new() { CollisionMask = Layers.World };
 
 	private static readonly StringName PositionKey = "position";
 	private static readonly StringName ColliderKey = "collider";
@@ -130,8 +130,8 @@ public partial class HdCamera : Camera3D
 	// Pitch (above the shoulder view) needed for the camera to no longer clip a hill in front of it, capped.
 	// Tried in 5° steps: a thin ray from the focus first, then a sphere at the final position against obstacles.
 	private float _lift;
-	private readonly PhysicsRayQueryParameters3D _liftQuery = new() { CollisionMask = 1 };
-	private readonly PhysicsShapeQueryParameters3D _canopyQuery = new() { Shape = new SphereShape3D { Radius = 1.5f }, CollisionMask = 8 };
+	private readonly PhysicsRayQueryParameters3D _liftQuery = new() { CollisionMask = Layers.World };
+	private readonly PhysicsShapeQueryParameters3D _canopyQuery = new() { Shape = new SphereShape3D { Radius = 1.5f }, CollisionMask = Layers.Occluder };
 	private float LiftNeeded(Vector3 focus, Basis orbit, float basePitch, float dist)
 	{
 		var space = GetWorld3D()?.DirectSpaceState;

@@ -305,7 +305,7 @@ public static class LevelBuilder
         {
             // Mask 0 means the walls detect nothing themselves; other bodies collide with them on
             // layer 1.
-            var body = new StaticBody3D { CollisionLayer = 1, CollisionMask = 0, Position = c };
+            var body = new StaticBody3D { CollisionLayer = Layers.World, CollisionMask = 0, Position = c };
             body.AddChild(new CollisionShape3D { Shape = new BoxShape3D { Size = size } });
             parent.AddChild(body);
         }
@@ -317,7 +317,7 @@ public static class LevelBuilder
     }
     private static void Solid(Node3D parent, Vector3 center, Vector3 size)
     {
-        var body = new StaticBody3D { CollisionLayer = 1, CollisionMask = 0 };
+        var body = new StaticBody3D { CollisionLayer = Layers.World, CollisionMask = 0 };
         body.Position = center;
         body.AddChild(new CollisionShape3D { Shape = new BoxShape3D { Size = size } });
         parent.AddChild(body);

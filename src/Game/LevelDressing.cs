@@ -474,11 +474,11 @@ public static partial class LevelDressing
 		node.RotationDegrees = new Vector3(0, yawDeg, 0);
 		node.Scale = Vector3.One * scale;
 		if (collider > 0f)
-			Collider(parent, at, collider, slot is "windmill" or "hut" or "well" ? 1u : 16u);
+			Collider(parent, at, collider, slot is "windmill" or "hut" or "well" ? Layers.World : Layers.Vegetation);
 		return node;
 	}
 
-	static void Collider(Node3D parent, Vector3 at, float radius, uint layer = 1u)
+	static void Collider(Node3D parent, Vector3 at, float radius, uint layer = Layers.World)
 	{
 		var body = new StaticBody3D { Name = "PropCollider", CollisionLayer = layer, CollisionMask = 0 };
 		body.AddChild(new CollisionShape3D { Shape = new CylinderShape3D { Radius = radius, Height = 3f } });

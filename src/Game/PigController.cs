@@ -100,7 +100,7 @@ public partial class PigController : CharacterBody3D
 
     public override void _Ready()
     {
-        CollisionLayer = (uint)Layers.Pig;
+        CollisionLayer = Layers.Pig;
         UpdateMovementRules();
         FloorSnapLength = 0.35f;
 
@@ -140,7 +140,7 @@ public partial class PigController : CharacterBody3D
         _shadow.TopLevel = true;
         AddChild(_shadow);
 
-        _groundRay = new RayCast3D { TargetPosition = new Vector3(0, -60, 0), CollisionMask = (uint)Layers.World, Position = new Vector3(0, 0.3f, 0) };
+        _groundRay = new RayCast3D { TargetPosition = new Vector3(0, -60, 0), CollisionMask = Layers.World, Position = new Vector3(0, 0.3f, 0) };
         AddChild(_groundRay);
 
         if (ResourceLoader.Exists("res://shaders/silhouette.gdshader"))

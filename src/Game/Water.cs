@@ -557,7 +557,7 @@ public static class Water
 
 		// One flat deck the trail walks on: a box laid over the bridge's road, so the crossing is
 		// the trail itself and not small collider slabs the walker can step off the side of.
-		var deck = new StaticBody3D { Name = "BridgeDeck", CollisionLayer = 1, CollisionMask = 0 };
+		var deck = new StaticBody3D { Name = "BridgeDeck", CollisionLayer = Layers.World, CollisionMask = 0 };
 		deck.AddChild(new CollisionShape3D { Shape = new BoxShape3D { Size = new(4.3f, .5f, length + .6f) } });
 		root.AddChild(deck);
 		// The box is centred a quarter metre below the road, so its top face, half of 0.5 above

@@ -490,7 +490,7 @@ public partial class Scatter : Node3D
 			var body = PhysicsServer3D.BodyCreate();
 			PhysicsServer3D.BodySetMode(body, PhysicsServer3D.BodyMode.Static);
 			PhysicsServer3D.BodySetSpace(body, space);
-			PhysicsServer3D.BodySetCollisionLayer(body, tree ? 16u : 1u);
+			PhysicsServer3D.BodySetCollisionLayer(body, tree ? Layers.Vegetation : Layers.World);
 			// A zero mask means these static bodies detect nothing themselves. Other bodies find
 			// them through their layers.
 			PhysicsServer3D.BodySetCollisionMask(body, 0u);
@@ -508,7 +508,7 @@ public partial class Scatter : Node3D
 			var body = PhysicsServer3D.BodyCreate();
 			PhysicsServer3D.BodySetMode(body, PhysicsServer3D.BodyMode.Static);
 			PhysicsServer3D.BodySetSpace(body, space);
-			PhysicsServer3D.BodySetCollisionLayer(body, 8u);
+			PhysicsServer3D.BodySetCollisionLayer(body, Layers.Occluder);
 			PhysicsServer3D.BodySetCollisionMask(body, 0u);
 			foreach (var (radius, xf) in spheres)
 			{

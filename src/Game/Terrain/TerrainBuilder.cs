@@ -50,7 +50,7 @@ public static partial class TerrainBuilder
                     CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
                 });
             }
-        var body = new StaticBody3D { Name = "TerrainBody", CollisionLayer = 1, CollisionMask = 0 };
+        var body = new StaticBody3D { Name = "TerrainBody", CollisionLayer = Layers.World, CollisionMask = 0 };
         // The height-map shape takes the heights as one row-major grid, one sample per unit; it
         // must match the Nx by Nz layout that Index uses.
         var shape = new HeightMapShape3D { MapWidth = hf.Nx, MapDepth = hf.Nz, MapData = hf.H };
@@ -518,7 +518,7 @@ public static partial class TerrainBuilder
         GD.Print($"[terrain] {floorWalls} cell guard segments + {roadWalls} " +
             $"road/rim wall segments + {faces.Count / 6 - floorWalls - roadWalls} " +
             "water wall segments");
-        var body = new StaticBody3D { Name = "LedgeGuards", CollisionLayer = 4, CollisionMask = 0 };
+        var body = new StaticBody3D { Name = "LedgeGuards", CollisionLayer = Layers.LedgeGuard, CollisionMask = 0 };
         // Backface collision lets the one-sided quads block from both sides.
         var shape3 = new ConcavePolygonShape3D { BackfaceCollision = true };
         shape3.SetFaces(faces.ToArray());
