@@ -63,8 +63,8 @@ public partial class Minimap : Control
 
     public void Refresh(GameRoot game)
     {
-        var pp = game.Pig.GlobalPosition;
-        _mat.SetShaderParameter(P_pigxz, new Vector2(pp.X, pp.Z));
+        var pigPos = game.Pig.GlobalPosition;
+        _mat.SetShaderParameter(P_pigxz, new Vector2(pigPos.X, pigPos.Z));
         float yaw = game.Camera.Yaw;
         _mat.SetShaderParameter(P_yaw, yaw);
         var fwd = new Vector2(-Mathf.Sin(game.Pig.Yaw), -Mathf.Cos(game.Pig.Yaw));
@@ -80,8 +80,8 @@ public partial class Minimap : Control
         _mat.SetShaderParameter(P_tint, new Color(1f, 1f, 1f, 1f).Lerp(new Color(.45f, .50f, .80f, 1f), dusk));
 
         // Without a friend node the marker sits at the gift spot, drawn at 0.55 alpha.
-        var rp = game.Friend?.GlobalPosition ?? LevelLayout.GiftSpot;
-        _mat.SetShaderParameter(P_rosie, new Vector2(rp.X, rp.Z));
+        var friendPos = game.Friend?.GlobalPosition ?? LevelLayout.GiftSpot;
+        _mat.SetShaderParameter(P_rosie, new Vector2(friendPos.X, friendPos.Z));
         _mat.SetShaderParameter(P_rosieAlpha, game.Friend != null ? 1f : 0.55f);
 
         // Lasting smelt crosses — drop inactive ones and cap how many reach the shader.
@@ -99,8 +99,8 @@ public partial class Minimap : Control
         if (_timer > 0) return;
         _timer = 0.25f;
 
-        RevealVisibleGround(game, pp);
-        SpotMud(game, pp);
+        RevealVisibleGround(game, pigPos);
+        SpotMud(game, pigPos);
     }
 
     /// <summary>A mud puddle that is in view, within reveal distance and not hidden behind the terrain is marked on
@@ -164,11 +164,11 @@ public partial class Minimap : Control
     static Vector3? MarchToGround(Heightfield hf, Vector3 from, Vector3 dir, float maxLength)
     {
         // March along the ray in 1 m steps until it passes below the terrain, then bisect to refine the hit.
-        const float g = 1f;
-        var below = from; // previous sample: known air, never reported as the surface
+        const float step = 1f;
+        var air = from; // previous sample: known air, never reported as the surface
         // Steps of 1 m can skip ridges thinner than a step; the reported point may lie up to 1 m
         // past the first contact before bisection.
-        for (float t = g; t <= maxLength; t += g)
+        for (float t = step; t <= maxLength; t += step)
         {
             var p = from + dir * t;
             if (p.Y <= hf.Sample(p.X, p.Z)) // solid surface reached; refine the hit point
@@ -177,12 +177,12 @@ public partial class Minimap : Control
                 // on or below the surface.
                 for (int i = 0; i < 5; i++) // bisect between the last airborne sample and the first buried one
                 {
-                    var mid = (below + p) * 0.5f;
-                    if (mid.Y > hf.Sample(mid.X, mid.Z)) below = mid; else p = mid;
+                    var mid = (air + p) * 0.5f;
+                    if (mid.Y > hf.Sample(mid.X, mid.Z)) air = mid; else p = mid;
                 }
                 return p;
             }
-            below = p; // still above the terrain
+            air = p; // still above the terrain
         }
         return null;
     }
@@ -199,20 +199,20 @@ public partial class Minimap : Control
                 float shade = Mathf.Clamp(n.Dot(lightDir) * 0.55f + 0.55f, 0.35f, 1.15f);
                 // The row index is offset by MinZ and used as a world Z coordinate, not an
                 // elevation, for the 118 threshold and the water checks.
-                float hgt = (float)(hf.MinZ + z);
+                float wz = hf.MinZ + z;
                 var c = hf.SurfaceAt(x, z) switch
                 {
                     Heightfield.Surface.MountainPath => new Color(.96f, .86f, .62f, 1f),
                     Heightfield.Surface.ForestTrail => new Color(.86f, .72f, .5f, 1f),
                     Heightfield.Surface.Rock => new Color(.72f, .48f, .32f, 1f),
                     _ => hf.MassifAt(x, z) > 1f ? new Color(.50f, .76f, .34f, 1f)
-                        : hgt > 118f ? new Color(.60f, .86f, .42f, 1f) : new Color(.27f, .56f, .24f, 1f)
+                        : wz > 118f ? new Color(.60f, .86f, .42f, 1f) : new Color(.27f, .56f, .24f, 1f)
                 };
                 c = new Color(c.R * shade, c.G * shade, c.B * shade, 1f);
-                float wx = (float)(hf.MinX + x);
+                float wx = hf.MinX + x;
                 // Bridge colour wins over water so a span over a river stays visible.
-                if (Water.InBridgeSpan(wx, hgt, 0f)) c = new Color(.72f, .50f, .30f, 1f);
-                else if (Water.NearWater(wx, hgt, 0.4f)) c = new Color(.40f, .70f, .95f, 1f);
+                if (Water.InBridgeSpan(wx, wz, 0f)) c = new Color(.72f, .50f, .30f, 1f);
+                else if (Water.NearWater(wx, wz, 0.4f)) c = new Color(.40f, .70f, .95f, 1f);
                 img.SetPixel(x, z, c);
             }
         }

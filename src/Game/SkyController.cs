@@ -134,7 +134,7 @@ namespace RaltaFen.Game
             // Sun path runs from hour 5.8 to 19.4 (5.8 + 13.6); e.g. hour 12.6 gives frac 0.5,
             // azimuth pi/2 and the full 62° elevation.
             float frac = Mathf.Clamp((hour - 5.8f) / 13.6f, 0f, 1f);
-            float sR = frac * Mathf.Pi;
+            float azimuth = frac * Mathf.Pi;
             float maxEl = Mathf.DegToRad(62f);
             float el = Mathf.Sin(frac * Mathf.Pi) * maxEl;
             // 19.4 点后太阳锁在固定高度（55°）
@@ -144,7 +144,7 @@ namespace RaltaFen.Game
             if (set) el = Mathf.DegToRad(55f);
             // The +0.35 on z tilts the light off the east-west plane so shadows never fall exactly
             // along an axis.
-            var toSun = new Vector3(Mathf.Cos(sR) * Mathf.Cos(el), Mathf.Sin(el), Mathf.Sin(sR) * Mathf.Cos(el) + 0.35f).Normalized();
+            var toSun = new Vector3(Mathf.Cos(azimuth) * Mathf.Cos(el), Mathf.Sin(el), Mathf.Sin(azimuth) * Mathf.Cos(el) + 0.35f).Normalized();
             Sun.GlobalTransform = new Transform3D(Basis.LookingAt(-toSun, Vector3.Up), Vector3.Zero);
             Sun.LightColor = sunCol;
             Sun.LightEnergy = sunE * EnergyScale;
