@@ -45,7 +45,7 @@ public partial class GrassField : Node3D
     {
         var root = GameRoot.Current;
         if (root == null) return;
-        var focus = ((Node3D)root.Pig).GlobalPosition;
+        var focus = root.Pig.GlobalPosition;
         int ccx = (int)Mathf.Floor(focus.X / Cell), ccz = (int)Mathf.Floor(focus.Z / Cell);
         // Ring of tiles to scan on each side: ceil(44 / 8) = 6, so an 13×13 block is tested and
         // only tiles whose centre lies within FarRadius are kept.
@@ -112,13 +112,13 @@ public partial class GrassField : Node3D
                 float x = key.Item1 * Cell + (i + rng.Randf()) * step;
                 float z = key.Item2 * Cell + (j + rng.Randf()) * step;
                 float r = rng.Randf();
-                float wild = TerrainBuilder.GrassWeight(x, z);
+                float weight = TerrainBuilder.GrassWeight(x, z);
                 // The grass weight is the keep-chance; ground with weight ≤ 0.02 stays bare.
-                if (wild <= 0.02f || r > wild) continue;
+                if (weight <= 0.02f || r > weight) continue;
                 if (Water.NearWater(x, z, 0.2f)) continue;
                 float groundY = field.Sample(x, z);
                 // Tufts shrink toward 60% width on thin grass: width scales by 0.6 + 0.4 * weight.
-                float width = rng.RandfRange(0.7f, 1.35f) * (0.6f + 0.4f * wild);
+                float width = rng.RandfRange(0.7f, 1.35f) * (0.6f + 0.4f * weight);
                 float yaw = rng.Randf() * Mathf.Tau;
                 float top = width * rng.RandfRange(0.8f, 1.25f);
                 // Basis = X * width (in the XZ plane, at yaw); Y axis scales height; Z direction.
@@ -131,10 +131,10 @@ public partial class GrassField : Node3D
                 // row 2: basis.x.z, basis.y.z, basis.z.z, origin.z
                 _buffer[o + 8] = -sx * width; _buffer[o + 9] = 0f; _buffer[o + 10] = cx * width; _buffer[o + 11] = z;
                 // per-instance colour multiplier (read by the shader)
-                float wt = rng.RandfRange(0.88f, 1.1f);
-                _buffer[o + 12] = wt;
-                _buffer[o + 13] = wt * rng.RandfRange(0.96f, 1.04f);
-                _buffer[o + 14] = wt * rng.RandfRange(0.85f, 1f);
+                float shade = rng.RandfRange(0.88f, 1.1f);
+                _buffer[o + 12] = shade;
+                _buffer[o + 13] = shade * rng.RandfRange(0.96f, 1.04f);
+                _buffer[o + 14] = shade * rng.RandfRange(0.85f, 1f);
                 _buffer[o + 15] = 1f;
                 count++;
             }
@@ -208,17 +208,17 @@ public partial class GrassField : Node3D
                 float t0 = (float)s / segments, t1 = (float)(s + 1) / segments;
                 // Width tapers linearly from full at the root (t = 0) to zero at the tip (t = 1).
                 float w0 = width * (1f - t0), w1 = width * (1f - t1);
-                var a0 = Arc(t0) - side * w0; var b1 = Arc(t0) + side * w0;
+                var a0 = Arc(t0) - side * w0; var a1 = Arc(t0) + side * w0;
                 var c0 = Arc(t1) - side * w1; var c1 = Arc(t1) + side * w1;
                 // The last segment closes to a single point at the tip, so it is one triangle
                 // instead of two.
                 if (s == segments - 1)
                 {
-                    Vert(a0, t0); Vert(b1, t0); Vert(Arc(t1), t1);
+                    Vert(a0, t0); Vert(a1, t0); Vert(Arc(t1), t1);
                 }
                 else
                 {
-                    Vert(a0, t0); Vert(b1, t0); Vert(c1, t1);
+                    Vert(a0, t0); Vert(a1, t0); Vert(c1, t1);
                     Vert(a0, t0); Vert(c1, t1); Vert(c0, t1);
                 }
             }
