@@ -113,7 +113,7 @@ public static class LevelBuilder
 
         foreach (Vector3 m in mud.Concat(digs))
         {
-            var puddle = new MudPuddle { Radius = 1.9f, Name = "Mud" };
+            var puddle = new MudPuddle { Radius = LevelLayout.MudRadius, Name = "Mud" };
             world.AddChild(puddle);
             puddle.GlobalPosition = new Vector3(m.X, hf.Sample(m.X, m.Z), m.Z);
             refs.Mud.Add(puddle);

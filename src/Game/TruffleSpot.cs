@@ -18,7 +18,7 @@ public partial class TruffleSpot : Node3D, ISniffTarget
         if (Found) return false;
         // Found within 2 units horizontally and 2.5 vertically; the checks compare raw distances,
         // so the bounds form a cylinder, not a sphere.
-        if (new Vector2(at.X - GlobalPosition.X, at.Z - GlobalPosition.Z).Length() > 2f || Mathf.Abs(at.Y - GlobalPosition.Y) > 2.5f) return false;
+        if (new Vector2(at.X - GlobalPosition.X, at.Z - GlobalPosition.Z).Length() > LevelLayout.TruffleFindRadius || Mathf.Abs(at.Y - GlobalPosition.Y) > 2.5f) return false;
         Found = true; return true;
     }
 }
