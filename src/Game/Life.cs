@@ -85,14 +85,14 @@ namespace RaltaFen.Game
             bool night = hour > 18.4f || hour < 6.2f;
             // Inside this Z band and below Y 4, leaves fall and pollen stops, so the two never
             // emit together.
-            bool znao = pig.Z < 108f && pig.Z > -96f && pig.Y < 4f;
+            bool inForest = pig.Z < 108f && pig.Z > -96f && pig.Y < 4f;
 
             _fireflies.GlobalPosition = pig + Vector3.Up * 1.5f;
             _fireflies.Emitting = night;
             _pollen.GlobalPosition = pig + Vector3.Up * 2f;
-            _pollen.Emitting = day && !znao;
+            _pollen.Emitting = day && !inForest;
             _leaves.GlobalPosition = pig + Vector3.Up * 9f;
-            _leaves.Emitting = znao;
+            _leaves.Emitting = inForest;
 
             // éclaboussures quand le cochon court près de l'eau
             _splashIn -= dt;
@@ -175,13 +175,13 @@ namespace RaltaFen.Game
             // Each crossing lasts 9 s.
             _flockT += dt / 9f;
             Vector3 dir = (_flockTo - _flockFrom).Normalized();
-            Vector3 side2 = new Vector3(-dir.Z, 0, dir.X);
+            Vector3 lateral = new Vector3(-dir.Z, 0, dir.X);
             for (int i = 0; i < _birds.Count; i++)
             {
                 var b = _birds[i];
                 // un V derrière le chef (i=0), qui reste le milieu de la trajectoire
                 int rank = (i + 1) / 2;
-                Vector3 pos = -dir * rank * 1.6f + side2 * (i % 2 == 0 ? 1 : -1) * rank * 1.3f
+                Vector3 pos = -dir * rank * 1.6f + lateral * (i % 2 == 0 ? 1 : -1) * rank * 1.3f
                     + Vector3.Up * Mathf.Sin(_t * 3f + b.Phase) * 0.25f;
                 b.Node.GlobalPosition = _flockFrom.Lerp(_flockTo, _flockT) + pos;
                 b.Node.Rotation = new Vector3(0f, Mathf.Atan2(dir.X, dir.Z) - Mathf.Pi / 2f, 0f);

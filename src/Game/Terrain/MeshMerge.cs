@@ -19,11 +19,11 @@ public static class MeshMerge
         // shared; callers must not modify the returned mesh.
         string key = slot + "#" + seed;
         if (Cache.TryGetValue(key, out var m)) return m;
-        var mat = AssetLibrary.Instantiate(slot, seed);
-        m = FromNode(mat);
+        var source = AssetLibrary.Instantiate(slot, seed);
+        m = FromNode(source);
         // The instantiated tree is used only as a source of geometry, so it is freed as soon as it
         // has been merged.
-        mat.Free();
+        source.Free();
         Cache[key] = m;
         return m;
     }
@@ -54,10 +54,10 @@ public static class MeshMerge
     public static ScatterMesh ForScatter(string slot, int seed = 0, float sway = 0f)
     {
         // sway > 0 → 返回带摇摆幅度的 ShaderMaterial
-        string sw = slot + "#" + seed + "#" + sway;
+        string key = slot + "#" + seed + "#" + sway;
         // The key includes sway, so the same slot with different sway amounts gets separate
         // materials.
-        if (ScatterCache.TryGetValue(sw, out var sc0)) return sc0;
+        if (ScatterCache.TryGetValue(key, out var cached)) return cached;
         if (AssetLibrary.HasGenerated(slot))
         {
             var full = AssetLibrary.Instantiate(slot, seed);
@@ -105,17 +105,17 @@ public static class MeshMerge
                         over = swayMat;
                     }
                 }
-                var sm0 = new ScatterMesh(mesh, fit, over);
+                var shared = new ScatterMesh(mesh, fit, over);
                 full.Free();
-                ScatterCache[sw] = sm0;
-                return sm0;
+                ScatterCache[key] = shared;
+                return shared;
             }
             // On the fallback path the instantiated tree is freed here, and the merged mesh is
             // used with an identity Fit.
             full.Free();
         }
-        ScatterCache[sw] = new ScatterMesh(ForSlot(slot, seed), Transform3D.Identity, null);
-        return ScatterCache[sw];
+        ScatterCache[key] = new ScatterMesh(ForSlot(slot, seed), Transform3D.Identity, null);
+        return ScatterCache[key];
     }
     private static readonly System.Collections.Generic.Dictionary<string, ScatterMesh> ScatterCache = new();
 
@@ -148,7 +148,7 @@ public static class MeshMerge
             // one spanning Back faces Right.
             var n = axis == Vector3.Right ? Vector3.Back : Vector3.Right;
             // v 递增 = 世界向下
-            Vector3 P(float u, float v) => new Vector3(c.X, c.Y, c.Z) + axis * (u - 0.5f) * square
+            Vector3 P(float u, float v) => c + axis * (u - 0.5f) * square
                 + Vector3.Up * (0.5f - v) * square;
             void Q(float u, float v) { st.SetUV(new Vector2(u, v)); st.SetNormal(n); st.AddVertex(P(u, v)); }
             // These are two triangles per quad, (0,0)(1,0)(1,1) and (0,0)(1,1)(0,1), which cover
@@ -189,10 +189,10 @@ public static class MeshMerge
             groups[material].Commit(arr);
             // 材质颜色取顶点色。
             var dup = material.Duplicate() as Material;
-            if (dup is BaseMaterial3D bm2)
+            if (dup is BaseMaterial3D bm)
             {
-                bm2.VertexColorUseAsAlbedo = true;
-                bm2.VertexColorIsSrgb = true;
+                bm.VertexColorUseAsAlbedo = true;
+                bm.VertexColorIsSrgb = true;
             }
             arr.SurfaceSetMaterial(arr.GetSurfaceCount() - 1, dup);
         }
