@@ -285,11 +285,11 @@ public sealed class FoodPipeline
             var cached = Path.ChangeExtension(path, null) + "_icon.png";
             // A stored cutout is reused only when it loads and holds pixels; otherwise it is
             // rebuilt from the picture.
-            if (File.Exists(cached) is var done && done
-                && Image.LoadFromFile(cached) is { } im2 && !im2.IsEmpty())
+            if (File.Exists(cached)
+                && Image.LoadFromFile(cached) is { } stored && !stored.IsEmpty())
             {
-                im2.GenerateMipmaps();
-                return ImageTexture.CreateFromImage(im2);
+                stored.GenerateMipmaps();
+                return ImageTexture.CreateFromImage(stored);
             }
             var image = Image.LoadFromFile(path);
             if (image == null || image.IsEmpty())
