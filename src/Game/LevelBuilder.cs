@@ -49,15 +49,15 @@ public static class LevelBuilder
         yield return ("Hiding mushrooms and mud", 0.71f);
         // A fixed seed gives the same clearing mushrooms every day; only rng below follows the day
         // seed.
-        var mrng = new Random(99);
+        var clearingRng = new Random(99);
         foreach (Vector3 c in design.Clearings)
         {
-            int count = mrng.NextDouble() < 0.35 ? 2 : 1;   // most clearings have one, some have two
+            int count = clearingRng.NextDouble() < 0.35 ? 2 : 1;   // most clearings have one, some have two
             for (int n = 0; n < count; n++)
             {
                 // c.Y holds the clearing radius here, so a mushroom lands at most half that radius
                 // from the centre.
-                float ang = (float)mrng.NextDouble() * Mathf.Tau, dist = (float)mrng.NextDouble() * c.Y * 0.5f;
+                float ang = (float)clearingRng.NextDouble() * Mathf.Tau, dist = (float)clearingRng.NextDouble() * c.Y * 0.5f;
                 float x = c.X + Mathf.Cos(ang) * dist, z = c.Z + Mathf.Sin(ang) * dist;
                 // A spot too close to water is mirrored through the clearing centre, which keeps
                 // it within the same radius but does not recheck the mirrored point.
@@ -121,10 +121,10 @@ public static class LevelBuilder
             {
                 // Steps of 2.1 radians plus up to one radian of jitter spread the three props
                 // around the puddle at 2.6 from its centre.
-                float ang2 = n * 2.1f + (float)rng.NextDouble();
+                float angle = n * 2.1f + (float)rng.NextDouble();
                 Node3D rock = AssetLibrary.Instantiate(n == 1 ? "boulder_a" : "bush_a", rng.Next());
                 world.AddChild(rock);
-                Vector3 o = new(m.X + Mathf.Cos(ang2) * 2.6f, 0, m.Z + Mathf.Sin(ang2) * 2.6f);
+                Vector3 o = new(m.X + Mathf.Cos(angle) * 2.6f, 0, m.Z + Mathf.Sin(angle) * 2.6f);
                 // Sunk 0.1 below the surface so the base does not float on slopes.
                 rock.GlobalPosition = new Vector3(o.X, hf.Sample(o.X, o.Z) - 0.1f, o.Z);
                 rock.Scale = Vector3.One * (n == 1 ? 0.6f : 0.75f);
@@ -134,16 +134,16 @@ public static class LevelBuilder
         // The truffle goes somewhere on the plateau, away from the mud and the
         // mushrooms and from anything the dressing or the water rule out.
         Vector3 spot;
-        int tries2 = 0;
+        int tries = 0;
         do
         {
             // dist runs from 0.15 to 0.75 and is passed to PlateauPoint along with the direction.
             float dir = (float)rng.NextDouble() * Mathf.Tau, dist = 0.15f + (float)rng.NextDouble() * 0.6f;
             spot = MountainDesign.PlateauPoint(dir, dist);
-            bool tooCloseToOld = refs.Mud.Any(m => m.GlobalPosition.DistanceTo(spot) < 8);
-            if (!tooCloseToOld && !LevelDressing.BlocksTruffle(spot) && !Water.BlocksTruffle(spot) &&
+            bool nearMud = refs.Mud.Any(m => m.GlobalPosition.DistanceTo(spot) < 8);
+            if (!nearMud && !LevelDressing.BlocksTruffle(spot) && !Water.BlocksTruffle(spot) &&
                 !refs.Mushrooms.Any(m => m.GlobalPosition.DistanceTo(spot) < 7)) break;
-        } while (tries2++ < 60);
+        } while (tries++ < 60);
         refs.Truffle = new TruffleSpot { Name = "TruffleSpot" };
         world.AddChild(refs.Truffle);
         refs.Truffle.GlobalPosition = spot;
@@ -338,12 +338,12 @@ public static class LevelBuilder
 
             if (!Scatter.Clear(x, z, 1.6f)) continue;
 
-            var q = new Vector3(x, hf.Sample(x, z), z);
+            var spot = new Vector3(x, hf.Sample(x, z), z);
             // avoid is enumerated again on every try, so a lazy sequence such as a Concat sees any
             // changes to its lists.
             if (avoid.Any(a => new Vector2(a.X - x, a.Z - z).Length() < apart)) continue;
-            if (refs.Mushrooms.Any(m => m.GlobalPosition.DistanceTo(q) < minFromMushrooms)) continue;
-            return q;
+            if (refs.Mushrooms.Any(m => m.GlobalPosition.DistanceTo(spot) < minFromMushrooms)) continue;
+            return spot;
         }
         return null;
     }
