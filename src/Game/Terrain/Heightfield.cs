@@ -55,8 +55,8 @@ public sealed class Heightfield
                 // x -160..160 and z -300..170.
                 float x = MinX + i, z = MinZ + j;
                 float baseH = 2.6f * n.GetNoise2D(x, z) + BlendReach;
-                float dayK = Mathf.SmoothStep(104, 118, z);
-                baseH = Mathf.Lerp(baseH, 0, dayK);
+                float flatten = Mathf.SmoothStep(104, 118, z);
+                baseH = Mathf.Lerp(baseH, 0, flatten);
                 float massif = MountainDesign.MassifHeight(x, z);
                 _massif[Index(i, j)] = massif;
                 H[Index(i, j)] = Mathf.Max(baseH, massif);
@@ -68,18 +68,18 @@ public sealed class Heightfield
 
         // Горные тропы и площадки: расстояние и высота полотна.
         var mtrail = new float[Nx * Nz];
-        var holdH = new float[Nx * Nz];
+        var bedH = new float[Nx * Nz];
         _sumW = new float[Nx * Nz];
         _sumWH = new float[Nx * Nz];
         System.Array.Fill(mtrail, Far);
         foreach (var t in d.MountainTrails)
-            RasterizeDistance(t, mtrail, holdH);
+            RasterizeDistance(t, mtrail, bedH);
         foreach (var pad in d.Pads)
-            RasterizePad(pad, mtrail, holdH);
+            RasterizePad(pad, mtrail, bedH);
 
         // Высота полотна — взвешенное среднее всех троп и площадок рядом.
-        for (int q = 0; q < H.Length; q++)
-            if (_sumW[q] > 0) holdH[q] = _sumWH[q] / _sumW[q];
+        for (int i = 0; i < H.Length; i++)
+            if (_sumW[i] > 0) bedH[i] = _sumWH[i] / _sumW[i];
 
         // Сглаживание массива вдали от горных троп; каждый проход читает копию
         // предыдущего, а не сетку, которую сам же меняет.
@@ -89,7 +89,7 @@ public sealed class Heightfield
             float[] src = (float[])H.Clone();
             for (int pass = 0; pass < 3; pass++)
             {
-                float[] tmp = (float[])src.Clone();
+                float[] prev = (float[])src.Clone();
                 for (int j = 1; j < Nz - 1; j++)
                     for (int i = 1; i < Nx - 1; i++)
                     {
@@ -100,8 +100,8 @@ public sealed class Heightfield
                         float acc = 0;
                         for (int dj = -1; dj <= 1; dj++)
                             for (int di = -1; di <= 1; di++)
-                                acc += tmp[Index(i + di, j + dj)];
-                        // Each pass reads tmp, a snapshot of the previous pass, so the result does
+                                acc += prev[Index(i + di, j + dj)];
+                        // Each pass reads prev, a snapshot of the previous pass, so the result does
                         // not depend on scan order.
                         src[at] = acc / 9f;
                     }
@@ -118,9 +118,9 @@ public sealed class Heightfield
             float roadHalf = 2.3f;
             // Within 2.3 m of a path the ground is set to the bed height; from 2.3 to 3.9 m it
             // eases back to the terrain, e.g. at 3.1 m the smoothstep weight is 0.5.
-            if (m <= roadHalf)                                    H[i] = holdH[i];
+            if (m <= roadHalf)                                    H[i] = bedH[i];
             else if (m < roadHalf + Shoulder)
-                H[i] = Mathf.Lerp(holdH[i], H[i], Mathf.SmoothStep(0, 1, (m - roadHalf) / Shoulder));
+                H[i] = Mathf.Lerp(bedH[i], H[i], Mathf.SmoothStep(0, 1, (m - roadHalf) / Shoulder));
         }
 
         // Lips are rounded after the bed is laid, otherwise the bed overwrite would restore the
@@ -304,9 +304,9 @@ public sealed class Heightfield
         for (int n = 0; n < N; n++)
         {
             float a = n * Mathf.Tau / N;
-            float m = x + Mathf.Cos(a) * radius;
-            float k = z + Mathf.Sin(a) * radius;
-            h = Mathf.Min(h, Sample(m, k));
+            float cx = x + Mathf.Cos(a) * radius;
+            float cz = z + Mathf.Sin(a) * radius;
+            h = Mathf.Min(h, Sample(cx, cz));
         }
         return h;
     }
