@@ -90,8 +90,8 @@ public sealed class MountainDesign
         + 3.0f * Mathf.Sin(5 * theta + 2.1f) + 1.6f * Mathf.Sin(9 * theta + 0.3f);
 
     public static float Azimuth(float x, float z) => Mathf.Atan2(x - Center.X, z - Center.Y);
-    public static float Ridge(float theta) => 3.0f * Mathf.Sin(5 * theta + 0.4f) + 1.8f * Mathf.Sin(8 * theta + SlopeTop);
-    private static float RidgeFade(float re) => Mathf.SmoothStep(PlateauRadius, 58, re) * (1 - 0.6f * Mathf.SmoothStep(78, YardNorthZ, re));
+    public static float Ridge(float theta) => 3.0f * Mathf.Sin(5 * theta + 0.4f) + 1.8f * Mathf.Sin(8 * theta + 1.7f);
+    private static float RidgeFade(float re) => Mathf.SmoothStep(PlateauRadius, 58, re) * (1 - 0.6f * Mathf.SmoothStep(78, 118, re));
 
     /// <summary>
     /// Horizontal radius where the face reaches height h in direction theta, ridge and warp
@@ -283,12 +283,12 @@ public sealed class MountainDesign
             bool up = mode == BranchMode.FalseHairpinUp;
             grade = up ? Grade : -Grade;
             h = TurnAround(points, h, inward: up, grade: grade, radius: 3.6f);
-            var join2 = points[^1];
-            theta = Azimuth(join2.X, join2.Z);
+            var afterTurn = points[^1];
+            theta = Azimuth(afterTurn.X, afterTurn.Z);
             // After the turn the branch sits off the face by the turn's width. This offset is
             // faded to zero over OffsetDecay units of length.
             initialOffset = RadiusAt(h, theta) -
-                new Vector2(join2.X - Center.X, join2.Z - Center.Y).Length();
+                new Vector2(afterTurn.X - Center.X, afterTurn.Z - Center.Y).Length();
             // False hairpins run back the way Main came.
             thetaDirection = -tangentDirection;
         }
@@ -341,14 +341,14 @@ public sealed class MountainDesign
 
     private void BuildForest()
     {
-        var threshold = Trailhead;
+        var trailhead = Trailhead;
         var mainForest = new Trail { Name = "forest-main", Width = 3.6f };
         AddSpline(mainForest.Points, new[]
         {
             new Vector3(0, 0, YardNorthZ), new(10, 0, 92), new(-12, 0, 55),
             new(8, 0, 18), new(-6, 0, -20),
-            new(threshold.X + 6, 0, threshold.Z + 22),
-            new(threshold.X, 0, threshold.Z + 4), threshold
+            new(trailhead.X + 6, 0, trailhead.Z + 22),
+            new(trailhead.X, 0, trailhead.Z + 4), trailhead
         });
         ForestTrails.Add(mainForest);
 
