@@ -29,13 +29,13 @@ public static class FarLand
 		{
 			// Inside the map the game's heightfield is used directly; beyond it,
 			// the edge height blends into rolling outer hills.
-			float dx = Mathf.Max(-160f - x, Mathf.Max(0f, x - 160f));
-			float dz = Mathf.Max(-300f - z, Mathf.Max(0f, z - 170f));
+			float dx = Mathf.Max(Terrain.MountainDesign.MinX - x, Mathf.Max(0f, x - Terrain.MountainDesign.MaxX));
+			float dz = Mathf.Max(Terrain.MountainDesign.MinZ - z, Mathf.Max(0f, z - Terrain.MountainDesign.MaxZ));
 			float d = Mathf.Sqrt(dx*dx + dz*dz);
 			// Sinks the shell 2.5 below the real terrain inside the map, so the shell does not
 			// poke through the terrain where the two overlap.
 			if (d <= 0f) return hf.Sample(x, z) - 2.5f;
-			float edge = hf.Sample(Mathf.Clamp(x, -160f, 160f), Mathf.Clamp(z, -300f, 170f));
+			float edge = hf.Sample(Mathf.Clamp(x, Terrain.MountainDesign.MinX, Terrain.MountainDesign.MaxX), Mathf.Clamp(z, Terrain.MountainDesign.MinZ, Terrain.MountainDesign.MaxZ));
 			float outer = Mathf.SmoothStep(0f, 1f, d / 260f);
 			float land = (noise.GetNoise2D(x, z) * 0.5f + 0.45f) * Mathf.Lerp(6f, 55f, outer);
 			// Across the first 70 units beyond the edge, the height blends from the clamped edge

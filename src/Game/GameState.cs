@@ -59,7 +59,7 @@ public partial class GameState : Node
         {
             // Shifts world X/Z into cell space, so world (-160, -300) maps to cell (0, 0); one
             // cell per world unit.
-            float cx = p.X - (-160f), cz = p.Z - (-300f);
+            float cx = p.X - Terrain.MountainDesign.MinX, cz = p.Z - Terrain.MountainDesign.MinZ;
             for (int z = (int)cz - r; z <= (int)cz + r; z++)
             {
                 for (int x = (int)cx - r; x <= (int)cx + r; x++)

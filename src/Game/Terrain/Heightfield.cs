@@ -14,7 +14,7 @@ public sealed class Heightfield
     public enum Surface : byte { Grass, ForestTrail, MountainPath, Rock }
 
     public readonly int Nx, Nz;                        // число вершин
-    public readonly float MinX = -160, MinZ = -300;
+    public readonly float MinX = MountainDesign.MinX, MinZ = MountainDesign.MinZ;
     public readonly float[] H;                         // высота в вершинах
     /// <summary>Расстояние до дорожки в вершинах; Far — дорожки рядом нет.</summary>
     public readonly float[] TrailDistance;
