@@ -8,7 +8,7 @@ public sealed class Trail
 {
     public string Name { get; init; } = "";
     public List<Vector3> Points { get; } = new();
-    public float Width { get; init; } = 4.6f;
+    public float Width { get; init; } = MountainDesign.TrailWidth;
     /// <summary>
     /// The value -1 is the default when no junction index has been set.
     /// </summary>
