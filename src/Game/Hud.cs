@@ -54,11 +54,11 @@ public partial class Hud : CanvasLayer
         Ui.Place(_dialCache, 0, 0, 0, 0, 18, 12, 196, 190);
         _root.AddChild(_dialCache);
 
-        var curGroup = Ui.Card(Ui.Box(Ui.Plum, 16, 3, Ui.Ink, 4, 10));
+        var countdownCard = Ui.Card(Ui.Box(Ui.Plum, 16, 3, Ui.Ink, 4, 10));
         _countdown = Ui.Label("", 17, Ui.Cream, Ui.Bold);
-        curGroup.AddChild(_countdown);
-        Ui.Place(curGroup, 0, 0, 0, 0, 24, 192, 196, 226);
-        _root.AddChild(curGroup);
+        countdownCard.AddChild(_countdown);
+        Ui.Place(countdownCard, 0, 0, 0, 0, 24, 192, 196, 226);
+        _root.AddChild(countdownCard);
 
         // ---- springs meter (top center) ----
         var springs = Ui.Card(Ui.Box(Ui.Plum, 20, 3, Ui.Ink, 5, 10));
@@ -230,7 +230,7 @@ public partial class Hud : CanvasLayer
             {
                 Control[] targets = part switch
                 {
-                    "dial" => [_dialCache, curGroup],
+                    "dial" => [_dialCache, countdownCard],
                     "springs" => [springs, _crawlPill],
                     "card" => [_cardCache],
                     "minimap" => [_minimap, miniFrame],
@@ -392,13 +392,13 @@ public partial class Hud : CanvasLayer
         _footer.Text = state.HasDish ? "Ready! Give it to Rosie at golden hour"
             : state.AllIngredients && state.HasTruffle ? "Everything! Cook it at home"
             : "then cook at home  \u25b8  gift at golden hour";
-        var wish = state.HasDish || (state.AllIngredients && state.HasTruffle);
+        var ready = state.HasDish || (state.AllIngredients && state.HasTruffle);
         // The colour override is only reapplied when the ready state flips, not on every slow
         // tick.
-        if (wish != _footerReady)
+        if (ready != _footerReady)
         {
-            _footerReady = wish;
-            _footer.AddThemeColorOverride("font_color", wish ? Ui.Orange : Ui.Brown);
+            _footerReady = ready;
+            _footer.AddThemeColorOverride("font_color", ready ? Ui.Orange : Ui.Brown);
         }
 
         // The status line only shows while at least one item has a status starting with "Tripo"
