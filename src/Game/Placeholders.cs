@@ -331,9 +331,9 @@ public static class Placeholders
         var root = new Node3D { Name = "PlaceholderBorderStone" };
         // Only the parity of the seed matters here, so neighbouring seeds alternate between the
         // two colours.
-        var red = seed % 2 == 0;
+        var white = seed % 2 == 0;
         root.AddChild(Part(new SphereMesh { Radius = 0.45f, Height = 0.7f, Rings = 5, RadialSegments = 10 },
-            red ? new Color(0.95f, 0.93f, 0.88f) : new Color(0.9f, 0.3f, 0.25f),
+            white ? new Color(0.95f, 0.93f, 0.88f) : new Color(0.9f, 0.3f, 0.25f),
             new Vector3(0, 0.25f, 0), null, new Vector3(1.2f, 0.9f, 1)));
         return root;
     }

@@ -454,9 +454,9 @@ public partial class TitleScreen : Control
 		})
 		{
 			// The pressed state has a thinner edge, so the button looks pushed in.
-			var edge = state == "pressed" ? 2 : 6;
+			var shadow = state == "pressed" ? 2 : 6;
 			button.AddThemeStyleboxOverride(state,
-				Ui.Box(color, 20, 4, Ui.Ink, edge, 16));
+				Ui.Box(color, 20, 4, Ui.Ink, shadow, 16));
 		}
 		foreach (var font in new[] { "font_color", "font_hover_color", "font_pressed_color", "font_focus_color" })
 			button.AddThemeColorOverride(font, Colors.White);
