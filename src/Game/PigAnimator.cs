@@ -188,12 +188,12 @@ public partial class PigAnimator : Node
         if (crawling) target = 0.72f + 0.05f * Mathf.Sin(_pig.CrawlPhase * 2) * (moving ? 1 : 0.3f);   // squashes heavily down
         _squash.Step(target, 260f, 24f, dt);
         // Conserve volume like rubber: squash down ⇒ spread sideways (and vice versa).
-        float x = Mathf.Clamp(_squash.X, 0.6f, 1.22f);
-        _squash.X = x;
+        float sy = Mathf.Clamp(_squash.X, 0.6f, 1.22f);
+        _squash.X = sy;
         // Volume is kept by scaling the sides by 1/√y. At y = 0.64 the sides become 1.25, so x·y·z
         // stays at 1.
-        float sxz = 1 / Mathf.Sqrt(x);
-        _body.Scale = new Vector3(sxz, x, sxz);
+        float sxz = 1 / Mathf.Sqrt(sy);
+        _body.Scale = new Vector3(sxz, sy, sxz);
 
         // body lean into steering / flight
         float leanRoll = moving ? Mathf.Clamp(turnRate * 0.05f, -0.28f, 0.28f) : 0;
@@ -203,47 +203,47 @@ public partial class PigAnimator : Node
         _pitch.Step(leanPitch, 140f, 12f, dt);
 
         // one-shot poses -> offsets (radians): pitch about X, roll about Z
-        float po = 0, rn = 0;
-        if (_windupT >= 0) { _windupT += dt; rn = Mathf.Sin(_windupT * 38) * 0.12f; po = -0.12f; }
+        float pitchOffset = 0, rollOffset = 0;
+        if (_windupT >= 0) { _windupT += dt; rollOffset = Mathf.Sin(_windupT * 38) * 0.12f; pitchOffset = -0.12f; }
         if (_leapT >= 0)
         {
             _leapT += dt;
-            po = Mathf.Lerp(0.25f, -0.25f, Mathf.Clamp(_leapT / 0.35f, 0, 1));   // nose up into the leap, level-ish on contact
+            pitchOffset = Mathf.Lerp(0.25f, -0.25f, Mathf.Clamp(_leapT / 0.35f, 0, 1));   // nose up into the leap, level-ish on contact
         }
         if (st == PigState.Crawl)
         {
-            rn = Mathf.Sin(_pig.CrawlPhase) * (moving ? 0.17f : 0.04f);
-            po = -0.08f - Mathf.Max(0, Mathf.Sin(_pig.CrawlPhase)) * 0.06f;
+            rollOffset = Mathf.Sin(_pig.CrawlPhase) * (moving ? 0.17f : 0.04f);
+            pitchOffset = -0.08f - Mathf.Max(0, Mathf.Sin(_pig.CrawlPhase)) * 0.06f;
         }
-        if (_dig > 0) { po += (-0.2f + 0.04f * Mathf.Sin(_digPhase * 2)) * _dig; rn += 0.06f * Mathf.Sin(_digPhase) * _dig; }
+        if (_dig > 0) { pitchOffset += (-0.2f + 0.04f * Mathf.Sin(_digPhase * 2)) * _dig; rollOffset += 0.06f * Mathf.Sin(_digPhase) * _dig; }
         if (_happyT >= 0)
         {
             _happyT += dt;
             float hw = 1 - Mathf.Clamp(_happyT / 0.7f, 0, 1);
-            rn += Mathf.Sin(_happyT * 26) * 0.16f * hw;                          // a little joyful wobble
+            rollOffset += Mathf.Sin(_happyT * 26) * 0.16f * hw;                          // a little joyful wobble
             // The wobble fades out by 0.7 s. The timer runs on to 0.9 s so the head bounce and
             // tail wag keyed on it can finish.
             if (_happyT > 0.9f) _happyT = -1;
         }
         // somersault: the nose goes down and around once, the model back upright when it ends.
         // The turn is timed by the leap's hang time, not a fixed animation length.
-        float xw = 0;
+        float flip = 0;
         if (_flipT >= 0)
         {
             _flipT += dt;
             // The 0.2 s floor keeps a tiny or zero duration from dividing by zero or snapping the
             // flip through in one frame. SmoothStep eases the full turn in and out.
             float u = Mathf.Clamp(_flipT / Mathf.Max(0.2f, _flipDuration), 0, 1);
-            xw = -Mathf.Tau * Mathf.SmoothStep(0, 1, u);
+            flip = -Mathf.Tau * Mathf.SmoothStep(0, 1, u);
             if (u >= 1) _flipT = -1;
         }
 
         if (!onFloor) _airTime += dt;
 
         // hold the gameplay pose and add the life offsets on top, tilting about a pivot at the body's centre
-        float x1 = gameplay.X + _pitch.X + po + xw;
-        float z1 = gameplay.Z + _roll.X + rn;
-        Basis tilt = Basis.FromEuler(new Vector3(x1, yaw, z1), EulerOrder.Yxz);
+        float pitchAngle = gameplay.X + _pitch.X + pitchOffset + flip;
+        float rollAngle = gameplay.Z + _roll.X + rollOffset;
+        Basis tilt = Basis.FromEuler(new Vector3(pitchAngle, yaw, rollAngle), EulerOrder.Yxz);
         Vector3 pivot = new Vector3(0, 0.45f + _pig.Lift, 0);
         float bob = gameplayBob + (st == PigState.Normal && moving && onFloor ? TrotPulse() * 0.05f : 0) - 0.04f * _dig;
 
@@ -344,18 +344,18 @@ public partial class PigAnimator : Node
             // because it repeats the start.
             float t = len * k / 24f;
             _anim.Seek(t, update: true);
-            float back = 0;
+            float score = 0;
             for (int i = 0; i < _feet.Length; i++)
             {
                 Vector3 o = _skeleton.GetBoneGlobalPose(_feet[i]).Origin, r = _skeleton.GetBoneGlobalRest(_feet[i]).Origin;
                 min[i] = new Vector2(Mathf.Min(min[i].X, o.X), Mathf.Min(min[i].Y, o.Z));
                 max[i] = new Vector2(Mathf.Max(max[i].X, o.X), Mathf.Max(max[i].Y, o.Z));
-                back += new Vector2(o.X - r.X, o.Z - r.Z).Length() + Mathf.Abs(o.Y - r.Y);
+                score += new Vector2(o.X - r.X, o.Z - r.Z).Length() + Mathf.Abs(o.Y - r.Y);
             }
             // The flattest frame is the one whose feet sit nearest their rest pose, summing
             // horizontal distance and vertical offset over all feet. The idle pose is copied from
             // that frame.
-            if (back < bestScore) { bestScore = back; bestTime = t; }
+            if (score < bestScore) { bestScore = score; bestTime = t; }
         }
         _anim.Stop();
         float sx = Enumerable.Average(Enumerable.Range(0, _feet.Length), i => max[i].X - min[i].X);
@@ -376,7 +376,7 @@ public partial class PigAnimator : Node
         Transform3D to = Transform3D.Identity;       // bones -> the pig (the rig's nodes, their
         // The walk multiplies the local transforms from the skeleton up to the pig, so the rig's
         // scale converts skeleton units into metres. It stops early if the pig is not an ancestor.
-        for (Node n = _skeleton; n != null && n != (Node)_pig; n = n.GetParent())   // scale and flip included)
+        for (Node n = _skeleton; n != null && n != _pig; n = n.GetParent())   // scale and flip included)
             if (n is Node3D t) to = t.Transform * to;
         return to.Basis.Scale.Y;                     // Uniform, so this is the global scale
     }
