@@ -32,7 +32,7 @@ namespace RaltaFen.Game
         {
             // On the summit means within 4 units below the plateau height and within 28 units,
             // plus the warp at the pig's azimuth, of the mountain centre in the horizontal plane.
-            get { var p = Pig.GlobalPosition; var c = MountainDesign.Center; return p.Y > MountainDesign.PlateauHeight - 4f && new Vector2(p.X - c.X, p.Z - c.Y).Length() < 28f + MountainDesign.Warp(MountainDesign.Azimuth(p.X, p.Z)); }
+            get { var p = Pig.GlobalPosition; var c = MountainDesign.Center; return p.Y > MountainDesign.PlateauHeight - 4f && new Vector2(p.X - c.X, p.Z - c.Y).Length() < MountainDesign.PlateauRadius + MountainDesign.Warp(MountainDesign.Azimuth(p.X, p.Z)); }
         }
         public bool PigInForest
         {
@@ -167,7 +167,7 @@ namespace RaltaFen.Game
             Pig.Sniffed += (target, distance) =>
             {
                 // Only ingredient and truffle scents within 5 units get marked on the minimap.
-                if ((target.Kind == SniffKind.Ingredient || target.Kind == SniffKind.Truffle) && distance <= 5f)
+                if ((target.Kind == SniffKind.Ingredient || target.Kind == SniffKind.Truffle) && distance <= Minimap.MarkScentDistance)
                     Hud.Minimap.MarkScent(target);
             };
 
@@ -309,17 +309,17 @@ namespace RaltaFen.Game
                 .SetTrans(Tween.TransitionType.Back).SetEase(Tween.EaseType.Out);
             t.Parallel().TweenProperty(model, "rotation:y", Mathf.Tau * 1.5f, 1.2f);
             t.TweenInterval(0.7f);
-            t.TweenMethod(Callable.From((float cup) =>
+            t.TweenMethod(Callable.From((float progress) =>
             {
                 // The tween can outlive the model, so the callback does nothing once the model is
                 // freed.
                 if (!GodotObject.IsInstanceValid(model)) return;
                 var hands = Pig.GlobalPosition + Vector3.Up * (1.1f + Pig.Lift);
                 // The model moves on a straight line from the pop-up point to the pig's hands,
-                // plus a sine arc that peaks 1.2 units higher halfway, at cup = 0.5.
-                model.GlobalPosition = (from + Vector3.Up * 1.6f).Lerp(hands, cup)
-                                       + Vector3.Up * Mathf.Sin(cup * Mathf.Pi) * 1.2f;
-                model.Scale = Vector3.One * Mathf.Lerp(1.25f, 0.15f, cup);
+                // plus a sine arc that peaks 1.2 units higher halfway, at progress = 0.5.
+                model.GlobalPosition = (from + Vector3.Up * 1.6f).Lerp(hands, progress)
+                                       + Vector3.Up * Mathf.Sin(progress * Mathf.Pi) * 1.2f;
+                model.Scale = Vector3.One * Mathf.Lerp(1.25f, 0.15f, progress);
             }), 0f, 1f, 0.45f).SetTrans(Tween.TransitionType.Quad).SetEase(Tween.EaseType.In);
             t.TweenCallback(Callable.From(model.QueueFree));
             Fx.Sparkles(from + Vector3.Up * 1.2f, new Color(1f, 0.85f, 0.4f), 22);
@@ -539,18 +539,18 @@ namespace RaltaFen.Game
             Vector3 p = Pig.GlobalPosition;
             Vector2 c = MountainDesign.Center;
             float horiz = new Vector2(p.X - c.X, p.Z - c.Y).Length();
-            float rc = MountainDesign.RadiusAt(0f, MountainDesign.Azimuth(p.X, p.Z));
+            float baseRadius = MountainDesign.RadiusAt(0f, MountainDesign.Azimuth(p.X, p.Z));
             // t goes from 0 at 35 units outside the mountain's base radius up to 1 at 5 units
             // outside it.
-            float t = Mathf.SmoothStep(rc + 35f, rc + 5f, horiz);
+            float t = Mathf.SmoothStep(baseRadius + 35f, baseRadius + 5f, horiz);
             // Input yaw follows the camera yaw even when the orbit below is skipped.
             Pig.InputYaw = Camera.Yaw;
             // Within 24 units of the centre the camera's target yaw is left unchanged.
             if (horiz < 24f) return;
-            float fwd = MountainDesign.Azimuth(p.X, p.Z);
+            float azimuth = MountainDesign.Azimuth(p.X, p.Z);
             // The yaw blends from 0 toward the pig's azimuth, fully reached near the mountain's
             // foot.
-            Camera.TargetYaw = Mathf.LerpAngle(0f, fwd, t);
+            Camera.TargetYaw = Mathf.LerpAngle(0f, azimuth, t);
         }
     }
 }
