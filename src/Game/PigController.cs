@@ -47,7 +47,7 @@ public partial class PigController : CharacterBody3D
     /// <summary>
     /// Each spring lifts the body 0.34 units. Crawling lies flat regardless of the spring count.
     /// </summary>
-    public float Lift => Crawling ? 0f : SpringLevel * 0.34f;
+    public float Lift => Crawling ? 0f : SpringLevel * SpringRig.SegmentHeight;
     public float CrawlPhase => _crawlPhase;
     /// <summary>
     /// The resting state follows the spring count: at CrawlLevel or above the pig crawls, with one
@@ -399,9 +399,9 @@ public partial class PigController : CharacterBody3D
         var v = Velocity;
         // In the air, acceleration drops to 40% of the ground rate, which limits steering
         // mid-jump.
-        float target = IsOnFloor() ? 1f : 0.4f;
-        v.X = Mathf.MoveToward(v.X, dir.X * speed, 30f * target * dt);
-        v.Z = Mathf.MoveToward(v.Z, dir.Z * speed, 30f * target * dt);
+        float accelFactor = IsOnFloor() ? 1f : 0.4f;
+        v.X = Mathf.MoveToward(v.X, dir.X * speed, 30f * accelFactor * dt);
+        v.Z = Mathf.MoveToward(v.Z, dir.Z * speed, 30f * accelFactor * dt);
         // A small downward speed on the floor keeps the body pressed to the ground so IsOnFloor
         // stays true on slopes and small steps.
         v.Y = IsOnFloor() ? -1f : v.Y - Tuning.Gravity * dt;
@@ -525,7 +525,7 @@ public partial class PigController : CharacterBody3D
     void StartActiveSniff()
     {
         _sniffCooldown = 1.4f;
-        var scent = SniffSystem.NearestScent(GlobalPosition, 30f);
+        var scent = SniffSystem.NearestScent(GlobalPosition, SniffSystem.ActiveRange);
         _sniffFound = scent != null;
         if (scent != null)
             Sniffed?.Invoke(scent, new Vector2(scent.SniffPosition.X - GlobalPosition.X, scent.SniffPosition.Z - GlobalPosition.Z).Length());
@@ -572,7 +572,7 @@ public partial class PigController : CharacterBody3D
         _passiveIn = 2.5f + GD.Randf();
         if (State is not (PigState.Normal or PigState.Springy)) return;
 
-        var target = SniffSystem.NearestMushroom(GlobalPosition, 18f);
+        var target = SniffSystem.NearestMushroom(GlobalPosition, SniffSystem.PassiveRange);
         if (target == null) return;
         var to = target.SniffPosition - GlobalPosition;
         _glanceYaw = Mathf.Atan2(-to.X, -to.Z);
@@ -629,7 +629,7 @@ public partial class PigController : CharacterBody3D
         _animator.Glance = _glanceT > 0f ? Mathf.Sin(_glanceT / 0.6f * Mathf.Pi) : 0f;
 
         // Pose + overlays, routed through PigAnimator
-        float sniffFace = 0f, sniffPitch = 0f, overlay = 0f;
+        float sniffFace = 0f, sniffPitch = 0f, bob = 0f;
         switch (State)
         {
             case PigState.Sniff:
@@ -637,10 +637,10 @@ public partial class PigController : CharacterBody3D
                 else sniffFace = Mathf.Sin(_sniffT * 30f) * 0.18f;
                 break;
             case PigState.Busy:
-                overlay = Mathf.Abs(Mathf.Sin(_time * 5f)) * 0.04f;
+                bob = Mathf.Abs(Mathf.Sin(_time * 5f)) * 0.04f;
                 break;
         }
-        _animator!.Update(dt, _visualYaw, new Vector3(sniffPitch, 0, sniffFace), overlay, IsOnFloor());
+        _animator!.Update(dt, _visualYaw, new Vector3(sniffPitch, 0, sniffFace), bob, IsOnFloor());
     }
 
     // ---- shadow ----
