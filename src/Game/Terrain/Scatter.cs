@@ -240,16 +240,16 @@ public partial class Scatter : Node3D
 		// Ground cover: ferns, mushrooms and tall grass in the forest, pebbles on the middle
 		// band of the valley, flower clumps in the meadows and clearings.
 		var patchNoise = new FastNoiseLite { Seed = 808, Frequency = 0.045f };
-		var glows = new FastNoiseLite { Seed = 909, Frequency = 0.02f };
+		var flowerNoise = new FastNoiseLite { Seed = 909, Frequency = 0.02f };
 		foreach (var f in Poisson(rng, -150, 166, 150, -298, 1.9f))
 		{
 			var margin = hf.TrailDistanceAt(f.X, f.Y);
 			if (margin < 2f || Steep(f.X, f.Y) < 0.8f) continue;
 			var y = hf.Sample(f.X, f.Y);
-			var onGraze = hf.MassifAt((int)(f.X - hf.MinX), (int)(f.Y - hf.MinZ)) > 1f;
-			var onPlateau = onGraze && y > MountainDesign.PlateauHeight - 4f;
-			var inMeadow = (onGraze && y >= 25f && y < 50f) || onPlateau || InClearing(f.X, f.Y, 1f) || f.Y > 118f;
-			var onMaze = onGraze && y >= 50f && y < 75f;
+			var onMassif = hf.MassifAt((int)(f.X - hf.MinX), (int)(f.Y - hf.MinZ)) > 1f;
+			var onPlateau = onMassif && y > MountainDesign.PlateauHeight - 4f;
+			var inMeadow = (onMassif && y >= 25f && y < 50f) || onPlateau || InClearing(f.X, f.Y, 1f) || f.Y > 118f;
+			var onMiddleBand = onMassif && y >= 50f && y < 75f;
 			// r and patch are taken for every surviving point, whichever branch follows.
 			var r = rng.NextDouble();
 			var patch = Patch(f.X, f.Y);
@@ -261,15 +261,15 @@ public partial class Scatter : Node3D
 				else if (r < 0.008) Add(DecoMush, hf, f, rng, 0.8f, 1.4f, sink: 0.02f);
 				else if (patch < 0.3f && r < 0.2) Add(GrassTall, hf, f, rng, 0.8f, 1.3f, sink: 0.02f);
 			}
-			else if (onMaze)
+			else if (onMiddleBand)
 			{
 				if (patch > 0.72f && r < 0.2) Add(Pebbles, hf, f, rng, 0.8f, 1.8f, sink: 0.02f);
 			}
 			else if (inMeadow && patch > 0.7f && r < 0.55)
 			{
 				// Yellow/pink/blue patches from a second noise, so each reads as a clump.
-				var big = glows.GetNoise2D(f.X, f.Y) * 0.5f + 0.5f;
-				Add(big < 0.4f ? FlowerY : (big < 0.65f ? FlowerP : FlowerB), hf, f, rng, 0.8f, 1.4f, sink: 0.02f);
+				var hue = flowerNoise.GetNoise2D(f.X, f.Y) * 0.5f + 0.5f;
+				Add(hue < 0.4f ? FlowerY : (hue < 0.65f ? FlowerP : FlowerB), hf, f, rng, 0.8f, 1.4f, sink: 0.02f);
 			}
 		}
 		// Logs on the forest floor, clear of the trail.
