@@ -182,19 +182,19 @@ public static partial class TerrainBuilder
             // centre, so mud never pools inside a clearing.
             foreach (var cl in d.Clearings)
                 mud *= Mathf.SmoothStep(cl.Y - 1f, cl.Y + 3f, new Vector2(cl.X - x, cl.Z - z).Length());
-            float m = hf.H[k], ngh = 0f;
+            float h = hf.H[k], ring = 0f;
             for (int a = 0; a < 8; a++)
             {
                 float ang = a * MathF.PI * 2f / 8f;
                 // Taps at radius 3 are rounded to whole cells, e.g. 45° gives offset (2, 2), not a
                 // true circle.
-                ngh += hf.At(i + (int)Mathf.Round(Mathf.Cos(ang) * 3f),
+                ring += hf.At(i + (int)Mathf.Round(Mathf.Cos(ang) * 3f),
                              j + (int)Mathf.Round(Mathf.Sin(ang) * 3f));
             }
-            ngh /= 8f; // 3-unit 8-tap average
+            ring /= 8f; // 3-unit 8-tap average
             // A hollow 5 units below its ring gives 1 - 0.45 = 0.55; the clamp keeps the A weight
             // between 0.55 and 1.
-            float dip = 1f - Mathf.Clamp((ngh - m) * 0.09f, 0f, 0.45f);
+            float dip = 1f - Mathf.Clamp((ring - h) * 0.09f, 0f, 0.45f);
             // Soil is cut back on the downhill bank just beyond the road edge.
             float soil = 0.5f;
             const float road = 2.3f;
@@ -208,11 +208,11 @@ public static partial class TerrainBuilder
             c[k] = new Color(openness, mud, soil, dip);
             // Grass needs soil above 0.3 and a surface normal Y from 0.74 to 0.8 or flatter;
             // steeper slopes get none.
-            float steep = soil <= 0.3f ? 0f : Mathf.SmoothStep(0.74f, 0.8f, hf.Normal(i, j).Y);
+            float flat = soil <= 0.3f ? 0f : Mathf.SmoothStep(0.74f, 0.8f, hf.Normal(i, j).Y);
             // Openness is squared so grass falls off fast toward paths; e.g. openness 0.5, flat
             // ground, no mud gives 0.25, stored as byte 63.
             _grass[k] = (byte)(Mathf.Clamp((1f - openness) * (1f - openness)
-                * steep * (1f - 0.3f * mud), 0f, 1f)
+                * flat * (1f - 0.3f * mud), 0f, 1f)
                 * 255f);
         }
         return c;
@@ -231,21 +231,21 @@ public static partial class TerrainBuilder
             // Each step moves to the neighbour with the smallest path distance, including
             // diagonals; ties keep the first found.
             var next = (bi, bj);
-            float nb = best;
+            float nextBest = best;
             for (int dj = -1; dj <= 1; dj++)
                 for (int di = -1; di <= 1; di++)
                 {
                     int ci = bi + di, cj = bj + dj;
                     if (ci < 0 || cj < 0 || ci >= hf.Nx || cj >= hf.Nz) continue;
                     float m = hf.MountainPathDistance[hf.Index(ci, cj)];
-                    if (m < nb) { nb = m; next = (ci, cj); }
+                    if (m < nextBest) { nextBest = m; next = (ci, cj); }
                 }
             if (next == (bi, bj)) return false; // local minimum, no way closer
             (bi, bj) = next;
-            best = nb;
+            best = nextBest;
             // The height test runs only once the walk reaches the 2.3 road half-width; six steps
             // without arriving gives false.
-            if (nb <= half) return hf.At(bi, bj) - hf.H[hf.Index(i, j)] > margin;
+            if (nextBest <= half) return hf.At(bi, bj) - hf.H[hf.Index(i, j)] > margin;
         }
         return false;
     }
@@ -272,15 +272,15 @@ public static partial class TerrainBuilder
     /// </summary>
     public static List<List<(Vector3 C, Vector3 O)>> DownhillRuns(Heightfield hf, MountainDesign d)
     {
-        var mtns = d.MountainTrails.ToList();
+        var mountainTrails = d.MountainTrails.ToList();
         const float hw = 2.3f;
         var runs = new List<List<(Vector3 C, Vector3 O)>>();
-        for (int ti = 0; ti < mtns.Count; ti++)
+        for (int ti = 0; ti < mountainTrails.Count; ti++)
         {
-            var pts = mtns[ti].Points;
+            var pts = mountainTrails[ti].Points;
             // Each trail is tested only against the other trails, so its own points never suppress
             // its edge.
-            var others = mtns.Where((_, idx) => idx != ti).ToList();
+            var others = mountainTrails.Where((_, idx) => idx != ti).ToList();
             foreach (float side in new[] { 1f, -1f })
             {
                 var run = new List<(Vector3 C, Vector3 O)>();
@@ -290,10 +290,10 @@ public static partial class TerrainBuilder
                     // one-sided direction.
                     var a = pts[Math.Max(0, k - 1)];
                     var b = pts[Math.Min(pts.Count - 1, k + 1)];
-                    var wrap = new Vector3(b.X - a.X, 0, b.Z - a.Z).Normalized();
+                    var tangent = new Vector3(b.X - a.X, 0, b.Z - a.Z).Normalized();
                     // The outward vector is the tangent turned 90° in XZ; side picks the left or
                     // right edge.
-                    var o = new Vector3(-wrap.Z, 0, wrap.X) * side;
+                    var o = new Vector3(-tangent.Z, 0, tangent.X) * side;
                     var q = pts[k] + o * (hw + 0.35f);
                     // Points at Y 1.5 or below never count, so low trails get no runs.
                     bool ok = pts[k].Y > 1.5f && Downhill(pts[k], o, hf, hw)
@@ -315,7 +315,7 @@ public static partial class TerrainBuilder
                 float ang = i / (float)n * Mathf.Tau;
                 var o = new Vector3(Mathf.Sin(ang), 0, Mathf.Cos(ang));
                 var c = pad.Center + o * (pad.Radius - hw);
-                bool ok = Downhill(c, o, hf, hw) && !TrailNear(mtns, c + o * (hw + 0.35f), hw + 0.6f);
+                bool ok = Downhill(c, o, hf, hw) && !TrailNear(mountainTrails, c + o * (hw + 0.35f), hw + 0.6f);
                 if (ok) run.Add((c, o)); else End(ref run);
             }
             End(ref run);
@@ -502,8 +502,8 @@ public static partial class TerrainBuilder
                     var up = new Vector3(0, GuardHeight, 0);
                     faces.Add(a); faces.Add(b); faces.Add(b + up);
                     faces.Add(a); faces.Add(b + up); faces.Add(a + up);
-                    var battlement = (Mathf.FloorToInt(x / 2.6f), Mathf.FloorToInt(z / 2.6f));
-                    if (stoned.Add(battlement))
+                    var stoneCell = (Mathf.FloorToInt(x / 2.6f), Mathf.FloorToInt(z / 2.6f));
+                    if (stoned.Add(stoneCell))
                     {
                         var at = new Vector3(x - di * 0.25f, h, z - dj * 0.25f);
                         BorderStones.Add(at);
@@ -520,9 +520,9 @@ public static partial class TerrainBuilder
             "water wall segments");
         var body = new StaticBody3D { Name = "LedgeGuards", CollisionLayer = Layers.LedgeGuard, CollisionMask = 0 };
         // Backface collision lets the one-sided quads block from both sides.
-        var shape3 = new ConcavePolygonShape3D { BackfaceCollision = true };
-        shape3.SetFaces(faces.ToArray());
-        body.AddChild(new CollisionShape3D { Shape = shape3 });
+        var shape = new ConcavePolygonShape3D { BackfaceCollision = true };
+        shape.SetFaces(faces.ToArray());
+        body.AddChild(new CollisionShape3D { Shape = shape });
         // "--dev-dumpwalls=minX,minZ,maxX,maxZ": prints every wall segment
         // crossing that XZ box.
         var dumpArg = OS.GetCmdlineUserArgs().FirstOrDefault(a => a.StartsWith("--dev-dumpwalls="));
@@ -553,12 +553,12 @@ public static partial class TerrainBuilder
     // where another trail runs close by.
     private static void PolylineWalls(Heightfield hf, MountainDesign d, List<Godot.Vector3> faces)
     {
-        var mtns = d.MountainTrails.ToList();
+        var mountainTrails = d.MountainTrails.ToList();
         const float half = 2.3f;
         // Trail points bucketed in a 4-unit grid for the near-other-trail test.
         var grid = new Dictionary<(int, int), List<(int, Vector3)>>();
-        for (int ti = 0; ti < mtns.Count; ti++)
-            foreach (var node in mtns[ti].Points)
+        for (int ti = 0; ti < mountainTrails.Count; ti++)
+            foreach (var node in mountainTrails[ti].Points)
             {
                 // Buckets are 4 units, larger than the 2.9 test radius, so the 3 by 3 neighbour
                 // scan finds every close point.
@@ -595,9 +595,9 @@ public static partial class TerrainBuilder
         bool NearOpen(Vector3 at, Vector3 outward, float level, float probe)
             => Drops(at, outward, level, probe) || Rises(at, outward, level, probe);
 
-        for (int ti = 0; ti < mtns.Count; ti++)
+        for (int ti = 0; ti < mountainTrails.Count; ti++)
         {
-            var pts = mtns[ti].Points;
+            var pts = mountainTrails[ti].Points;
             foreach (float side in new[] { 1f, -1f })
             {
                 var run = new List<Vector3>();
@@ -605,8 +605,8 @@ public static partial class TerrainBuilder
                 {
                     var a = pts[Math.Max(0, k - 1)];
                     var b = pts[Math.Min(pts.Count - 1, k + 1)];
-                    var wrap = new Vector3(b.X - a.X, 0, b.Z - a.Z).Normalized();
-                    var o = new Vector3(-wrap.Z, 0, wrap.X) * side;
+                    var tangent = new Vector3(b.X - a.X, 0, b.Z - a.Z).Normalized();
+                    var o = new Vector3(-tangent.Z, 0, tangent.X) * side;
                     var q = pts[k] + o * (half + 0.35f);
                     bool open = pts[k].Y > 1.5f && NearOpen(pts[k], o, pts[k].Y, half + 1.8f)
                         && !NearTrail(q, ti);
@@ -619,25 +619,25 @@ public static partial class TerrainBuilder
         }
         // Pad rims (radius + 0.3) and the summit rim, whose radius follows
         // the warped plateau edge; the summit only walls off real drops.
-        var openings = d.Pads
+        var rims = d.Pads
             .Select(p => (p.Center, p.Radius + 0.3f, false))
             .Append((d.SummitPoint, 0f, true)).ToList();
-        foreach (var (center, radius, around) in openings)
+        foreach (var (center, radius, summit) in rims)
         {
             var run = new List<Vector3>();
             // The summit takes 360 samples because its warped edge needs finer steps than the
             // one-unit pad spacing.
-            int n = around ? 360 : Mathf.CeilToInt(Mathf.Tau * radius);
+            int n = summit ? 360 : Mathf.CeilToInt(Mathf.Tau * radius);
             for (int i = 0; i <= n; i++)
             {
                 float ang = i / (float)n * Mathf.Tau;
                 var o = new Vector3(Mathf.Sin(ang), 0, Mathf.Cos(ang));
                 // The summit radius is 28 plus the warp at that angle, drawn 0.4 inside.
-                var r = around ? 28f + MountainDesign.Warp(ang) - 0.4f : radius;
+                var r = summit ? MountainDesign.PlateauRadius + MountainDesign.Warp(ang) - 0.4f : radius;
                 var q = new Godot.Vector3(center.X + o.X * r, 0, center.Z + o.Z * r);
                 q.Y = hf.Sample(q.X, q.Z);
-                bool open = (around ? Drops(q, o, q.Y, 2f) : NearOpen(q, o, q.Y, 2f))
-                    && !NearTrail(q, -1) && !TrailNear(mtns, q, half + 0.6f);
+                bool open = (summit ? Drops(q, o, q.Y, 2f) : NearOpen(q, o, q.Y, 2f))
+                    && !NearTrail(q, -1) && !TrailNear(mountainTrails, q, half + 0.6f);
                 if (open) run.Add(q); else { Close(ref run); run = new(); }
             }
             Close(ref run);
@@ -686,7 +686,7 @@ public static partial class TerrainBuilder
         // Bridges: 13 points along each edge, following the deck height.
         foreach (var span in Water.Spans)
         {
-            var along = new Godot.Vector3(-span.Along.Z, 0, span.Along.X);
+            var across = new Godot.Vector3(-span.Along.Z, 0, span.Along.X);
             foreach (float side in new[] { 1f, -1f })
             {
                 var run = new List<Godot.Vector3>();
@@ -695,7 +695,7 @@ public static partial class TerrainBuilder
                 {
                     float t = p / 12f;
                     var q = span.Centre + span.Along
-                        * Mathf.Lerp(-span.HalfLength, span.HalfLength, t) + along * side * (half + 0.1f);
+                        * Mathf.Lerp(-span.HalfLength, span.HalfLength, t) + across * side * (half + 0.1f);
                     q.Y = Mathf.Lerp(span.YStart, span.YEnd, t);
                     run.Add(q);
                 }
@@ -710,8 +710,8 @@ public static partial class TerrainBuilder
             for (int k = 0; k < river.Count; k++)
             {
                 var a = river[Math.Max(0, k - 1)]; var b = river[Math.Min(river.Count - 1, k + 1)];
-                var wrap = new Godot.Vector3(b.X - a.X, 0, b.Z - a.Z).Normalized();
-                var q = river[k] + new Godot.Vector3(-wrap.Z, 0, wrap.X) * side * 4.2f;
+                var tangent = new Godot.Vector3(b.X - a.X, 0, b.Z - a.Z).Normalized();
+                var q = river[k] + new Godot.Vector3(-tangent.Z, 0, tangent.X) * side * 4.2f;
                 q.Y = SurfaceY(q.X, q.Z);
                 bool open = !(Water.InBridgeSpan(q.X, q.Z, 0) || Water.InPond(q.X, q.Z, -0.2f))
                     && hf.TrailDistanceAt(q.X, q.Z) >= half - 0.2f;
@@ -720,15 +720,15 @@ public static partial class TerrainBuilder
             Close(ref rim);
         }
         // Ponds: a ring 0.3 outside the rim, every ~0.6 units.
-        foreach (var (c, rr) in Water.Ponds)
+        foreach (var (c, radius) in Water.Ponds)
         {
             var run = new List<Godot.Vector3>();
             // Segments are about 0.6 units long; e.g. a rim of radius 5 gives 56.
-            for (int i = 0; i <= Mathf.CeilToInt(Mathf.Tau * (rr + 0.3f) / 0.6f); i++)
+            for (int i = 0; i <= Mathf.CeilToInt(Mathf.Tau * (radius + 0.3f) / 0.6f); i++)
             {
-                float ang = i / (float)Mathf.CeilToInt(Mathf.Tau * (rr + 0.3f) / 0.6f) * Mathf.Tau;
-                var q = new Godot.Vector3(c.X + Mathf.Sin(ang) * (rr + 0.3f), 0,
-                    c.Z + Mathf.Cos(ang) * (rr + 0.3f));
+                float ang = i / (float)Mathf.CeilToInt(Mathf.Tau * (radius + 0.3f) / 0.6f) * Mathf.Tau;
+                var q = new Godot.Vector3(c.X + Mathf.Sin(ang) * (radius + 0.3f), 0,
+                    c.Z + Mathf.Cos(ang) * (radius + 0.3f));
                 q.Y = SurfaceY(q.X, q.Z);
                 // Ponds need 2.5 trail clearance, wider than the river's 2.1.
                 if (!Water.InBridgeSpan(q.X, q.Z, 0.3f) && hf.TrailDistanceAt(q.X, q.Z) >= half + 0.2f) run.Add(q);
