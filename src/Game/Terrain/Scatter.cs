@@ -153,7 +153,7 @@ public partial class Scatter : Node3D
 			// Forest only on open ground: massif weight at most 0.2, at least 4 m from the trail,
 			// outside clearings widened by 0.8, and a normal Y of at least 0.86.
 			if (mass > 0.2f) continue;
-			if (hf.TrailDistanceAt(p.X, p.Y) < 4f || InClearing(p.X, p.Y, 0.8f) || Steep(p.X, p.Y) < 0.86f)
+			if (hf.TrailDistanceAt(p.X, p.Y) < 4f || InClearing(p.X, p.Y, 0.8f) || NormalY(p.X, p.Y) < 0.86f)
 				continue;
 			Add(rng.NextDouble() < 0.6 ? RoundA : RoundB, hf, p, rng, 0.8f, 1.3f);
 		}
@@ -209,7 +209,7 @@ public partial class Scatter : Node3D
 			if (mass < 1f || hf.TrailDistanceAt(w.X, w.Y) < 3.6f) continue;
 			// The random draw runs only on ground steeper than 0.75, so flat ground consumes no
 			// draw here. Steep points near the trail get no cliff rock and no boulder either.
-			if (Steep(w.X, w.Y) < 0.75f && rng.NextDouble() < 0.35)
+			if (NormalY(w.X, w.Y) < 0.75f && rng.NextDouble() < 0.35)
 			{
 				if (hf.TrailDistanceAt(w.X, w.Y) >= 5.5f)
 					Add(rng.NextDouble() < 0.5 ? CliffRock : CliffRockB, hf, w, rng, 0.7f, 1.15f, sink: 1.6f);
@@ -244,7 +244,7 @@ public partial class Scatter : Node3D
 		foreach (var f in Poisson(rng, -150, 166, 150, -298, 1.9f))
 		{
 			var margin = hf.TrailDistanceAt(f.X, f.Y);
-			if (margin < 2f || Steep(f.X, f.Y) < 0.8f) continue;
+			if (margin < 2f || NormalY(f.X, f.Y) < 0.8f) continue;
 			var y = hf.Sample(f.X, f.Y);
 			var onMassif = hf.MassifAt((int)(f.X - hf.MinX), (int)(f.Y - hf.MinZ)) > 1f;
 			var onPlateau = onMassif && y > MountainDesign.PlateauHeight - 4f;
@@ -286,7 +286,7 @@ public partial class Scatter : Node3D
 			return false;
 		}
 
-		float Steep(float x, float z) => hf.NormalAt(x, z).Y;
+		float NormalY(float x, float z) => hf.NormalAt(x, z).Y;
 
 		bool InForest(float x, float z) => z < 108f && z > -96f
 			&& hf.MassifAt((int)(x - hf.MinX), (int)(z - hf.MinZ)) < 0.2f && !InClearing(x, z, 0f);
