@@ -61,7 +61,7 @@ public static class Water
 
 	private static float RiverDistance(float x, float z)
 	{
-		var a = float.MaxValue;
+		var nearest = float.MaxValue;
 		var river = River;
 		for (var i = 1; i < river.Count; i++)
 		{
@@ -75,9 +75,9 @@ public static class Water
 			// The divisor's floor keeps repeated points from dividing by zero; t is clamped so the
 			// distance is taken to the segment and not to its whole line.
 			var t = Mathf.Clamp((point - p).Dot(ab) / Mathf.Max(ab.LengthSquared(), 1e-6f), 0f, 1f);
-			a = Mathf.Min(a, (point - (p + ab * t)).Length());
+			nearest = Mathf.Min(nearest, (point - (p + ab * t)).Length());
 		}
-		return a;
+		return nearest;
 	}
 
 	private static List<BridgeSpan> ComputeSpans()
@@ -183,21 +183,21 @@ public static class Water
 		// walk is a few steps clear of the massif or leaves the map.
 		var outward = new Vector3(Mathf.Sin(theta), 0f, Mathf.Cos(theta));
 		var rim = MountainDesign.PlateauPoint(theta, .74f);
-		var d = new Vector3(rim.X, hf.Sample(rim.X, rim.Z), rim.Z);
-		var sketch = new List<Vector3> { d };
+		var pos = new Vector3(rim.X, hf.Sample(rim.X, rim.Z), rim.Z);
+		var sketch = new List<Vector3> { pos };
 		var steps = 0;
 		for (var i = 0; i < 600; i++)
 		{
-			var n = hf.NormalAt(d.X, d.Z);
+			var n = hf.NormalAt(pos.X, pos.Z);
 			var downhill = new Vector3(n.X, 0, n.Z);
 			// The outward heading dominates, with the slope blended in at 0.3, so the walk bends
 			// downhill without turning back into hollows. Each step is one metre long.
 			var v = (outward + downhill * .3f).Normalized();
-			d += v;
-			if (d.X < -156 || d.X > 156 || d.Z < -296 || d.Z > 166) break;
-			d.Y = hf.Sample(d.X, d.Z);
-			sketch.Add(d);
-			if (hf.MassifAt((int)(d.X - hf.MinX), (int)(d.Z - hf.MinZ)) >= .2f) continue;
+			pos += v;
+			if (pos.X < -156 || pos.X > 156 || pos.Z < -296 || pos.Z > 166) break;
+			pos.Y = hf.Sample(pos.X, pos.Z);
+			sketch.Add(pos);
+			if (hf.MassifAt((int)(pos.X - hf.MinX), (int)(pos.Z - hf.MinZ)) >= .2f) continue;
 			// The walk ends eight steps after leaving the massif; steps still on it do not count.
 			if (++steps > 7) break;
 		}
@@ -235,29 +235,29 @@ public static class Water
 			var foot = river[^1] + dir * 3f;
 			// The foot lake is sized from its gap to the nearest trail, minus half the river and a
 			// 2 m margin, then held between 5.5 and 9.
-			var ground = Hf.TrailDistanceAt(foot.X, foot.Z) - RiverWidth / 2f - 2f;
-			var radius = Mathf.Clamp(ground, 5.5f, 9f);
+			var room = Hf.TrailDistanceAt(foot.X, foot.Z) - RiverWidth / 2f - 2f;
+			var radius = Mathf.Clamp(room, 5.5f, 9f);
 			list.Add((Level(foot, radius), radius));
 
 			var centre = MountainDesign.Center;
 			// MountainDesign.Center is a 2D point, so its Y is used as the Z coordinate here.
-			var up = new Vector3(river[0].X - centre.X, 0f, river[0].Z - centre.Y).Normalized();
-			var spring = river[0] - up * (SourceLakeRadius * 0.75f);
+			var outward = new Vector3(river[0].X - centre.X, 0f, river[0].Z - centre.Y).Normalized();
+			var spring = river[0] - outward * (SourceLakeRadius * 0.75f);
 			list.Add((Level(spring, SourceLakeRadius), SourceLakeRadius));
 		}
 
 		// A few small ponds, each set off to one side of every sixth clearing.
 		var design = MountainDesign.Get();
 		// A fixed seed makes the same clearings get the same ponds on every run.
-		var r = new RandomNumberGenerator { Seed = 909 };
+		var rng = new RandomNumberGenerator { Seed = 909 };
 		for (var i = 4; i < design.Clearings.Count; i += 6)
 		{
 			var c = design.Clearings[i];
-			var lift = r.RandfRange(0f, Mathf.Tau);
+			var angle = rng.RandfRange(0f, Mathf.Tau);
 			// The pond is pushed off the clearing's centre by 0.55 of c.Y, which serves as the
 			// clearing's radius, so it sits to one side.
-			var north = new Vector3(Mathf.Cos(lift), 0f, Mathf.Sin(lift)) * c.Y * .55f;
-			var place = new Vector3(c.X, 0, c.Z) + north;
+			var offset = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * c.Y * .55f;
+			var place = new Vector3(c.X, 0, c.Z) + offset;
 			var radius = Mathf.Min(2.8f, c.Y * .45f);
 			list.Add((Level(place, radius), radius));
 		}
@@ -281,7 +281,7 @@ public static class Water
 		// Dig the bed first, one depth per point along the river, then lower every cell of the
 		// channel towards it.
 		var baseY = new float[river.Count];
-		var in_basin = 0;
+		var basinEnd = 0;
 		for (var i = 0; i < river.Count; i++)
 		{
 			var p = river[i];
@@ -296,7 +296,7 @@ public static class Water
 				baseY[i] = source.Place.Y - .32f;
 				// The smoothstep below counts reaches from the last one inside the basin, so depth
 				// ramps up from there rather than from the rim.
-				in_basin = i + 1;
+				basinEnd = i + 1;
 				continue;
 			}
 
@@ -305,7 +305,7 @@ public static class Water
 			var broad = Mathf.Clamp(hf.MassifAt((int)(p.X - hf.MinX), (int)(p.Z - hf.MinZ)), 0f, 1f);
 			// The ramp saturates ten reaches past the basin. For example, with broad 0.5 the full
 			// depth is 5.3, and two reaches past the basin it is scaled by about 0.1.
-			var depth = Mathf.Lerp(0.6f, SliceDepth, broad) * Mathf.SmoothStep(0, SliceDepth, i - in_basin);
+			var depth = Mathf.Lerp(0.6f, SliceDepth, broad) * Mathf.SmoothStep(0, 10f, i - basinEnd);
 			// The bed is always at least 0.32 below the ground, even where the ramp gives almost
 			// nothing.
 			baseY[i] = ground - Mathf.Max(depth, 0.32f);
@@ -335,10 +335,10 @@ public static class Water
 				}
 		}
 		// Lower every cell the channel cuts below the ground.
-		var outside = new Dictionary<int, float>();
+		var cuts = new Dictionary<int, float>();
 		foreach (var (idx, y) in wet)
-			if (y < hf.H[idx]) outside[idx] = hf.H[idx] - y;
-		foreach (var (idx, fall) in outside) hf.H[idx] -= fall;
+			if (y < hf.H[idx]) cuts[idx] = hf.H[idx] - y;
+		foreach (var (idx, fall) in cuts) hf.H[idx] -= fall;
 
 		foreach (var (place, radius) in Ponds)
 		{
@@ -550,9 +550,9 @@ public static class Water
 		var rise = span.YEnd - span.YStart;
 		// The direction tilts by the rise over the length, so the deck pitches along with the road
 		// between its two ends.
-		var d = new Vector3(span.Along.X, rise / length, span.Along.Z).Normalized();
-		var y = d.Cross(Vector3.Up).Normalized();
-		var r = y.Cross(d).Normalized();
+		var dir = new Vector3(span.Along.X, rise / length, span.Along.Z).Normalized();
+		var side = dir.Cross(Vector3.Up).Normalized();
+		var up = side.Cross(dir).Normalized();
 		var center = new Vector3(span.Centre.X, (span.YStart + span.YEnd) * .5f, span.Centre.Z);
 
 		// One flat deck the trail walks on: a box laid over the bridge's road, so the crossing is
@@ -562,7 +562,7 @@ public static class Water
 		root.AddChild(deck);
 		// The box is centred a quarter metre below the road, so its top face, half of 0.5 above
 		// its centre, is level with the road.
-		deck.GlobalTransform = new(new(y, r, d), center - r * .25f);
+		deck.GlobalTransform = new(new(side, up, dir), center - up * .25f);
 
 		var bridge = AssetLibrary.Instantiate("bridge");
 		root.AddChild(bridge);
@@ -593,15 +593,15 @@ public static class Water
 		var across_size = (along_x ? box.Size.Z : box.Size.X) * mesh_scale;
 		// The model runs 0.6 longer than the span, matching the collision box.
 		var stretch = (length + .6f) / along_size;
-		var girth   = SourceLakeRadius / across_size;
+		var girth   = 4.4f / across_size;
 		var basis = along_x
-			? new Basis(d * stretch, r, y * girth)
-			: new Basis(-y * girth, r, d * stretch);
+			? new Basis(dir * stretch, up, side * girth)
+			: new Basis(-side * girth, up, dir * stretch);
 		var at = to_root * new Vector3(c.X, top, c.Z);
 		bridge.GlobalTransform = new(basis, Vector3.Zero);
 		// The model is placed so that its deck-top point at the centre lands 4 cm above the road's
 		// middle.
-		bridge.GlobalPosition = center + r * .04f - basis * at;
+		bridge.GlobalPosition = center + up * .04f - basis * at;
 	}
 
 	private static MeshInstance3D FindMesh(Node node)
@@ -623,7 +623,7 @@ public static class Water
 			var next = river[i].Y - river[i + 2].Y;
 			// A mist puff goes at a drop of over 2.5 m in two steps where the flow then levels
 			// out; six points are skipped after each, so puffs don't pile up at one fall.
-			if (prev > SliceBed && next < .6f) { MistAt(root, river[i]); made++; i += 6; }
+			if (prev > 2.5f && next < .6f) { MistAt(root, river[i]); made++; i += 6; }
 		}
 		if (Ponds.Count > 0) MistAt(root, Ponds[0].Place);
 	}
