@@ -54,7 +54,7 @@ public sealed class Heightfield
                 // One vertex per metre: vertex (i, j) sits at world (MinX + i, MinZ + j), covering
                 // x -160..160 and z -300..170.
                 float x = MinX + i, z = MinZ + j;
-                float baseH = 2.6f * n.GetNoise2D(x, z) + BlendReach;
+                float baseH = 2.6f * n.GetNoise2D(x, z) + 1.2f;
                 float flatten = Mathf.SmoothStep(104, 118, z);
                 baseH = Mathf.Lerp(baseH, 0, flatten);
                 float massif = MountainDesign.MassifHeight(x, z);
