@@ -196,8 +196,8 @@ public static partial class LevelDressing
 		var mdir = longX ? Vector3.Right : Vector3.Back;  // across the trail, in the mesh
 		// Difference of the two headings, measured from +Z. It turns the mesh's across-axis onto
 		// the world's across-trail direction.
-		float y = Mathf.Atan2(wdir.X, wdir.Z) - Mathf.Atan2(mdir.X, mdir.Z);
-		arch.Rotation = new Vector3(0, y, 0);
+		float yaw = Mathf.Atan2(wdir.X, wdir.Z) - Mathf.Atan2(mdir.X, mdir.Z);
+		arch.Rotation = new Vector3(0, yaw, 0);
 
 		foreach (var pillar in new[] { left, right })
 		{
@@ -206,7 +206,7 @@ public static partial class LevelDressing
 			var world = arch.GlobalTransform * local;
 			// The radius is 85% of the farthest foot vertex from the pillar centre, scaled like
 			// the arch. The arch is scaled evenly, so X stands for all axes.
-			Collider(root, world, FootReach(pillar, c) * arch.Scale.X, 1u);
+			Collider(root, world, FootReach(pillar, c) * arch.Scale.X, Layers.World);
 		}
 	}
 
@@ -276,7 +276,7 @@ public static partial class LevelDressing
 		const float RailLen = 5f;
 		var mesh = MeshMerge.ForScatter(AssetLibrary.HasGenerated("post") ? "post" : "railing");
 		float height = AssetLibrary.HeightFor(AssetLibrary.HasGenerated("post") ? "post" : "railing");
-		float hw = height - 0.14f;
+		float poleHeight = height - 0.14f;
 		var posts = new Dictionary<(int, int), List<Transform3D>>();
 		var ropes = new Dictionary<(int, int), SurfaceTool>();
 		int total = 0;
@@ -308,7 +308,7 @@ public static partial class LevelDressing
 					Basis.FromEuler(new Vector3(0, (float)GD.RandRange(0, Mathf.Tau), 0)), p));
 				total++;
 
-				var pole = p + Vector3.Up * hw;
+				var pole = p + Vector3.Up * poleHeight;
 				// A rope is strung only to a post less than 8.5 away and less than 0.7 higher or
 				// lower.
 				if (prev is Vector3 a && a.DistanceTo(pole) < RailLen + 3.5f &&
@@ -442,8 +442,8 @@ public static partial class LevelDressing
 						float a = rnd.RandfRange(0, Mathf.Tau);
 						// The square root spreads the flowers evenly over the disc instead of
 						// bunching them at the centre.
-						float rr = c.Y * Mathf.Sqrt(rnd.Randf()) * 0.6f;
-						Put(root, flower, flat + new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a)) * rr, rnd.RandfRange(0, 360));
+						float dist = c.Y * Mathf.Sqrt(rnd.Randf()) * 0.6f;
+						Put(root, flower, flat + new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a)) * dist, rnd.RandfRange(0, 360));
 					}
 					break;
 			}
@@ -469,8 +469,8 @@ public static partial class LevelDressing
 		var box = GlbLoader.LocalAabb(node).Size * scale;
 		// The ground is sampled over 40% of the smaller footprint side, and the prop is set on the
 		// lowest point found.
-		float risk = Mathf.Min(box.X, box.Z) * 0.4f;
-		node.GlobalPosition = new Vector3(at.X, Hf.FootprintMin(at.X, at.Z, risk) - 0.05f, at.Z);
+		float footprint = Mathf.Min(box.X, box.Z) * 0.4f;
+		node.GlobalPosition = new Vector3(at.X, Hf.FootprintMin(at.X, at.Z, footprint) - 0.05f, at.Z);
 		node.RotationDegrees = new Vector3(0, yawDeg, 0);
 		node.Scale = Vector3.One * scale;
 		if (collider > 0f)
@@ -704,7 +704,7 @@ public static partial class LevelDressing
 
 		// Merge band triangles that share a corner position, so a blade meeting the hub at
 		// one corner still comes off whole.
-		var par = Enumerable.Range(0, nt).ToArray();
+		var parent = Enumerable.Range(0, nt).ToArray();
 		var first = new Dictionary<(int, int, int), int>();
 		for (int t = 0; t < nt; t++)
 		{
@@ -720,23 +720,23 @@ public static partial class LevelDressing
 				// Joins this triangle's set to the set of the first band triangle seen at this
 				// corner. Only band triangles are keyed, so a blade cannot join the tower through
 				// a shared corner.
-				if (first.TryGetValue(key, out int o)) par[Find(t)] = Find(o);
+				if (first.TryGetValue(key, out int o)) parent[Find(t)] = Find(o);
 				else first[key] = t;
 			}
 		}
 		// The pieces of the band that reach the hub are the sails.
-		var nut = new HashSet<int>();
+		var sails = new HashSet<int>();
 		// Roots are taken after every merge is done, so each connected piece appears here once.
-		for (int t = 0; t < nt; t++) if (band[t] && onHub[t]) nut.Add(Find(t));
+		for (int t = 0; t < nt; t++) if (band[t] && onHub[t]) sails.Add(Find(t));
 		// Union-find lookup with path halving. As a local function it can be called above its
 		// declaration, as the merge loop does.
-		int Find(int x) { while (par[x] != x) x = par[x] = par[par[x]]; return x; }
+		int Find(int x) { while (parent[x] != x) x = parent[x] = parent[parent[x]]; return x; }
 
 		var spin = new List<int>();
 		var stay = new List<int>();
 		for (int t = 0; t < nt; t++)
 		{
-			var dest = band[t] && nut.Contains(Find(t)) ? spin : stay;
+			var dest = band[t] && sails.Contains(Find(t)) ? spin : stay;
 			dest.Add(idx[t * 3]); dest.Add(idx[t * 3 + 1]); dest.Add(idx[t * 3 + 2]);
 		}
 
