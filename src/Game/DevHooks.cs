@@ -402,10 +402,10 @@ public sealed class DevHooks
         // second pond, on gentle ground, and push along the river, straight and
         // toward the channel.
         var (pondCentre, pondRadius) = Water.Ponds.Count > 1 ? Water.Ponds[1] : (Vector3.Zero, 0f);
-        var riverM = Water.River;
-        for (int i = 1; i < riverM.Count; i++)
+        var river = Water.River;
+        for (int i = 1; i < river.Count; i++)
         {
-            var r = riverM[i];
+            var r = river[i];
             // Inside the second pond: skip.
             if (new Vector2(r.X - pondCentre.X, r.Z - pondCentre.Z).Length() < pondRadius) continue;
             // Stops once the ground drops 2.5 m below the second pond's centre height; river
@@ -413,7 +413,7 @@ public sealed class DevHooks
             if (hf.Sample(r.X, r.Z) < pondCentre.Y - 2.5f) break;
             // Direction from the previous to the next point, clamped at the last point, flattened
             // to the ground plane.
-            var along = (riverM[Math.Min(riverM.Count - 1, i + 1)] - riverM[i - 1]);
+            var along = (river[Math.Min(river.Count - 1, i + 1)] - river[i - 1]);
             along.Y = 0;
             along = along.Normalized();
             var side = new Vector3(-along.Z, 0, along.X);
@@ -449,14 +449,14 @@ public sealed class DevHooks
 
         // River feet: stand 5.5 m either side of each river point, on gentle
         // ground off the bridges, and push toward the channel.
-        for (int i = 1; i < riverM.Count; i++)
+        for (int i = 1; i < river.Count; i++)
         {
-            var r = riverM[i];
+            var r = river[i];
             // Skip points with high ground on both sides.
             if (hf.Sample(r.X + 6, r.Z) > 6 && hf.Sample(r.X - 6, r.Z) > 6) continue;
             // Stops at the first river point inside a pond.
             if (Water.InPond(r.X, r.Z, 0f)) break;
-            var along = (riverM[Math.Min(riverM.Count - 1, i + 1)] - riverM[i - 1]);
+            var along = (river[Math.Min(river.Count - 1, i + 1)] - river[i - 1]);
             along.Y = 0;
             along = along.Normalized();
             var side = new Vector3(-along.Z, 0, along.X);
@@ -554,11 +554,11 @@ public sealed class DevHooks
         if (_leakT < (_leakSprings > 0 ? 3.2f : 2.3f) || (_leakSprings > 0 && !pig.IsOnFloor() && _leakT < 5)) return;
         var p = pig.GlobalPosition;
         // On a bridge span the ground under the stand-point is the deck.
-        float dest = Water.InBridgeSpan(from.X, from.Z, 0f) ? from.Y - 0.7f : hf.Sample(from.X, from.Z);
+        float startGround = Water.InBridgeSpan(from.X, from.Z, 0f) ? from.Y - 0.7f : hf.Sample(from.X, from.Z);
         // drop is start ground minus end height. Without springs it compares against the pig's own
         // Y; with springs it compares terrain under the pig, unless it is on a bridge. Example:
         // start ground 10, end ground 6 gives drop 4, which counts as a leak unless anchored.
-        float drop = dest - (_leakSprings <= 0 || Water.InBridgeSpan(p.X, p.Z, 0f)
+        float drop = startGround - (_leakSprings <= 0 || Water.InBridgeSpan(p.X, p.Z, 0f)
             ? p.Y
             : hf.Sample(p.X, p.Z));
         // Near a path, on the summit or down at water level counts as anchored.
@@ -575,7 +575,7 @@ public sealed class DevHooks
             _leaks++;
             float nearest = _game.Level.Design.MountainTrails.SelectMany(t => t.Points)
                 .Min(q => new Vector2(q.X - p.X, q.Z - p.Z).Length());
-            GD.Print($"[leak] LEAK {where} from {from} dir {dir} -> {p} ({(drop > 0 ? $"dropped {drop:0.0}" : $"climbed {-drop:0.0}")} m, {nearest:0.0} m from a path centre){(_offPath is { } op2 ? $", off the paths at {op2}" : "")}");
+            GD.Print($"[leak] LEAK {where} from {from} dir {dir} -> {p} ({(drop > 0 ? $"dropped {drop:0.0}" : $"climbed {-drop:0.0}")} m, {nearest:0.0} m from a path centre){(_offPath is { } offPath ? $", off the paths at {offPath}" : "")}");
         }
         // Cleared for every test, leak or not, so one test's off-path point never carries into the
         // next.
@@ -792,10 +792,10 @@ public sealed class DevHooks
         if (_stallTimer > 1f
             && (int)(_stallTimer * 4) != (int)((_stallTimer - (float)_game.GetProcessDeltaTime()) * 4))
         {
-            var shape = string.Join("; ", Enumerable.Range(0, pig.GetSlideCollisionCount())
+            var hits = string.Join("; ", Enumerable.Range(0, pig.GetSlideCollisionCount())
                 .Select(k => pig.GetSlideCollision(k))
                 .Select(c => $"{(c.GetCollider(0) as Node)?.Name ?? (StringName)c.GetColliderRid(0).ToString()} n={c.GetNormal(0)} at {c.GetPosition(0)}"));
-            GD.Print($"[dev] stall {_stallTimer:0.0}s state={pig.State} springs={pig.SpringLevel} input={pig.InputEnabled} clockPaused={_game.Clock.Paused} pos={pos} target={target} vel={pig.Velocity} floor={pig.IsOnFloor()} wall={pig.IsOnWall()} hits=[{shape}]");
+            GD.Print($"[dev] stall {_stallTimer:0.0}s state={pig.State} springs={pig.SpringLevel} input={pig.InputEnabled} clockPaused={_game.Clock.Paused} pos={pos} target={target} vel={pig.Velocity} floor={pig.IsOnFloor()} wall={pig.IsOnWall()} hits=[{hits}]");
         }
 
         // Same crossing test: one progress line each 30 s of route time.
