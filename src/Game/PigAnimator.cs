@@ -330,7 +330,7 @@ public partial class PigAnimator : Node
     void MeasureWalkClip()
     {
         Animation clip = _anim.GetAnimation(_walk);
-        float len = (float)clip.Length;
+        float len = clip.Length;
         if (_skeleton == null || _feet.Length == 0 || len <= 0.05f) return;
         Vector2[] min = new Vector2[_feet.Length], max = new Vector2[_feet.Length];
         Array.Fill(min, new Vector2(float.MaxValue, float.MaxValue));
