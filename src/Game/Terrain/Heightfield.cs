@@ -67,15 +67,15 @@ public sealed class Heightfield
             RasterizeDistance(t, TrailDistance, null);
 
         // Горные тропы и площадки: расстояние и высота полотна.
-        var mtrail = new float[Nx * Nz];
+        var pathDistance = new float[Nx * Nz];
         var bedH = new float[Nx * Nz];
         _sumW = new float[Nx * Nz];
         _sumWH = new float[Nx * Nz];
-        System.Array.Fill(mtrail, Far);
+        System.Array.Fill(pathDistance, Far);
         foreach (var t in d.MountainTrails)
-            RasterizeDistance(t, mtrail, bedH);
+            RasterizeDistance(t, pathDistance, bedH);
         foreach (var pad in d.Pads)
-            RasterizePad(pad, mtrail, bedH);
+            RasterizePad(pad, pathDistance, bedH);
 
         // Высота полотна — взвешенное среднее всех троп и площадок рядом.
         for (int i = 0; i < H.Length; i++)
@@ -96,7 +96,7 @@ public sealed class Heightfield
                         int at = Index(i, j);
                         // Only massif vertices at least 5.4 m from a mountain path are averaged,
                         // so path beds and shoulders are left alone.
-                        if (_massif[at] < 1f || mtrail[at] < 5.4f) continue;
+                        if (_massif[at] < 1f || pathDistance[at] < 5.4f) continue;
                         float acc = 0;
                         for (int dj = -1; dj <= 1; dj++)
                             for (int di = -1; di <= 1; di++)
@@ -112,7 +112,7 @@ public sealed class Heightfield
         // полотно горной тропы и плавная обочина поверх всего
         for (int i = 0; i < H.Length; i++)
         {
-            float m = mtrail[i];
+            float m = pathDistance[i];
             MountainPathDistance[i] = m;
             TrailDistance[i] = Mathf.Min(TrailDistance[i], m);
             float roadHalf = 2.3f;
@@ -125,9 +125,9 @@ public sealed class Heightfield
 
         // Lips are rounded after the bed is laid, otherwise the bed overwrite would restore the
         // sharp edge.
-        RoundRoadLips(mtrail);
+        RoundRoadLips(pathDistance);
         // Ditch filling runs last so it also catches dips left by the lip rounding.
-        FillDitches(mtrail);
+        FillDitches(pathDistance);
     }
 
     /// <summary>
