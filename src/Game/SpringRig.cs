@@ -66,8 +66,8 @@ public partial class SpringRig : Node3D
         // Stops at this rig's parent and then removes this rig's own transform, giving the node's
         // transform in the rig's space; a node outside this rig's subtree walks on to the root.
         for (Node cursor = node; cursor != null && cursor != GetParent(); cursor = cursor.GetParent())
-            if (cursor is Node3D transform)
-                world = transform.Transform * world;
+            if (cursor is Node3D spatial)
+                world = spatial.Transform * world;
         return Transform.AffineInverse() * world;
     }
 
