@@ -153,7 +153,7 @@ public sealed class DevHooks
                     }
 
                     GD.Print(sb.ToString());
-                    GD.Print($"[dev] river points within 6 m: {Water.River.Count(r => new Vector2(r.X - px, r.Z - pz).Length() < 6)}, bridges: {string.Join(" ", Water.BridgeSpots.Select(bs => bs.Item1))}");
+                    GD.Print($"[dev] river points within 6 m: {Water.River.Count(r => new Vector2(r.X - px, r.Z - pz).Length() < 6)}, bridges: {string.Join(" ", Water.BridgeSpots.Select(bs => bs.Place))}");
                     any = true;
                     break;
                 }

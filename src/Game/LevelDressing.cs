@@ -288,7 +288,7 @@ public static partial class LevelDressing
 			Vector3? prev = null;
 			for (int i = 0; i < run.Count; i++)
 			{
-				if (i > 0) since += run[i].Item1.DistanceTo(run[i - 1].Item1);
+				if (i > 0) since += run[i].C.DistanceTo(run[i - 1].C);
 				if (since < RailLen) continue;
 				since = 0;
 				var (cl, dir) = run[i];
