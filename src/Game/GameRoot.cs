@@ -434,7 +434,7 @@ namespace RaltaFen.Game
         public async void GiveGift()
         {
             if (_ending) return;
-            // _ending blocks a second gift and the night ending. The outcome is Hands when the
+            // _ending blocks a second gift and the night ending. The outcome is Meal when the
             // dish is carried and Truffle when only the truffle is.
             _ending = true;
             var state = GameState.Instance;

@@ -6,7 +6,8 @@ public static class GameSettings
 {
     const string Path = "user://settings.cfg";
 
-    // The in-game map overlay. Stored in the settings file so it outlives the run.
+    // Whether the gift moment becomes a World Labs memory panorama. Stored in the settings file so
+    // it outlives the run.
     public static bool MemoryPanorama
     {
         // A missing or unreadable settings file leaves the config empty, so the getter falls back
